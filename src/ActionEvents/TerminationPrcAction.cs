@@ -47,7 +47,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         {
             // The task is created in Waiting status and sent as the current user;
             // PreApprovalAssignId is left empty because no earlier task exists.
-            Assign assign = new Assign(new DynamicObject(Assign.AssignItemType))
+            Assign assign = new Assign(new DynamicObject(Kingdee.BOS.Workflow.Assignment.Assign.AssignItemType))
             {
                 ProcessInstanceId = ctx.ProcessInstanceId,
                 ActivityInstanceId = ctx.ActivityInstanceId,

@@ -42,6 +42,11 @@ namespace Kingdee.BOS.Workflow.Extends
             return TypeHelper.Convert<T>(constValue);
         }
 
+        public static T GetConstValue<T>(InArgument<T> arg)
+        {
+            return GetConstValue<T>((Argument)arg);
+        }
+
         public static void SetConstValue<T>(this Argument arg, T constValue)
         {
             // A value equal to default(T), such as 0 or false, clears the expression just as null

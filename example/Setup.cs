@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Host;
+using Kingdee.BOS;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.Metadata.FieldElement;
+using Kingdee.BOS.Core.Metadata.FormElement;
+using Kingdee.BOS.Core.Metadata.StatusElement;
+using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Workflow.ActionEvents;
+using Kingdee.BOS.Workflow.Elements;
+using Kingdee.BOS.Workflow.Engine;
+using Kingdee.BOS.Workflow.Extends;
+using Kingdee.BOS.Workflow.Models.WorkflowService;
+
+namespace Example
+{
+    /// <summary>The host's set-up: the user, the purchase-requisition form and its bills.</summary>
+    public static class Setup
+    {
+        public const string FormId = "PUR_Requisition";
+        public const string AuditService = "WF_AUDIT";
+
+        public static Context Context()
+        {
+            return new Context { UserId = 100001, UserName = "administrator" };
+        }
+
+        /// <summary>The form with its fields, statuses and operations; registered once.</summary>
+        public static BusinessInfo Form()
+        {
+            var meta = Platform.Forms.Values.FirstOrDefault(f => f.Id == FormId);
+            if (meta != null) return meta.BusinessInfo;
+            var info = new BusinessInfo(FormId, "采购申请单") { BillNoFieldKey = "FBillNo" };
+            info.AddField(new Field("FBillNo", "BillNo") { Name = "单据编号" });
+            var status = info.AddField(new BillStatusField("FDocumentStatus", "DocumentStatus") { Name = "单据状态" });
+            status.StatusItems.Add(new StatusItem("A", "创建"));
+            status.StatusItems.Add(new StatusItem("B", "已提交"));
+            status.StatusItems.Add(new StatusItem("C", "已审核"));
+            info.AddField(new Field("FAmount", "Amount") { Name = "金额" });
+            info.AddField(new Field("FNote", "Note") { Name = "备注" });
+            var form = info.GetForm();
+            form.FormOperations.Add(new FormOperation { Operation = "Submit", OperationName = "提交", FromStatus = new[] { "A" }, ToStatus = "B" });
+            form.FormOperations.Add(new FormOperation { Operation = "Audit", OperationName = "审核", FromStatus = new[] { "B" }, ToStatus = "C" });
+            form.FormOperations.Add(new FormOperation { Operation = "UnAudit", OperationName = "反审核", FromStatus = new[] { "C" }, ToStatus = "A" });
+            Platform.AddForm(info);
+            Platform.AddBusinessService(AuditService, "审核单据", "Audit");
+            return info;
+        }
+
+        /// <summary>Saves a new bill and returns its id.</summary>
+        public static string Bill(string billNo, decimal amount, string status = "B")
+        {
+            var bill = new DynamicObject(Form().GetDynamicObjectType());
+            bill["BillNo"] = billNo;
+            bill["DocumentStatus"] = status;
+            bill["Amount"] = amount;
+            return Platform.SaveBill(bill);
+        }
+
+        public static DynamicObject Load(string id)
+        {
+            return Platform.LoadBill(FormId, id);
+        }
+
+        /// <summary>
+        /// Script step (sets IsLarge from the amount), a wait that a queued job wakes, a completion
+        /// step that invokes the audit service, and a terminate step before a step that must not run.
+        /// </summary>
+        public static SingleBillProcess NewProcess()
+        {
+            var process = new SingleBillProcess { Id = "1001", DisplayName = "采购申请审批", FormId = Setup.FormId, FormKey = "PR" };
+            process.Variables.Add(new TextVariable { Name = "IsLarge", DisplayName = "大额" });
+            process.Variables.Add(new TextVariable { Name = "Remark", DisplayName = "说明" });
+            var steps = new List<Activity>
+            {
+                Step(process, 1, "判断金额", new ScriptAction { DisplayName = "脚本", Script = new InArgument<string>(new ConstExpression("IsLarge = 'Y' if FAmount > 1000 else 'N'")) }),
+                Step(process, 2, "等待唤醒", new WaitForWakeupAction { DisplayName = "异步唤醒" }),
+                Step(process, 3, "结束服务", new ServiceInvokeAction { DisplayName = "服务调用", ServiceModel = new InArgument<InvokeServiceModel>(new ConstExpression(new InvokeServiceModel { ServiceList = { Setup.AuditService } })) }),
+                Step(process, 4, "终止", new TerminationPrcAction { DisplayName = "终止流程" }),
+                Step(process, 5, "终止之后", new ScriptAction { DisplayName = "脚本", Script = new InArgument<string>(new ConstExpression("Remark = 'ran after terminate'")) }),
+            };
+            for (int i = 1; i < steps.Count; i++) process.Connect(steps[i - 1], steps[i]);
+            return process;
+        }
+
+        public static Activity Step(Process process, int id, string name, ActionEvent action)
+        {
+            var activity = process.AddActivity(new Activity { Id = id, DisplayName = name });
+            activity.AddActionEvent(action);
+            return activity;
+        }
+    }
+
+    /// <summary>A step that waits for an outside event and has a queued job wake it (WakeupAsync).</summary>
+    public class WaitForWakeupAction : ActionEvent
+    {
+        protected override void Execute(ActionEventContext ctx)
+        {
+            ctx.Sleep();
+            ctx.WakeupAsync();
+        }
+    }
+}
