@@ -37,6 +37,8 @@ namespace Host
         /// <summary>Records saved that belong to no form (queue messages ...), by type name.</summary>
         public static readonly ConcurrentDictionary<string, List<DynamicObject>> Records = new ConcurrentDictionary<string, List<DynamicObject>>(StringComparer.OrdinalIgnoreCase);
         public static readonly List<WfLog> WfLogs = new List<WfLog>();
+        /// <summary>The users of the platform, by id.</summary>
+        public static readonly ConcurrentDictionary<long, HostUser> Users = new ConcurrentDictionary<long, HostUser>();
         public static readonly List<KeyValuePair<string, string>> ExecuteLogs = new List<KeyValuePair<string, string>>();
 
         static Platform() { RegisterServices(); }
@@ -51,7 +53,7 @@ namespace Host
             ServiceFactory.Register<IMetaDataService>(new MetaDataService());
             ServiceFactory.Register<ISaveService>(new SaveService());
             ServiceFactory.Register<IBillService>(new BillService());
-            ServiceFactory.Register<ILogService>(new LogService());
+            ServiceFactory.Register<IWorkflowLogService>(new LogService());
             ServiceFactory.Register<IBOSWorkflowService>(new BOSWorkflowService());
             ServiceFactory.Register<IInvokeWorkflowService>(new InvokeWorkflowService());
 
@@ -96,6 +98,11 @@ namespace Host
             obj["FName"] = name;
             obj["FOperation"] = operation;
             SaveBill(obj);
+        }
+
+        public static HostUser AddUser(long id, string name, string email = null, string phone = null)
+        {
+            return Users[id] = new HostUser { Id = id, Name = name, Email = email, Phone = phone };
         }
 
         public static void SetParameter(string formId, string key, object value) { Parameters[formId + "." + key] = value; }
@@ -152,6 +159,20 @@ namespace Host
             }
             return copy;
         }
+    }
+
+    /// <summary>A user of the platform with its contacts, roles and options.</summary>
+    public class HostUser
+    {
+        public long Id { get; set; }
+        public string Name { get; set; }
+        public string Email { get; set; }
+        public string Phone { get; set; }
+        /// <summary>A departed (forbidden) user receives nothing.</summary>
+        public bool Forbidden { get; set; }
+        public List<long> RoleIds { get; } = new List<long>();
+        /// <summary>The user's option: a desktop alert for each new task.</summary>
+        public bool WindowRemind { get; set; }
     }
 
     internal class TimeService : ITimeService
@@ -235,7 +256,7 @@ namespace Host
         }
     }
 
-    internal class LogService : ILogService
+    internal class LogService : IWorkflowLogService
     {
         public void WriteLog(Context ctx, WfLog log, bool isAsync)
         {

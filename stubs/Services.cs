@@ -101,7 +101,7 @@ namespace Kingdee.BOS.Workflow.Contracts
         BOSDynamicRow GetBill(Context ctx, string pkValue, string formId);
     }
 
-    public interface ILogService
+    public interface IWorkflowLogService
     {
         void WriteLog(Context ctx, WfLog log, bool isAsync);
         void WriteActionEventExecuteLog(Context ctx, string actInstId, string actionEventId, string log);
@@ -135,7 +135,7 @@ namespace Kingdee.BOS.Workflow.Providers
     public static class ServiceProvider
     {
         public static IBillService Bill { get { return Kingdee.BOS.Contracts.ServiceFactory.GetService<IBillService>(null); } }
-        public static ILogService LogService { get { return Kingdee.BOS.Contracts.ServiceFactory.GetService<ILogService>(null); } }
+        public static IWorkflowLogService LogService { get { return Kingdee.BOS.Contracts.ServiceFactory.GetService<IWorkflowLogService>(null); } }
     }
 }
 
