@@ -20,7 +20,10 @@ namespace Example
     public static class Setup
     {
         public const string FormId = "PUR_Requisition";
+        public const string UserFormId = "SEC_User";
         public const string AuditService = "WF_AUDIT";
+        public const long Originator = 100001, Manager = 100002, Finance = 100003, Buyer = 100004, Deputy = 100005;
+        public const long ManagerRole = 1, EmptyRole = 9;
 
         public static Context Context()
         {
@@ -32,6 +35,7 @@ namespace Example
         {
             var meta = Platform.Forms.Values.FirstOrDefault(f => f.Id == FormId);
             if (meta != null) return meta.BusinessInfo;
+            Users();
             var info = new BusinessInfo(FormId, "采购申请单") { BillNoFieldKey = "FBillNo" };
             info.AddField(new Field("FBillNo", "BillNo") { Name = "单据编号" });
             var status = info.AddField(new BillStatusField("FDocumentStatus", "DocumentStatus") { Name = "单据状态" });
@@ -40,6 +44,9 @@ namespace Example
             status.StatusItems.Add(new StatusItem("C", "已审核"));
             info.AddField(new Field("FAmount", "Amount") { Name = "金额" });
             info.AddField(new Field("FNote", "Note") { Name = "备注" });
+            info.AddField(new BaseDataField("FApplicantId", UserFormId, "ApplicantId") { Name = "申请人" });
+            foreach (var key in new[] { "FApproveNode", "FApproveResult", "FApproveOpinion", "FApprover", "FApproveTime" })
+                info.AddField(new Field(key, key.Substring(1)) { Name = key });
             var form = info.GetForm();
             form.FormOperations.Add(new FormOperation { Operation = "Submit", OperationName = "提交", FromStatus = new[] { "A" }, ToStatus = "B" });
             form.FormOperations.Add(new FormOperation { Operation = "Audit", OperationName = "审核", FromStatus = new[] { "B" }, ToStatus = "C" });
@@ -49,13 +56,50 @@ namespace Example
             return info;
         }
 
+        /// <summary>
+        /// The users: the originator, a manager and a buyer in the manager role, finance, and the
+        /// buyer's deputy, who takes the buyer's tasks. The users are also records of the user form,
+        /// which names each user's leader.
+        /// </summary>
+        private static void Users()
+        {
+            var users = new BusinessInfo(UserFormId, "用户");
+            users.AddField(new Field("FName", "Name"));
+            users.AddField(new BaseDataField("FLeaderId", UserFormId, "LeaderId"));
+            Platform.AddForm(users);
+            Platform.Posts[11] = "采购经理";
+            Platform.AddUser(Originator, "administrator", "admin@localhost", "13800000001");
+            var manager = Platform.AddUser(Manager, "张三", "zhangsan@localhost", "13800000002");
+            manager.RoleIds.Add(ManagerRole);
+            manager.PostIds.Add(11);
+            manager.WindowRemind = true;
+            Platform.AddUser(Finance, "李四", "lisi@localhost", "13800000003");
+            Platform.AddUser(Buyer, "王五", "wangwu@localhost", "13800000004").RoleIds.Add(ManagerRole);
+            Platform.AddUser(Deputy, "赵六", "zhaoliu@localhost", "13800000005");
+            Approvals.Delegations.Add(new Delegation { ConsignerId = Buyer, ConsigneeId = Deputy });
+            foreach (var user in Platform.Users.Values)
+            {
+                var record = new DynamicObject(users.GetDynamicObjectType());
+                record["Id"] = user.Id.ToString();
+                record["Name"] = user.Name;
+                record["LeaderId"] = user.Id == Deputy ? UserRecord(Manager) : null;
+                Platform.SaveBill(record);
+            }
+        }
+
+        public static DynamicObject UserRecord(long id)
+        {
+            return Platform.LoadBill(UserFormId, id.ToString());
+        }
+
         /// <summary>Saves a new bill and returns its id.</summary>
-        public static string Bill(string billNo, decimal amount, string status = "B")
+        public static string Bill(string billNo, decimal amount, string status = "B", long applicant = Deputy)
         {
             var bill = new DynamicObject(Form().GetDynamicObjectType());
             bill["BillNo"] = billNo;
             bill["DocumentStatus"] = status;
             bill["Amount"] = amount;
+            bill["ApplicantId"] = UserRecord(applicant);
             return Platform.SaveBill(bill);
         }
 

@@ -11,7 +11,14 @@ using Newtonsoft.Json;
 
 namespace Kingdee.BOS
 {
-    public enum SubSystemType { BOS, WF, MD, SCP, FORM, BASE, SL }
+    public enum SubSystemType { BOS, WF, MD, SCP, FORM, BASE, SL, WORKFLOW, SMC }
+
+    /// <summary>A language that the platform's users work in.</summary>
+    [Serializable]
+    public class Language
+    {
+        public int LocaleId { get; set; }
+    }
 
     /// <summary>The signed-in user, organisation and database of a call.</summary>
     [Serializable]
@@ -21,7 +28,35 @@ namespace Kingdee.BOS
         public string UserName { get; set; }
         public string DBId { get; set; } = "default";
         public long CurrentOrganizationInfoId { get; set; }
-        public CultureInfo UserLocale { get; set; } = new CultureInfo(2052);
+        public int UserLocaleId { get; set; } = LocaleValue.DefaultLCID;
+        [JsonIgnore]
+        public CultureInfo UserLocale { get { return CultureInfo.GetCultureInfo(UserLocaleId); } set { UserLocaleId = value.LCID; } }
+        public List<Language> UseLanguages { get; set; } = new List<Language> { new Language { LocaleId = LocaleValue.DefaultLCID } };
+        [JsonIgnore]
+        public List<int> UseLanguageIds { get { return UseLanguages.Select(l => l.LocaleId).ToList(); } }
+
+        // The call's session details, copied as they are into a cloned context.
+        public string ClientInfo { get; set; }
+        public string CharacterSet { get; set; }
+        public bool IsStartTimeZoneTransfer { get; set; }
+        public string LoginName { get; set; }
+        public string EntryRole { get; set; }
+        public string Salt { get; set; }
+        public string UserPhone { get; set; }
+        public string UserEmail { get; set; }
+        public string UserAuthenticationMethod { get; set; }
+        public string UserLoginType { get; set; }
+        public string UserX509Certificate { get; set; }
+        public string TransIsolationLevel { get; set; }
+        public string ConsolePageId { get; set; }
+        public string CurrentServerName { get; set; }
+        public string ModuleName { get; set; }
+        public string CallerName { get; set; }
+        public string CallStack { get; set; }
+        public string KDPassportId { get; set; }
+        public string GateWayIp { get; set; }
+        public string CreateContextGuid { get; set; }
+        public string NetCtrlMonitorIDForDataCenterM { get; set; }
     }
 
     /// <summary>A text per language id (LCID); 2052 is the default language.</summary>
@@ -46,7 +81,11 @@ namespace Kingdee.BOS
 
         public override string ToString() { return ToString((CultureInfo)null); }
 
+        public string GetString(int lcid) { return this[lcid] ?? ToString(); }
+
         public static implicit operator LocaleValue(string value) { return value == null ? null : new LocaleValue(value); }
+
+        public static implicit operator string(LocaleValue value) { return value?.ToString(); }
     }
 
     public class KDException : Exception
@@ -134,14 +173,21 @@ namespace Kingdee.BOS.Util
 
     public static class StringUtils
     {
-        public static bool IsEmpty(string value) { return string.IsNullOrEmpty(value); }
+        public static bool IsEmpty(this string value) { return string.IsNullOrEmpty(value); }
 
-        public static bool EqualsIgnoreCase(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
+        public static bool EqualsIgnoreCase(this string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
 
-        public static string SubStr(string value, int start, int length)
+        /// <summary>At most length characters from start; a cut text gets the suffix appended.</summary>
+        public static string SubStr(string value, int start, int length, string suffix = "")
         {
-            if (value == null || start >= value.Length) return string.Empty;
-            return value.Substring(start, Math.Min(length, value.Length - start));
+            if (value == null || start >= value.Length || length <= 0) return string.Empty;
+            if (value.Length - start <= length) return value.Substring(start);
+            return value.Substring(start, length) + suffix;
+        }
+
+        public static string SubStr(string value, Context ctx, int length, string suffix)
+        {
+            return SubStr(value, 0, length, suffix);
         }
     }
 
@@ -197,11 +243,28 @@ namespace Kingdee.BOS.Util
     }
 }
 
+namespace Kingdee.BOS.Util
+{
+    /// <summary>The platform's settings that the workflow reads.</summary>
+    public class KDConfiguration
+    {
+        public static KDConfiguration Current { get; } = new KDConfiguration();
+
+        /// <summary>How often one user may auto-approve the same activity in one run; 0 switches the check off.</summary>
+        public int EndlessLoopMaxTimes { get; set; } = 3;
+        public int WorkflowMesContentLength { get; set; } = 2000;
+        /// <summary>Automatic actions wake their activity from a queued job instead of at once.</summary>
+        public bool WorkflowAutoActionWakeupAsync { get; set; }
+    }
+}
+
 namespace Kingdee.BOS.JSON
 {
     /// <summary>A JSON object; keeps the order in which keys are added.</summary>
     public class JSONObject : Dictionary<string, object>
     {
+        public static JSONObject Parse(string json) { return JsonConvert.DeserializeObject<JSONObject>(json); }
+
         public string ToJSONString() { return JsonConvert.SerializeObject(this); }
         public override string ToString() { return ToJSONString(); }
     }

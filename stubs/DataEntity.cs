@@ -138,6 +138,11 @@ namespace Kingdee.BOS.Orm.DataEntity
         public DynamicObject Parent { get; }
     }
 
+    public static class DynamicObjectUtils
+    {
+        public static bool Contains(DynamicObject obj, string propertyName) { return obj.DynamicObjectType.Properties.Contains(propertyName); }
+    }
+
     /// <summary>A record class whose values live in an open DynamicObject (DataEntity).</summary>
     [Serializable]
     public abstract class DataEntityBase

@@ -6,6 +6,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Scripting;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Workflow.Engine;
 using Kingdee.BOS.Workflow.Providers;
@@ -38,6 +39,10 @@ namespace Kingdee.BOS.Workflow.Elements
         public ValidationStream(bool includeSubElements = true) { IncludeSubElements = includeSubElements; }
 
         public bool IncludeSubElements { get; set; }
+        /// <summary>How much is checked: below 99 the participants are checked too.</summary>
+        public int ValidateLevel { get; set; }
+        public Context Context { get; set; }
+        public string ProcessType { get; set; } = "Workflow";
         public List<ValidationError> Errors { get; } = new List<ValidationError>();
 
         public void Append(WorkflowElement element, string key, string message)
@@ -78,8 +83,9 @@ namespace Kingdee.BOS.Workflow.Elements
     [AttributeUsage(AttributeTargets.Class)]
     public class ActionEventTypeAttribute : Attribute
     {
-        public ActionEventTypeAttribute(ActionEventType type) { Type = type; }
+        public ActionEventTypeAttribute(ActionEventType type, bool isTestElement = false) { Type = type; IsTestElement = isTestElement; }
         public ActionEventType Type { get; }
+        public bool IsTestElement { get; }
     }
 
     /// <summary>The designer form that edits an action's properties.</summary>
@@ -163,6 +169,23 @@ namespace Kingdee.BOS.Workflow.Elements
         }
 
         // The engine's entry points, in the engine's order.
+        /// <summary>The simulation's stand-in for this action, or null where it has none.</summary>
+        protected virtual ActionEvent CreateBlankTestElement() { return null; }
+
+        internal ActionEvent RunCreateBlankTestElement() { return CreateBlankTestElement(); }
+
+        /// <summary>Fills the placeholders of entry fields ({FEntryField}) with the values of all rows, joined by ";".</summary>
+        public string ExpandEntityFieldJSON(string text)
+        {
+            return DynamicText.ExpandEntryFields(ActionEventContext, text);
+        }
+
+        /// <summary>Removes the placeholders of entry fields that were not filled.</summary>
+        public string ClearEntityFieldJSON(string text)
+        {
+            return DynamicText.ClearFieldPlaceholders(ActionEventContext, text);
+        }
+
         internal void RunPreExecute(ActionEventContext ctx) { ActionEventContext = ctx; PreExecute(ctx); }
         internal void RunExecute(ActionEventContext ctx) { ActionEventContext = ctx; Execute(ctx); }
         internal void RunExecuteAfterWakeup(ActionEventContext ctx) { ActionEventContext = ctx; ExecuteAfterWakeup(ctx); }
@@ -227,6 +250,10 @@ namespace Kingdee.BOS.Workflow.Elements
         public bool MultiPeopleAutoExecute { get; set; }
         public bool AutoExecuteSponsor { get; set; }
         public bool AutoExecuteOperation { get; set; }
+        /// <summary>Auto-approve a step whose receiver approved the step just before.</summary>
+        public bool AutoExecute { get; set; }
+        /// <summary>Auto-approve a step whose receiver approved any earlier step.</summary>
+        public bool AutoExecuteNonneighbour { get; set; }
         public List<Activity> Activities { get; } = new List<Activity>();
         public List<Line> Lines { get; } = new List<Line>();
         public VariableCollection Variables { get; } = new VariableCollection();
@@ -264,6 +291,7 @@ namespace Kingdee.BOS.Workflow.Elements
         public LocaleValue DisplayName { get; set; }
         public LocaleValue Description { get; set; }
         public virtual string TypeName { get { return "Object"; } }
+        public virtual Type VariableType { get { return typeof(object); } }
         public object GetDefaultValue() { return _defaultValue; }
         public void SetDefaultValue(object value) { _defaultValue = value; }
     }
@@ -272,6 +300,7 @@ namespace Kingdee.BOS.Workflow.Elements
     public class TextVariable : Variable
     {
         public override string TypeName { get { return "Text"; } }
+        public override Type VariableType { get { return typeof(string); } }
     }
 
     [Serializable]

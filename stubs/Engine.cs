@@ -14,6 +14,7 @@ using Kingdee.BOS.Util;
 using Kingdee.BOS.Workflow.Contracts;
 using Kingdee.BOS.Workflow.Elements;
 using Kingdee.BOS.Workflow.Models.EnumStatus;
+using Kingdee.BOS.Workflow.Models.States;
 using Kingdee.BOS.Workflow.Providers;
 using Kingdee.BOS.Workflow.Scripts;
 using Kingdee.BOS.WorkflowMember;
@@ -21,8 +22,19 @@ using Kingdee.BOS.WorkflowMember;
 namespace Kingdee.BOS.Workflow.Models.EnumStatus
 {
     public enum MapResult { Undertaking = 0, Finished = 1, Suspended = 2, Aborted = 3 }
+}
 
+namespace Kingdee.BOS.Workflow.Models.States
+{
     public enum MapStateResult { Undertaking = 0, Execute = 1, Sleeping = 2 }
+}
+
+namespace Kingdee.BOS.Workflow.Kernel
+{
+    public class WorkflowKernelException : Exception
+    {
+        public WorkflowKernelException(string message) : base(message) { }
+    }
 }
 
 namespace Kingdee.BOS.Workflow.Engine
@@ -76,7 +88,21 @@ namespace Kingdee.BOS.Workflow.Engine
         }
     }
 
-    public class ProcessInstance
+    /// <summary>A running element: its variables can be set by name.</summary>
+    public abstract class ElementInstance
+    {
+        public VariableInstanceCollection VariableInstances { get; set; }
+
+        public bool TrySetMember(string name, object value) { return VariableInstances.TrySetValue(name, value); }
+    }
+
+    /// <summary>No participant was found for a step; the instance is suspended with this message.</summary>
+    public class WFNoMemberException : WorkflowException
+    {
+        public WFNoMemberException(string message) : base(message) { }
+    }
+
+    public class ProcessInstance : ElementInstance
     {
         private readonly Dictionary<string, object> _customerVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -89,7 +115,6 @@ namespace Kingdee.BOS.Workflow.Engine
         /// <summary>The outgoing lines that the instance follows once the current activity is done.</summary>
         public List<Line> Entries { get; } = new List<Line>();
         public Dictionary<int, List<UserMember>> SpecifyActivityHandler { get; set; }
-        public VariableInstanceCollection VariableInstances { get; set; }
         public List<ActivityInstance> ActivityInstances { get; } = new List<ActivityInstance>();
         /// <summary>Why the instance stopped, when an action failed.</summary>
         public string Error { get; set; }
@@ -104,17 +129,18 @@ namespace Kingdee.BOS.Workflow.Engine
         public void SetCustomerVariable(string name, object value) { _customerVariables[name] = value; }
     }
 
-    public class ActivityInstance
+    public class ActivityInstance : ElementInstance
     {
         public string StateInstanceId { get; set; }
         public int MapStateId { get; set; }
         public MapStateResult Result { get; set; }
         public string BackActivityInstanceIds { get; set; } = string.Empty;
         public string LastActionEventId { get; set; }
-        public VariableInstanceCollection VariableInstances { get; set; }
+        public LocaleValue ActivityName { get { return Activity?.DisplayName; } }
         public bool IsSleeping { get; internal set; }
         internal Activity Activity { get; set; }
-        internal ActionEventContext Context { get; set; }
+        /// <summary>The context that the activity's actions run with.</summary>
+        public ActionEventContext Context { get; internal set; }
     }
 
     public class MapContext
@@ -146,6 +172,8 @@ namespace Kingdee.BOS.Workflow.Engine
         public ActivityDefinition Activity { get; set; }
         public Dictionary<string, object> ActivitySession { get; set; } = new Dictionary<string, object>();
         public MapStateContext MapStateContext { get; set; }
+        /// <summary>The context of the whole run: the simulation puts its own here.</summary>
+        public MapContext MapContext { get { return MapStateContext?.MapContext; } }
 
         public string ProcessInstanceId { get { return ProcessInstance?.MapInstanceId; } }
         public string ActivityInstanceId { get { return ActivityInstance?.StateInstanceId; } }
@@ -249,6 +277,9 @@ namespace Kingdee.BOS.Workflow.Engine
                 VariableInstances = new VariableInstanceCollection(process.Variables),
                 Process = process,
             };
+            // The instance is bound to the bill through its FormId and KeyValue variables.
+            instance.VariableInstances.TrySetValue("FormId", formId);
+            instance.VariableInstances.TrySetValue("KeyValue", keyValue);
             lock (Instances) Instances[instance.MapInstanceId] = instance;
             var first = process.Activities.FirstOrDefault(a => !process.Lines.Any(l => l.TargetId == a.Id)) ?? process.Activities.First();
             RunFrom(ctx, instance, first);
@@ -319,8 +350,8 @@ namespace Kingdee.BOS.Workflow.Engine
                 VariableInstances = new VariableInstanceCollection(activity.Variables),
                 Activity = activity,
             };
-            var previous = instance.ActivityInstances.LastOrDefault();
-            if (previous != null) actInst.BackActivityInstanceIds = previous.StateInstanceId;
+            // The way back: "actInstId:activityId" of each earlier activity instance, oldest first.
+            actInst.BackActivityInstanceIds = string.Join(",", instance.ActivityInstances.Select(a => a.StateInstanceId + ":" + a.MapStateId));
             var ctx = new ActionEventContext
             {
                 BOSContext = bosCtx,

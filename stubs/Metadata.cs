@@ -87,6 +87,8 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         public Entity Entity { get; internal set; }
         public string EntityKey { get { return Entity?.Key; } }
         public DynamicProperty DynamicProperty { get; internal set; }
+        /// <summary>A required field: approving or submitting checks that it is filled.</summary>
+        public bool MustInput { get; set; }
         public virtual Type ValueType { get { return typeof(object); } }
     }
 
@@ -107,6 +109,19 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     {
         public MulBaseDataField(string key, string lookUpFormId, string propertyName = null) : base(key, lookUpFormId, propertyName) { }
         public override Type ValueType { get { return typeof(DynamicObjectCollection); } }
+    }
+
+    /// <summary>Shows a property (SourceField) of the record that a base-data field (ControlField) references.</summary>
+    public class BasePropertyField : Field
+    {
+        public BasePropertyField(string key, Field controlField, Field sourceField, string propertyName = null) : base(key, propertyName)
+        {
+            ControlField = controlField;
+            SourceField = sourceField;
+        }
+
+        public Field ControlField { get; }
+        public Field SourceField { get; }
     }
 
     public class BillStatusField : Field
@@ -132,20 +147,20 @@ namespace Kingdee.BOS.Core.Metadata
     /// <summary>A form's entities and fields, and the DynamicObject type of its bills.</summary>
     public class BusinessInfo
     {
-        private readonly Form _form;
+        private readonly FormElement.Form _form;
         private readonly List<Field> _fields = new List<Field>();
         private DynamicObjectType _type;
 
         public BusinessInfo(string formId, string name)
         {
-            _form = new Form { Id = formId, Name = new LocaleValue(name) };
+            _form = new FormElement.Form { Id = formId, Name = new LocaleValue(name) };
             Entrys.Add(new HeadEntity());
         }
 
         public List<Entity> Entrys { get; } = new List<Entity>();
         public string BillNoFieldKey { get; set; }
 
-        public Form GetForm() { return _form; }
+        public FormElement.Form GetForm() { return _form; }
 
         public Field GetField(string key)
         {

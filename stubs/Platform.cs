@@ -15,6 +15,7 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Workflow;
 using Kingdee.BOS.Workflow.Contracts;
+using Kingdee.BOS.Workflow.Contracts.Repositories;
 using Kingdee.BOS.Workflow.Engine;
 using Kingdee.BOS.Workflow.Kernel;
 using Kingdee.BOS.Workflow.Models.WorkflowService;
@@ -26,6 +27,8 @@ namespace Host
     public static class Platform
     {
         public const string BusinessServiceFormId = "WF_BusinessService";
+        /// <summary>The address of the platform's web pages, for task links.</summary>
+        public static string WebUrl { get; set; } = "http://localhost/k3cloud/";
 
         private static int _registered;
         private static long _sequence = 100000;
@@ -37,6 +40,8 @@ namespace Host
         /// <summary>Records saved that belong to no form (queue messages ...), by type name.</summary>
         public static readonly ConcurrentDictionary<string, List<DynamicObject>> Records = new ConcurrentDictionary<string, List<DynamicObject>>(StringComparer.OrdinalIgnoreCase);
         public static readonly List<WfLog> WfLogs = new List<WfLog>();
+        /// <summary>The posts of the organisation, by id.</summary>
+        public static readonly ConcurrentDictionary<long, string> Posts = new ConcurrentDictionary<long, string>();
         /// <summary>The users of the platform, by id.</summary>
         public static readonly ConcurrentDictionary<long, HostUser> Users = new ConcurrentDictionary<long, HostUser>();
         public static readonly List<KeyValuePair<string, string>> ExecuteLogs = new List<KeyValuePair<string, string>>();
@@ -56,6 +61,17 @@ namespace Host
             ServiceFactory.Register<IWorkflowLogService>(new LogService());
             ServiceFactory.Register<IBOSWorkflowService>(new BOSWorkflowService());
             ServiceFactory.Register<IInvokeWorkflowService>(new InvokeWorkflowService());
+            var users = new UserRepository();
+            ServiceFactory.Register<IUserRepository>(users);
+            ServiceFactory.Register<IMemberService>(users);
+            ServiceFactory.Register<IWorkflowParticipantService>(users);
+            ServiceFactory.Register<IAssignmentRepository>(new AssignmentRepository());
+            var assignments = new AssignmentService();
+            ServiceFactory.Register<IAssignmentService>(assignments);
+            ServiceFactory.Register<ICalendarService>(assignments);
+            ServiceFactory.Register<IWFInvokeOperationService>(assignments);
+            ServiceFactory.Register<IShareCenterService>(assignments);
+            Messaging.Register();
 
             var services = new BusinessInfo(BusinessServiceFormId, "业务服务");
             services.AddField(new Field("FServiceCode", "FServiceCode"));
@@ -102,6 +118,7 @@ namespace Host
 
         public static HostUser AddUser(long id, string name, string email = null, string phone = null)
         {
+            Database.Upsert("T_SEC_USER", "FUSERID", new Dictionary<string, object> { { "FUSERID", id }, { "FNAME", name } });
             return Users[id] = new HostUser { Id = id, Name = name, Email = email, Phone = phone };
         }
 
@@ -138,6 +155,7 @@ namespace Host
                     SaveBill(stored);
                 }
                 result.OperateResult.Add(new OperateResult { Name = operationKey, Number = billNo, PKValue = bill["Id"], Message = operation.OperationName + "成功", SuccessStatus = true });
+                result.SuccessDataEnity.Add(stored);
             }
             return result;
         }
@@ -171,6 +189,9 @@ namespace Host
         /// <summary>A departed (forbidden) user receives nothing.</summary>
         public bool Forbidden { get; set; }
         public List<long> RoleIds { get; } = new List<long>();
+        public List<long> PostIds { get; } = new List<long>();
+        public long DeptId { get; set; }
+        public long StaffId { get; set; }
         /// <summary>The user's option: a desktop alert for each new task.</summary>
         public bool WindowRemind { get; set; }
     }
@@ -202,6 +223,11 @@ namespace Host
         public string[] GetSequenceString(int count)
         {
             return Enumerable.Range(0, count).Select(_ => Platform.NextSequence().ToString()).ToArray();
+        }
+
+        public long[] GetSequenceInt64(Context ctx, string tableName, int count)
+        {
+            return Enumerable.Range(0, count).Select(_ => Platform.NextSequence()).ToArray();
         }
     }
 

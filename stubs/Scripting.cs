@@ -145,3 +145,95 @@ namespace Kingdee.BOS.Workflow.Scripts
         }
     }
 }
+
+namespace Kingdee.BOS.Workflow.Engine
+{
+    using Kingdee.BOS.Core.Metadata.FieldElement;
+
+    /// <summary>The values that a text template of a running action can name: bill fields and variables.</summary>
+    public class WorkflowDynamicContext : BOSExpressionContext
+    {
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        public WorkflowDynamicContext(ActionEventContext ctx) : base(ctx.BOSContext)
+        {
+            ActionEventContext = ctx;
+            BindGetField(TryGetValue);
+        }
+
+        public ActionEventContext ActionEventContext { get; }
+
+        public void Set(string name, object value) { _values[name] = value; }
+
+        /// <summary>A head field gives its value (a base-data record its name), else a variable.</summary>
+        public bool TryGetValue(string name, out object value)
+        {
+            if (_values.TryGetValue(name, out value)) return true;
+            var ctx = ActionEventContext;
+            if (ctx.BusinessInfo != null && ctx.BOSBill != null)
+            {
+                var field = ctx.BusinessInfo.GetField(name);
+                if (field != null && field.Entity.IsHead)
+                {
+                    value = DynamicText.Display(field.DynamicProperty.GetValue(ctx.BOSBill.ActiveObject));
+                    return true;
+                }
+            }
+            if (ctx.ActivityInstance != null && ctx.ActivityInstance.VariableInstances.TryGetValue(name, out value)) return true;
+            return ctx.ProcessInstance != null && ctx.ProcessInstance.VariableInstances.TryGetValue(name, out value);
+        }
+    }
+}
+
+namespace Kingdee.BOS.Scripting
+{
+    using System.Globalization;
+    using Kingdee.BOS.Orm.DataEntity;
+    using Kingdee.BOS.Workflow.Engine;
+
+    /// <summary>A text with {name} placeholders, filled from a running action's bill and variables.</summary>
+    public class DynamicText
+    {
+        private static readonly Regex Placeholder = new Regex("\\{([\\w.]+)\\}");
+        private readonly string _template;
+
+        public DynamicText(string template) { _template = template; }
+
+        /// <summary>Fills the placeholders the context knows; others (such as {WF.ApprovalUrl}) stay.</summary>
+        public string Parse(WorkflowDynamicContext context)
+        {
+            if (_template == null) return null;
+            return Placeholder.Replace(_template, m =>
+            {
+                object value;
+                return context.TryGetValue(m.Groups[1].Value, out value) ? Display(value) : m.Value;
+            });
+        }
+
+        internal static string Display(object value)
+        {
+            if (value is DynamicObject obj)
+                return Convert.ToString(obj.DynamicObjectType.Properties.Contains("Name") ? obj["Name"] : obj["Id"]);
+            if (value is IFormattable formattable) return formattable.ToString(null, CultureInfo.InvariantCulture);
+            return Convert.ToString(value);
+        }
+
+        internal static string ExpandEntryFields(ActionEventContext ctx, string text)
+        {
+            if (string.IsNullOrEmpty(text) || ctx?.BOSBill == null) return text;
+            return Placeholder.Replace(text, m =>
+            {
+                var field = ctx.BusinessInfo.GetField(m.Groups[1].Value);
+                if (field == null || field.Entity.IsHead) return m.Value;
+                var rows = (DynamicObjectCollection)field.Entity.DynamicProperty.GetValue(ctx.BOSBill.ActiveObject);
+                return string.Join(";", rows.Select(r => Display(field.DynamicProperty.GetValue(r))));
+            });
+        }
+
+        internal static string ClearFieldPlaceholders(ActionEventContext ctx, string text)
+        {
+            if (string.IsNullOrEmpty(text) || ctx?.BusinessInfo == null) return text;
+            return Placeholder.Replace(text, m => ctx.BusinessInfo.GetField(m.Groups[1].Value) != null ? string.Empty : m.Value);
+        }
+    }
+}

@@ -25,13 +25,14 @@ namespace Kingdee.BOS.Contracts
 
     public interface ISystemParameterService
     {
-        object GetParamter(Context ctx, long orgId, long acctBookId, string formId, string key, long userId);
+        object GetParamter(Context ctx, long orgId, long acctBookId, string formId, string key, long userId = 0);
         DynamicObject Load(Context ctx, long orgId, long acctBookId, string formId, long userId, bool isRefresh);
     }
 
     public interface IDBService
     {
         string[] GetSequenceString(int count);
+        long[] GetSequenceInt64(Context ctx, string tableName, int count);
     }
 
     public interface IViewService
@@ -71,6 +72,10 @@ namespace Kingdee.BOS.Contracts
         public static IViewService GetViewService(Context ctx) { return GetService<IViewService>(ctx); }
 
         public static IMetaDataService GetMetaDataService(Context ctx) { return GetService<IMetaDataService>(ctx); }
+
+        public static ILogService GetLogService(Context ctx) { return GetService<ILogService>(ctx); }
+
+        public static Kingdee.BOS.Workflow.Contracts.IMessageService GetMessageService(Context ctx) { return GetService<Kingdee.BOS.Workflow.Contracts.IMessageService>(ctx); }
     }
 }
 
@@ -107,8 +112,17 @@ namespace Kingdee.BOS.Workflow.Contracts
         void WriteActionEventExecuteLog(Context ctx, string actInstId, string actionEventId, string log);
     }
 
+    public interface IWorkflowParticipantService
+    {
+        List<long> GetPostByStaff(Context ctx, List<long> staffIds);
+        List<KeyValuePair<int, string>> GetUserPostList(Context ctx, long userId);
+    }
+
     /// <summary>The workflow's services: the same registry as the platform's.</summary>
-    public class ServiceFactory : Kingdee.BOS.Contracts.ServiceFactory { }
+    public class ServiceFactory : Kingdee.BOS.Contracts.ServiceFactory
+    {
+        public static IWorkflowParticipantService GetWorkflowParticipantService(Context ctx) { return GetService<IWorkflowParticipantService>(ctx); }
+    }
 }
 
 namespace Kingdee.BOS.Workflow
@@ -186,8 +200,34 @@ namespace Kingdee.BOS.Workflow.Models
 
 namespace Kingdee.BOS.Core.DynamicForm
 {
+    using Kingdee.BOS.Orm.DataEntity;
+
+    /// <summary>Options of an operation: named values handed to it.</summary>
     public class OperateOption
     {
+        private readonly Dictionary<string, object> _variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        public static OperateOption Create() { return new OperateOption(); }
+
+        public void SetVariableValue(string name, object value) { _variables[name] = value; }
+
+        public bool ContainsVariable(string name) { return _variables.ContainsKey(name); }
+
+        public object GetVariableValue(string name)
+        {
+            object value;
+            return _variables.TryGetValue(name, out value) ? value : null;
+        }
+    }
+
+    public static class OperateOptionUtils
+    {
+        public static void SetWFIsAutoExecuteFlag(OperateOption option, bool value) { option.SetVariableValue("WF_IsAutoExecute", value); }
+    }
+
+    public class InteractionContext
+    {
+        public string SimpleMessage { get; set; }
     }
 
     [Serializable]
@@ -205,8 +245,9 @@ namespace Kingdee.BOS.Core.DynamicForm
 
     public class ValidationErrorInfo
     {
-        public ValidationErrorInfo(string message) { Message = message; }
+        public ValidationErrorInfo(string message, string title = null) { Message = message; Title = title; }
         public string Message { get; set; }
+        public string Title { get; set; }
     }
 
     public interface IOperationResult
@@ -214,6 +255,9 @@ namespace Kingdee.BOS.Core.DynamicForm
         bool IsSuccess { get; set; }
         OperateResultCollection OperateResult { get; }
         List<ValidationErrorInfo> ValidationErrors { get; }
+        /// <summary>The bills the operation succeeded on.</summary>
+        List<DynamicObject> SuccessDataEnity { get; }
+        InteractionContext InteractionContext { get; set; }
     }
 
     public class OperationResult : IOperationResult
@@ -221,5 +265,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         public bool IsSuccess { get; set; } = true;
         public OperateResultCollection OperateResult { get; } = new OperateResultCollection();
         public List<ValidationErrorInfo> ValidationErrors { get; } = new List<ValidationErrorInfo>();
+        public List<DynamicObject> SuccessDataEnity { get; } = new List<DynamicObject>();
+        public InteractionContext InteractionContext { get; set; }
     }
 }

@@ -103,13 +103,13 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         /// <param name="ctx"></param>
         private Assign CreateAssign(ActionEventContext ctx)
         {
-            var assign = new Assign(new DynamicObject(Assign.AssignItemType));
+            var assign = new Assign(new DynamicObject(Kingdee.BOS.Workflow.Assignment.Assign.AssignItemType));
 
             assign.ProcessInstanceId = ctx.ProcessInstanceId;
             assign.ActivityInstanceId = ctx.ActivityInstanceId;
             assign.ActionEventId = ActionEventId;
             assign.CreateTime = GetSystemDateTime(ctx.BOSContext);
-            assign.Status = EnumStatus.AssignStatus.Normal;
+            assign.Status = Models.EnumStatus.AssignStatus.Normal;
 
             // 待办关联的审批任务的超时处理方式
             if (CanTimeoutDeal != null)
@@ -254,7 +254,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     ApprovalAssignId = policy.ApprovalAssignId,
                     OpenTime = assign.CreateTime.AddSeconds(index),
                     ReadStatus = ReadStatus.Unread,
-                    Status = EnumStatus.ApprovalItemStatus.Planned,
+                    Status = Models.EnumStatus.ApprovalItemStatus.Planned,
                     ReceiverId = receiver.ReceiverId,
                 };
                 items.Add(approvalItem);
@@ -263,7 +263,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // Only the first receiver starts as Initial and the rest wait as Planned. OpenTime
             // moves forward one second per position, so order is kept: with three receivers the
             // offsets are +1s, +2s and +3s.
-            items[0].Status = EnumStatus.ApprovalItemStatus.Initial;
+            items[0].Status = Models.EnumStatus.ApprovalItemStatus.Initial;
             return items;
         }
 
@@ -518,6 +518,18 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             }
             return result;
         }
+        /// <summary>
+        /// 没有符合条件的参与人方案：允许跳过时交给 ValidateReceiver 跳转，否则挂起。
+        /// </summary>
+        private void ThrowException(ActionEventContext ctx, ApprovalAssign policy)
+        {
+            if (IsAutoJump(ctx, policy))
+            {
+                return;
+            }
+            throw new WFNoMemberException(ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS));
+        }
+
         private string SuspendedMsg
         {
             get

@@ -35,7 +35,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         internal static List<IMember> GetMembersBySchemeType(ActionParticipant participant)
         {
             List<IMember> receivers = new List<IMember>();
-            if (participant.SchemeType == ParticipantSchemeType.MemberSetScheme)
+            if (participant.SchemeType == ParticipantSchemeType.Combination)
             {
                 // A member-set scheme uses only its first combination member; other schemes use
                 // every member except combination members. Members are copied so resolving them
@@ -739,7 +739,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                                     {
                                         canautoexcute = true;
                                         assignHandlers = new List<long> { ctx.ProcessInstance.OriginatorId };
-                                        if (assignmentRepository.IsAutoExcuteByBackActinstId(ctx.BOSContext, backActInstIds, receiverIds, ref assignHandlers1))
+                                        if (assignmentRepository.IsAutoExcuteByBackActinstId(ctx.BOSContext, backActInstIds, receiverIds, out assignHandlers1))
                                         {
                                             assignHandlers.AddRange(assignHandlers1);
                                             assignHandlers = assignHandlers.Distinct().ToList();
@@ -756,7 +756,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
             // An empty back list never calls the repository, so the result is false with an empty
             // handler list.
-            if (backActInstIds.Any() && assignmentRepository.IsAutoExcuteByBackActinstId(ctx.BOSContext, backActInstIds, receiverIds, ref assignHandlers1))
+            if (backActInstIds.Any() && assignmentRepository.IsAutoExcuteByBackActinstId(ctx.BOSContext, backActInstIds, receiverIds, out assignHandlers1))
             {
                 canautoexcute = true;
             }

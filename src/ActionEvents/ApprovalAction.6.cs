@@ -284,7 +284,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         }
 
                         // 只有审批流才需要检测类型
-                        if (r.ApprovalType == EnumStatus.AssignResultApprovalType.None && stream.ProcessType == WorkflowTypeEnum.Workflow.ToString())
+                        if (r.ApprovalType == Models.EnumStatus.AssignResultApprovalType.None && stream.ProcessType == WorkflowTypeEnum.Workflow.ToString())
                         {
                             stream.Append(this, ResManager.LoadKDString("审批项", "002534030016678", SubSystemType.WF,  new object[0]), ResManager.LoadKDString("“审批类型”不能为空!", "002529000005047", SubSystemType.BOS,  new object[0]));
                             break;
@@ -303,7 +303,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         // only if the parent element's runtime type name is exactly the
                         // start-activity type named here. This is a string comparison, so renaming
                         // or moving that type changes the outcome.
-                        if (this.IsAllowAddsign != null && Extends.WorkflowElementExtend.GetConstValue(this.IsAllowAddsign) && r.ApprovalType == EnumStatus.AssignResultApprovalType.None)
+                        if (this.IsAllowAddsign != null && Extends.WorkflowElementExtend.GetConstValue(this.IsAllowAddsign) && r.ApprovalType == Models.EnumStatus.AssignResultApprovalType.None)
                         {
                             if (this.Parent == null || this.Parent.GetType().ToString() != "Kingdee.BOS.ApprovalFlow.Elements.ApprovalStartActivity")
                             {

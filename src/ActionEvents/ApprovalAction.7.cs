@@ -54,7 +54,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 }
                 // A group scheme is judged only by its first CombinationMember. Other receivers in
                 // the same scheme are not checked here.
-                if (actionParticipant.SchemeType == ParticipantSchemeType.ParticipantGroup)
+                if (actionParticipant.SchemeType == ParticipantSchemeType.Combination)
                 {
                     CombinationMember combinationMember = actionParticipant.Receivers.FirstOrDefault((IMember t) => t is CombinationMember) as CombinationMember;
                     if (combinationMember == null)

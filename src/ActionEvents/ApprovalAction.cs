@@ -6,7 +6,9 @@ using Kingdee.BOS.Workflow.Enums;
 using Kingdee.BOS.WorkflowMember;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
+using Kingdee.BOS.Workflow.Extends;
 using Kingdee.BOS.Workflow.Extends.Elements;
 using Kingdee.BOS.Workflow.Engine;
 
@@ -616,6 +618,68 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
 
         #region [审批队列的方法]
+
+        /// <summary>
+        /// 创建审批任务：解析参与人，保存任务及审批分配，能自动审批时自动审批，否则发送通知。
+        /// PreExecute 已让节点休眠；审批完成时节点被唤醒。
+        /// </summary>
+        protected override void Execute(ActionEventContext ctx)
+        {
+            var policy = CreateApprovalAssign(ctx);
+            IList<UserMember> users = GetReceiveUsers(ctx, policy);
+            if (!ValidateReceiver(ctx, policy, ref users))
+            {
+                // Nobody to approve and the step may jump: the default result is set, so the
+                // activity goes on.
+                ctx.WakeupAsync();
+                return;
+            }
+            users = GetRecieverBySpecifyNextHandler(users).ToList();
+
+            var repository = RepositoryFactory.GetService<IAssignmentRepository>(ctx.BOSContext);
+            var consignRules = repository.GetConsignInfo(ctx.BOSContext, Convert.ToInt64(ctx.ProcessInstance.TempleteId), ctx.ActivityId);
+            var assign = BuildAssign(ctx, users, consignRules);
+            SaveAssign(ctx, policy, assign);
+            BuildReadyApprovalItems(ctx, assign, policy).ForEach(item => repository.SaveApprovalItem(ctx.BOSContext, item));
+
+            List<long> autoReceivers = null;
+            string autoResult = null;
+            if (ForbidAutoExecute == null || !ForbidAutoExecute.GetValue(ctx))
+            {
+                ApprovalAssign prePolicyResult;
+                if (NeedAutoExecute(ctx, assign, policy, null, out prePolicyResult, out autoReceivers))
+                {
+                    autoResult = prePolicyResult.Result;
+                }
+                else if (NeedAutoExecuteBySponsor(ctx, assign, policy, null))
+                {
+                    autoReceivers = new List<long> { ctx.ProcessInstance.OriginatorId };
+                    autoResult = policy.DefaultResult;
+                }
+            }
+            bool autoExecuted = false;
+            if (autoResult != null)
+            {
+                ActionEndlessLoopTracker.CheckEndlessLoop(ctx, users, autoReceivers);
+                autoExecuted = AutoExecute(ctx, assign, policy, null, autoResult, autoReceivers);
+            }
+            // AutoExecute sends the notices itself when it leaves the task open.
+            if (!autoExecuted)
+            {
+                SendMessage(ctx, assign, long.Parse(assign.SenderId));
+                SendMobileMessage(ctx, assign, policy);
+            }
+            if (string.IsNullOrEmpty(repository.GetApprovalAssignById(ctx.BOSContext, policy.ApprovalAssignId).Result))
+            {
+                CreateBroadCast(ctx, assign, autoExecuted ? autoReceivers : null);
+            }
+            else
+            {
+                // Approved without a person: the activity goes on. A wake-up that AutoExecute
+                // queued already finds it awake.
+                ctx.WakeupAsync();
+            }
+        }
 
 
 

@@ -373,7 +373,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
             {
                 dataList.Add(new WFTestPreApprovalItem()
                 {
-                    ApprovalItem = EnumStatus.ApprovalAssignResult.Pending.ToString(),
+                    ApprovalItem = Models.EnumStatus.ApprovalAssignResult.Pending.ToString(),
                     ApprovalItemName = ResManager.LoadKDString("审批同意", "002529030017122", SubSystemType.WF),
                 });
                 return dataList;

@@ -8,7 +8,6 @@ using Kingdee.BOS.DataEntity;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
-using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Workflow.Assignment;
 using Kingdee.BOS.Workflow.Common;

@@ -1,0 +1,92 @@
+// Stand-in for the workflow engine's flow simulation (host): the simulated action base, the
+// simulation's process context and log, and its rule action. Not the product's code.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Kingdee.BOS.JSON;
+using Kingdee.BOS.Workflow.Elements;
+using Kingdee.BOS.Workflow.Engine;
+using Kingdee.BOS.Workflow.Models;
+
+namespace Kingdee.BOS.Workflow.Models.Enums
+{
+    public enum FlowDesignerVersion { V1 = 1, V2 = 2 }
+}
+
+namespace Kingdee.BOS.Workflow.WFTest
+{
+    /// <summary>A candidate outcome of a simulated approval step.</summary>
+    public class WFTestPreApprovalItem
+    {
+        public int ActivityId { get; set; }
+        public string ApprovalItem { get; set; }
+        public string ApprovalItemName { get; set; }
+        /// <summary>The outcomes to try at the activity: code and name.</summary>
+        public Dictionary<string, string> ApprovalItems { get; set; } = new Dictionary<string, string>();
+    }
+
+    /// <summary>The simulation's process context: the outcomes to try, per activity.</summary>
+    public class WFTestProcessContext : MapContext
+    {
+        public List<WFTestPreApprovalItem> PreApprovalItems { get; set; } = new List<WFTestPreApprovalItem>();
+    }
+
+    /// <summary>An action as the simulation runs it: nothing is sent or saved.</summary>
+    [Serializable]
+    public abstract class WFTestActionEvent : ActionEvent
+    {
+        /// <summary>The outcomes that the simulated step can have.</summary>
+        public virtual List<WFTestPreApprovalItem> GetApprovalItemList(Process testProcess) { return new List<WFTestPreApprovalItem>(); }
+    }
+
+    /// <summary>The rule of an activity that the simulation checks for each outcome.</summary>
+    [Serializable]
+    public class WFTestRuleAction : ActionEvent
+    {
+        public RuleExpression RuleCondition { get; set; }
+    }
+
+    /// <summary>What a simulated step did: receivers, their posts and the result.</summary>
+    public class WFTestActionEventLog
+    {
+        public string ActionName { get; set; }
+        public string Title { get; set; }
+        public string UserMemberConfig { get; set; }
+        public string ReceiverNames { get; set; }
+        public long ExecutorId { get; set; }
+        public string ExecutorName { get; set; }
+        public long ExecutorPostId { get; set; }
+        public string ExecutorPostName { get; set; }
+        public string ExecutorPostNames { get; set; }
+        public Dictionary<long, string> Receivers { get; } = new Dictionary<long, string>();
+        public Dictionary<long, string> ExecutorPosts { get; } = new Dictionary<long, string>();
+        public string AssignResult { get; set; }
+        public string AssignResultName { get; set; }
+
+        public JSONObject ToJSONObject()
+        {
+            var json = new JSONObject();
+            foreach (var p in GetType().GetProperties()) json.Add(p.Name, p.GetValue(this));
+            return json;
+        }
+    }
+
+    /// <summary>The text context of a simulated step, with values the simulation sets.</summary>
+    public class WFTestDynamicContext : WorkflowDynamicContext
+    {
+        public WFTestDynamicContext(ActionEventContext ctx) : base(ctx) { }
+    }
+
+    /// <summary>The "WF" object of a simulated rule condition: the step's context.</summary>
+    public class WFTestWrapperForText
+    {
+        public WFTestWrapperForText(ActionEventContext ctx) { Context = ctx; }
+        public ActionEventContext Context { get; }
+    }
+
+    /// <summary>What participant members read while a step is simulated.</summary>
+    public class WFTestParticipantContext : WorkflowParticipantContext
+    {
+        public WFTestParticipantContext(ActionEventContext ctx) : base(ctx) { }
+    }
+}
