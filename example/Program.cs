@@ -15,6 +15,7 @@ using Kingdee.BOS.Workflow.Extends;
 using Kingdee.BOS.Workflow.Extends.Elements;
 using Kingdee.BOS.Workflow.Models.WorkflowService;
 using Kingdee.BOS.WorkflowMember;
+using netDumbster.smtp;
 
 namespace Example
 {
@@ -25,9 +26,17 @@ namespace Example
             Console.OutputEncoding = System.Text.Encoding.UTF8;
             var ctx = Setup.Context();
             Setup.Form();
+            // The mail account points at an SMTP receiver on this machine.
+            var smtp = SimpleSmtpServer.Start();
+            Mail.Account.SmtpPort = smtp.Configuration.Port;
             Designer(ctx);
             Run(ctx, Setup.Bill("PR0001", 1500m), "a submitted bill");
             Run(ctx, Setup.Bill("PR0002", 200m, "C"), "a bill that is audited already");
+            ApprovalScenario.Run(ctx);
+            Section("Mail that the SMTP receiver got");
+            foreach (var mail in smtp.ReceivedEmail)
+                Console.WriteLine(mail.FromAddress + " -> " + string.Join(",", mail.ToAddresses.Select(a => a.Address)) + ": " + mail.Subject + " | " + mail.MessageParts.First().BodyData.Trim());
+            smtp.Stop();
         }
 
         /// <summary>The designer's calls: set actions up, then validate a process with errors.</summary>
@@ -88,7 +97,36 @@ namespace Example
             Logger.Entries.Clear();
         }
 
-        private static void Section(string title)
+        /// <summary>What the messaging stand-in was asked to deliver since the last call.</summary>
+        public static void PrintNotices()
+        {
+            lock (Messaging.Messages)
+            {
+                foreach (var message in Messaging.Messages) Console.WriteLine("  message: " + message);
+                Messaging.Messages.Clear();
+            }
+            foreach (var sms in Messaging.SmsOutbox) Console.WriteLine("  sms: " + sms);
+            Messaging.SmsOutbox.Clear();
+            foreach (var push in Messaging.MobileOutbox) Console.WriteLine("  mobile: " + push);
+            Messaging.MobileOutbox.Clear();
+            foreach (var broadcast in Messaging.BroadcastOutbox) Console.WriteLine("  desktop: " + broadcast);
+            Messaging.BroadcastOutbox.Clear();
+            foreach (var mail in Mail.Sent) Console.WriteLine("  mail: " + mail);
+            Mail.Sent.Clear();
+        }
+
+        /// <summary>The execute logs and workflow logs of an instance, and the host's log.</summary>
+        public static void PrintLogs(ProcessInstance instance)
+        {
+            foreach (var log in Platform.ExecuteLogs.Where(l => instance.ActivityInstances.Any(a => a.StateInstanceId == l.Key)))
+                Console.WriteLine("  execute log " + log.Key + ": " + log.Value);
+            foreach (var log in Platform.WfLogs.Where(l => l.ProcInstId == instance.MapInstanceId || instance.ActivityInstances.Any(a => a.StateInstanceId == l.ActInstId)))
+                Console.WriteLine("  wf log: " + log);
+            foreach (var entry in Logger.Entries) Console.WriteLine("  log: " + entry);
+            Logger.Entries.Clear();
+        }
+
+        public static void Section(string title)
         {
             Console.WriteLine();
             Console.WriteLine("== " + title);

@@ -44,7 +44,9 @@ namespace Example
             status.StatusItems.Add(new StatusItem("C", "已审核"));
             info.AddField(new Field("FAmount", "Amount") { Name = "金额" });
             info.AddField(new Field("FNote", "Note") { Name = "备注" });
-            info.AddField(new BaseDataField("FApplicantId", UserFormId, "ApplicantId") { Name = "申请人" });
+            var applicant = info.AddField(new BaseDataField("FApplicantId", UserFormId, "ApplicantId") { Name = "申请人" });
+            var leader = Platform.Forms[UserFormId].BusinessInfo.GetField("FLeaderId");
+            info.AddField(new BasePropertyField("FApplicantLeader", applicant, leader, "ApplicantLeader") { Name = "申请人上级" });
             foreach (var key in new[] { "FApproveNode", "FApproveResult", "FApproveOpinion", "FApprover", "FApproveTime" })
                 info.AddField(new Field(key, key.Substring(1)) { Name = key });
             var form = info.GetForm();

@@ -220,7 +220,8 @@ namespace Kingdee.BOS.Util
             if (type.IsInstanceOfType(value)) return value;
             Type target = Nullable.GetUnderlyingType(type) ?? type;
             if (target.IsEnum) return Enum.Parse(target, ObjectUtils.Object2String(value), true);
-            if (target == typeof(string)) return ObjectUtils.Object2String(value);
+            // An enum reads as its numeric code, the way the designer stores enum constants.
+            if (target == typeof(string)) return value is Enum ? System.Convert.ToInt32(value).ToString() : ObjectUtils.Object2String(value);
             if (target == typeof(bool)) return ObjectUtils.Object2Bool(value);
             if (value is IConvertible) return System.Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
             return value;

@@ -405,6 +405,7 @@ namespace Kingdee.BOS.Workflow.Engine
         {
             instance.Result = MapResult.Suspended;
             instance.Error = ex.Message;
+            if (Environment.GetEnvironmentVariable("HOST_TRACE") == "1") Console.Error.WriteLine(ex);
             Logger.Error("Workflow", ex.Message, ex);
         }
 

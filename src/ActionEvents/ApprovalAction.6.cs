@@ -432,10 +432,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         {
                             stream.Append(this, ResManager.LoadKDString("默认审批项", "002534030016732", SubSystemType.WF,  new object[0]), ResManager.LoadKDString("审批策略的“默认审批项”必须是“审批项”其中之一!", "002534030016771", SubSystemType.WF,  new object[0]));
                         }
-                        // Countersign and task locking cannot be combined. IsAllowLock is
-                        // dereferenced without a null check, so a countersign rule on an element
-                        // without that argument throws here.
-                        if (this.IsAllowLock.GetConstValue())
+                        // Countersign and task locking cannot be combined.
+                        if (this.IsAllowLock != null && this.IsAllowLock.GetConstValue())
                         {
                             stream.Append(this, ResManager.LoadKDString("锁定任务", "002534030016774", SubSystemType.WF,  new object[0]), ResManager.LoadKDString("“支持会签”和“锁定任务”不允许同时勾选!", "002534030016777", SubSystemType.WF,  new object[0]));
                         }
