@@ -33,6 +33,7 @@ namespace Example
             Run(ctx, Setup.Bill("PR0001", 1500m), "a submitted bill");
             Run(ctx, Setup.Bill("PR0002", 200m, "C"), "a bill that is audited already");
             ApprovalScenario.Run(ctx);
+            Simulation.Run(ctx);
             Section("Mail that the SMTP receiver got");
             foreach (var mail in smtp.ReceivedEmail)
                 Console.WriteLine(mail.FromAddress + " -> " + string.Join(",", mail.ToAddresses.Select(a => a.Address)) + ": " + mail.Subject + " | " + mail.MessageParts.First().BodyData.Trim());

@@ -119,6 +119,7 @@ namespace Kingdee.BOS.Workflow.Engine
         /// <summary>Why the instance stopped, when an action failed.</summary>
         public string Error { get; set; }
         internal Process Process { get; set; }
+        internal MapContext MapContext { get; set; }
 
         public object GetCustomerVariable(string name)
         {
@@ -264,7 +265,7 @@ namespace Kingdee.BOS.Workflow.Engine
         private static readonly Dictionary<string, ProcessInstance> Instances = new Dictionary<string, ProcessInstance>();
         private static int _sequence;
 
-        public static ProcessInstance Start(Context ctx, Process process, string formId, string keyValue, long originatorId = 0)
+        public static ProcessInstance Start(Context ctx, Process process, string formId, string keyValue, long originatorId = 0, MapContext mapContext = null)
         {
             var instance = new ProcessInstance
             {
@@ -276,6 +277,7 @@ namespace Kingdee.BOS.Workflow.Engine
                 Result = MapResult.Undertaking,
                 VariableInstances = new VariableInstanceCollection(process.Variables),
                 Process = process,
+                MapContext = mapContext ?? new MapContext(),
             };
             // The instance is bound to the bill through its FormId and KeyValue variables.
             instance.VariableInstances.TrySetValue("FormId", formId);
@@ -362,7 +364,7 @@ namespace Kingdee.BOS.Workflow.Engine
                 Process = new ProcessDefinition(instance.Process),
                 Activity = new ActivityDefinition(activity),
             };
-            ctx.MapStateContext = new MapStateContext { ActionEventContext = ctx };
+            ctx.MapStateContext = new MapStateContext { ActionEventContext = ctx, MapContext = instance.MapContext };
             actInst.Context = ctx;
             instance.ActivityInstances.Add(actInst);
             instance.Entries.Clear();

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Kingdee.BOS;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Workflow.Elements;
 using Kingdee.BOS.Workflow.Engine;
@@ -37,6 +38,48 @@ namespace Kingdee.BOS.Workflow.WFTest
     {
         /// <summary>The outcomes that the simulated step can have.</summary>
         public virtual List<WFTestPreApprovalItem> GetApprovalItemList(Process testProcess) { return new List<WFTestPreApprovalItem>(); }
+
+        /// <summary>The simulation keeps its own log.</summary>
+        protected override void WriteActionEventExecuteLog(ActionEventContext ctx, JSONObject log)
+        {
+            if (log == null) return;
+            lock (FlowSimulation.Log) FlowSimulation.Log.Add(new KeyValuePair<string, string>(ctx.ActivityInstanceId, log.ToJSONString()));
+        }
+    }
+
+    /// <summary>
+    /// The host's test run of a process: every action is replaced by its simulation element
+    /// (actions without one are left out), each approval step gets the outcomes it can have and a
+    /// rule taken from its first conditional outgoing line, and the process runs for the bill.
+    /// </summary>
+    public static class FlowSimulation
+    {
+        public static readonly List<KeyValuePair<string, string>> Log = new List<KeyValuePair<string, string>>();
+
+        public static ProcessInstance Simulate(Context ctx, Process process, string formId, string keyValue, long originatorId = 0)
+        {
+            var test = new Process { Id = process.Id, DisplayName = process.DisplayName, FormId = process.FormId, ProcessType = process.ProcessType, FlowDesignerVersion = process.FlowDesignerVersion };
+            foreach (var variable in process.Variables) if (!test.Variables.Contains(variable.Name)) test.Variables.Add(variable);
+            var mapContext = new WFTestProcessContext();
+            foreach (var activity in process.Activities)
+            {
+                var testActivity = test.AddActivity(new Activity { Id = activity.Id, DisplayName = activity.DisplayName });
+                foreach (var variable in activity.Variables) testActivity.Variables.Add(variable);
+                foreach (var action in activity.ActionEvents)
+                {
+                    var element = action.RunCreateBlankTestElement() as WFTestActionEvent;
+                    if (element == null) continue;
+                    testActivity.AddActionEvent(element);
+                    var items = element.GetApprovalItemList(test);
+                    if (items.Count > 0)
+                        mapContext.PreApprovalItems.Add(new WFTestPreApprovalItem { ActivityId = activity.Id, ApprovalItems = items.ToDictionary(i => i.ApprovalItem, i => i.ApprovalItemName) });
+                }
+                var rule = process.Lines.FirstOrDefault(l => l.SourceId == activity.Id && !string.IsNullOrWhiteSpace(l.Condition));
+                if (rule != null) testActivity.AddActionEvent(new WFTestRuleAction { RuleCondition = new RuleExpression { CompiledExpression = rule.Condition } });
+            }
+            test.Lines.AddRange(process.Lines);
+            return WorkflowEngine.Start(ctx, test, formId, keyValue, originatorId, mapContext);
+        }
     }
 
     /// <summary>The rule of an activity that the simulation checks for each outcome.</summary>

@@ -1,0 +1,85 @@
+using System.Linq;
+using Example;
+using Host;
+using Kingdee.BOS.JSON;
+using Kingdee.BOS.Workflow.ActionEvents;
+using Kingdee.BOS.Workflow.Engine;
+using Kingdee.BOS.Workflow.Models.EnumStatus;
+using Kingdee.BOS.Workflow.Models.Members;
+using Kingdee.BOS.Workflow.WFTest;
+using Xunit;
+using Scenario = Example.ApprovalScenario;
+
+namespace Workflow.Tests
+{
+    /// <summary>S1 and S2: the host's test run of a process, made of the steps' simulation elements.</summary>
+    public class SimulationTests
+    {
+        private static ProcessInstance Simulate(Kingdee.BOS.Workflow.Elements.Process process, string billNo)
+        {
+            Setup.Form();
+            return FlowSimulation.Simulate(Setup.Context(), process, Setup.FormId, Setup.Bill(billNo, 3000m), Setup.Originator);
+        }
+
+        private static JSONObject LogOf(ProcessInstance instance, int activityId)
+        {
+            var actInst = instance.ActivityInstances.First(a => a.MapStateId == activityId);
+            return JSONObject.Parse(FlowSimulation.Log.Last(l => l.Key == actInst.StateInstanceId).Value);
+        }
+
+        [Fact]
+        public void ApprovalStepsAreSimulatedWithTheirReceiversAndOutcomeWithoutSavingAnything()
+        {
+            var instance = Simulate(Scenario.ApprovalProcess(), "T-S1");
+
+            Assert.Equal(MapResult.Finished, instance.Result);
+            Assert.Equal("3=Consent", instance.GetCustomerVariable("ApprovalResult"));
+            var managers = LogOf(instance, 2);
+            Assert.Equal("张三,王五", managers["ReceiverNames"]);
+            Assert.Equal(11L, managers["ExecutorPostId"]);
+            Assert.Equal("同意('Consent')", managers["AssignResultName"]);
+            Assert.Equal("Variable:(申请人);", LogOf(instance, 3)["UserMemberConfig"]);
+            Assert.DoesNotContain(Host.Approvals.Assigns.ToList(), a => a.ProcessInstanceId == instance.MapInstanceId);
+        }
+
+        [Fact]
+        public void ApprovalOutcomeIsTheFirstThatPassesTheRule()
+        {
+            var process = Scenario.ApprovalProcess();
+            process.Lines.RemoveAll(l => l.SourceId == 2 && l.TargetId == 1);
+            process.Lines.Insert(0, new Kingdee.BOS.Workflow.Elements.Line { SourceId = 2, TargetId = 4, Condition = "ActionResult == 'Reject'" });
+
+            var instance = Simulate(process, "T-S1-R");
+
+            Assert.Equal(new[] { 1, 2, 4 }, instance.ActivityInstances.Select(a => a.MapStateId));
+            Assert.Equal("2=Reject", instance.GetCustomerVariable("ApprovalResult"));
+            Assert.Equal("驳回('Reject')", LogOf(instance, 2)["AssignResultName"]);
+        }
+
+        [Fact]
+        public void StepWithoutReceiversFailsUnlessItMayJumpOrIsTheShareCentre()
+        {
+            ProcessInstance Nobody<T>(string billNo, bool jump, string condition = null) where T : ApprovalAction, new()
+            {
+                var process = Scenario.NewProcess("无人");
+                var approval = Scenario.Approval<T>("总监审批", Scenario.Scheme("总监", condition, new RoleMember { Id = Setup.EmptyRole.ToString(), Name = "总监" }));
+                approval.JumpNoReceiver = Scenario.Const(jump);
+                Scenario.Step(process, 2, "总监审批", approval);
+                return Simulate(process, billNo);
+            }
+
+            var failed = Nobody<ApprovalAction>("T-S1-N", false);
+            var noScheme = Nobody<ApprovalAction>("T-S1-X", false, "FAmount > 1000000");
+            var jumped = Nobody<ApprovalAction>("T-S1-J", true);
+            var shared = Nobody<ShareServiceAction>("T-S1-C", false);
+
+            Assert.Equal(MapResult.Suspended, failed.Result);
+            Assert.Equal("未找到参与人，请检查用户、角色、员工、岗位、部门、汇报关系中是否存在有效的用户", failed.Error);
+            Assert.Equal(MapResult.Suspended, noScheme.Result);
+            Assert.Equal("没有符合条件的参与人方案。", noScheme.Error);
+            Assert.Equal("无", LogOf(noScheme, 2)["ReceiverNames"]);
+            Assert.Equal(MapResult.Finished, jumped.Result);
+            Assert.Equal(MapResult.Finished, shared.Result);
+        }
+    }
+}
