@@ -45,6 +45,7 @@ namespace Example
             info.AddField(new Field("FAmount", "Amount") { Name = "金额" });
             info.AddField(new Field("FNote", "Note") { Name = "备注" });
             info.AddField(new BaseDataField("FApplicantId", UserFormId, "ApplicantId") { Name = "申请人" });
+            info.AddField(new Field("FNotifyEmail", "NotifyEmail") { Name = "通知邮箱" });
             foreach (var key in new[] { "FApproveNode", "FApproveResult", "FApproveOpinion", "FApprover", "FApproveTime" })
                 info.AddField(new Field(key, key.Substring(1)) { Name = key });
             var form = info.GetForm();

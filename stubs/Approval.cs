@@ -99,6 +99,8 @@ namespace Kingdee.BOS.Workflow.Assignment
         public string Title { get; set; }
         public string Content { get; set; }
         public List<ReceiverPost> ReceiverPosts { get; set; } = new List<ReceiverPost>();
+        /// <summary>The delegates that act for this receiver; the stand-in's receivers are the delegates already.</summary>
+        public List<Receiver> EntrustReceivers { get; set; } = new List<Receiver>();
     }
 
     /// <summary>A task of an activity instance.</summary>

@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 
 namespace Kingdee.BOS
 {
-    public enum SubSystemType { BOS, WF, MD, SCP, FORM, BASE, SL, WORKFLOW, SMC }
+    public enum SubSystemType { BOS, WF, MD, SCP, FORM, BASE, SL, WORKFLOW, SMC, PT }
 
     /// <summary>A language that the platform's users work in.</summary>
     [Serializable]
@@ -193,7 +193,7 @@ namespace Kingdee.BOS.Util
 
     public static class ListUtils
     {
-        public static bool IsEmpty(IEnumerable list)
+        public static bool IsEmpty(this IEnumerable list)
         {
             return list == null || !list.GetEnumerator().MoveNext();
         }

@@ -92,7 +92,15 @@ namespace Kingdee.BOS.Util
                     {
                         client.Credentials = new NetworkCredential(info.UserName, info.Password);
                     }
-                    client.Send(mail);
+                    try
+                    {
+                        client.Send(mail);
+                    }
+                    catch (SmtpException ex) when (ex.InnerException != null)
+                    {
+                        // What the network answered (refused, unreachable ...) is named in the message.
+                        throw new SmtpException(ex.StatusCode, ex.Message + " " + ex.InnerException.Message);
+                    }
                 }
                 global::Host.Mail.Record(new global::Host.SentMail
                 {

@@ -229,8 +229,10 @@ namespace Kingdee.BOS.Workflow.Contracts.Repositories
         List<UserMember> GetUserList(Context ctx, IEnumerable<IMember> members, out string userNames);
         List<UserMember> GetUserListNoUpdateUserName(Context ctx, IEnumerable<IMember> members);
         List<UserMember> SetUserName(Context ctx, List<UserMember> users);
-        string GetUserNames(Context ctx, List<long> userIds);
+        string GetUserNames(Context ctx, IEnumerable<long> userIds);
         List<IMember> GetValidMember(Context ctx, IEnumerable<IMember> members);
+        /// <summary>The texts that variable e-mail and phone members read, as "{field}" placeholders of the bill.</summary>
+        List<string> GetMessageVariableValues(Context ctx, IEnumerable<IMember> members);
     }
 }
 
@@ -298,7 +300,7 @@ namespace Host
             return result;
         }
 
-        public string GetUserNames(Context ctx, List<long> userIds)
+        public string GetUserNames(Context ctx, IEnumerable<long> userIds)
         {
             var names = userIds.Select(id => { HostUser u; return Platform.Users.TryGetValue(id, out u) ? u.Name : null; }).Where(n => n != null);
             return string.Join(",", names) + ",";
@@ -308,6 +310,11 @@ namespace Host
         public List<IMember> GetValidMember(Context ctx, IEnumerable<IMember> members)
         {
             return members.Where(m => !(m is UserMember || m is RoleMember) || ((MemberBase)m).Resolve(ctx).Any()).ToList();
+        }
+
+        public List<string> GetMessageVariableValues(Context ctx, IEnumerable<IMember> members)
+        {
+            return members.Where(m => m is EmailVariableMember || m is PhoneVariableMember).Select(m => "{" + m.Id + "}").ToList();
         }
 
         public List<UserMember> GetUserMemebers(Context ctx, List<string> userIds)

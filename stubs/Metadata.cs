@@ -18,6 +18,7 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
         public LocaleValue Name { get; set; }
         /// <summary>The key of the primary-key field; its property on the bill is "Id".</summary>
         public string PkFieldName { get; set; } = "FID";
+        public string FormServiceName { get; set; }
         public List<FormOperation> FormOperations { get; } = new List<FormOperation>();
     }
 

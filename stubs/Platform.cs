@@ -72,6 +72,7 @@ namespace Host
             ServiceFactory.Register<IWFInvokeOperationService>(assignments);
             ServiceFactory.Register<IShareCenterService>(assignments);
             Messaging.Register();
+            MessageStep.Register();
 
             var services = new BusinessInfo(BusinessServiceFormId, "业务服务");
             services.AddField(new Field("FServiceCode", "FServiceCode"));
@@ -303,6 +304,12 @@ namespace Host
         {
             var instance = WorkflowEngine.GetInstance(procInstId);
             return instance == null ? string.Empty : ((int)instance.Result).ToString();
+        }
+
+        public string GetActInstStatus(Context ctx, string actInstId)
+        {
+            var actInst = WorkflowEngine.FindActivityInstance(actInstId);
+            return actInst == null ? string.Empty : ((int)actInst.Result).ToString();
         }
 
         public void WakeUpProcInst(Context ctx, Bookmark bookmark) { WorkflowEngine.Wakeup(bookmark.ActivityInstanceId); }

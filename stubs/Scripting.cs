@@ -19,7 +19,7 @@ namespace Kingdee.BOS.Scripting
 
     public class BOSExpression
     {
-        public BOSExpression(string expression, ExpressionKind kind, object parameter = null, bool isCompiled = false)
+        public BOSExpression(string expression, ExpressionKind kind = ExpressionKind.Script, object parameter = null, bool isCompiled = false)
         {
             Expression = expression;
             Kind = kind;

@@ -93,6 +93,8 @@ namespace Kingdee.BOS.Workflow.Contracts
     {
         bool CheckActInstExists(Context ctx, string actInstId);
         string GetProcInstStatus(Context ctx, string procInstId);
+        /// <summary>The status of an activity instance (MapStateResult as a number); empty when there is none.</summary>
+        string GetActInstStatus(Context ctx, string actInstId);
         void WakeUpProcInst(Context ctx, Bookmark bookmark);
     }
 

@@ -37,6 +37,9 @@ namespace Kingdee.BOS.Workflow.WFTest
     {
         /// <summary>The outcomes that the simulated step can have.</summary>
         public virtual List<WFTestPreApprovalItem> GetApprovalItemList(Process testProcess) { return new List<WFTestPreApprovalItem>(); }
+
+        /// <summary>The step is not simulated before the run (pre-test).</summary>
+        public bool IsNotSupportPreTest { get; set; }
     }
 
     /// <summary>The rule of an activity that the simulation checks for each outcome.</summary>
@@ -62,6 +65,14 @@ namespace Kingdee.BOS.Workflow.WFTest
         public Dictionary<long, string> ExecutorPosts { get; } = new Dictionary<long, string>();
         public string AssignResult { get; set; }
         public string AssignResultName { get; set; }
+        public string MessageReceivers { get; set; }
+        /// <summary>More values that a simulated step reports: key, caption, value and whether it is shown.</summary>
+        public List<Tuple<string, string, object, bool>> CustomerProperties { get; } = new List<Tuple<string, string, object, bool>>();
+
+        public void AddCustomerProperty(string key, string caption, object value, bool visible)
+        {
+            CustomerProperties.Add(Tuple.Create(key, caption, value, visible));
+        }
 
         public JSONObject ToJSONObject()
         {

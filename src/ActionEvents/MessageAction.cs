@@ -33,7 +33,7 @@ using Kingdee.BOS.Workflow.Models.EnumStatus;
 using Kingdee.BOS.Workflow.Models.Member;
 using Kingdee.BOS.Workflow.Models.Members;
 using Kingdee.BOS.Workflow.Providers;
-using Kingdee.BOS.Workflow.Providers.ServiceProvider;
+using static Kingdee.BOS.Workflow.Providers.ServiceProvider;
 using Kingdee.BOS.WorkflowMember;
 using Newtonsoft.Json.Linq;
 using System;
@@ -53,7 +53,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
     [DataEntityType]
     [PropertyForm("WF_D_MessageAction")]
     [ActionEventType(ActionEventType.MessageAction)]
-    public class MessageAction : ActionEvent, IActionMessage
+    public class MessageAction : ActionEvent, IActionMessage, System.ComponentModel.ISupportInitialize
     {
         [ComplexProperty]
         public InArgument<string> FormId { get; set; }
@@ -254,7 +254,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 // SMS and mail branches below still run for those entries.
                 if (users.Any())
                 {
-                    provider.SendMessage(ctx, msg, users);
+                    provider.SendMessage(ctx, msg, users, "", "");
                 }
 
                 // Ids must parse as long; a non-numeric UserMember.Id throws here and aborts every
@@ -266,7 +266,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 {
                     var service = ServiceHelper.GetService<ISendMailService>();
                     List<UserContactInfo> contactInfos = service.GetUserContacts(ctx.BOSContext, userIds);
-                    var phonelist = contactInfos.Where(m => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(m)).Select(m => m.Phone).ToList();
+                    var phonelist = contactInfos.Where(m => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(m.Phone)).Select(m => m.Phone).ToList();
 
                     //形势步骤中变量手机号相关行也要加上
                     phonelist.AddRange(variablePhoneList);
@@ -279,7 +279,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         msg.Module = WorkflowModule.WF.ToString();
                         var smsProvider = new SMSProvider();
                         smsProvider.PhoneList = phonelist;
-                        smsProvider.SendMessage(ctx, msg, users);
+                        smsProvider.SendMessage(ctx, msg, users, "", "");
                         StringBuilder sb = new StringBuilder();
 
                         // The outcome only goes to the message log; a failed SMS never stops the
@@ -416,7 +416,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     var members = membs.ToList<IMember>();
 
                     var iRepository = RepositoryFactory.GetService<IUserRepository>(ctx);
-                    iRepository.GetValidMember(ctx, membs);
+                    act.Receivers = iRepository.GetValidMember(ctx, membs);
                 }
 
                 this.Participants.SetConstValue(oriValues);
@@ -690,6 +690,19 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             return new List<UserMember>();
         }
 
+        /// <summary>
+        /// No scheme's condition holds: the step fails with the no-member message unless it may jump
+        /// (JumpNoReceiver), as ApprovalAction does with its auto-jump.
+        /// </summary>
+        private void ThrowException(ActionEventContext ctx)
+        {
+            if (JumpNoReceiver != null && JumpNoReceiver.GetValue(ctx))
+            {
+                return;
+            }
+            throw new WFNoMemberException(ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS));
+        }
+
         private static void SetMemberWarpper(ApprovalActionParticipantContext pec, IEnumerable<IMember> members)
         {
             foreach (var mbr in members)
@@ -819,6 +832,10 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 memberList.AddRange(participant.Receivers);
             }
             return memberList;
+        }
+
+        public void BeginInit()
+        {
         }
 
         /// <summary>

@@ -296,6 +296,16 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
             return new List<UserMember>();
         }
 
+        /// <summary>No participant's condition holds: the simulation stops unless the step may jump.</summary>
+        private void ThrowException(ActionEventContext ctx)
+        {
+            if (JumpNoReceiver != null && JumpNoReceiver.GetValue(ctx))
+            {
+                return;
+            }
+            throw new WFNoMemberException(ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS, new object[0]));
+        }
+
         private void SetMemberWarpper(WFTestApprovalActionParticipantContext pec, IEnumerable<IMember> members)
         {
             // Members are grouped by type name for the log line. For example, two users and one
@@ -351,9 +361,9 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
         private List<IMember> GetMembersBySchemeType(ActionParticipant participant)
         {
             List<IMember> members = new List<IMember>();
-            // The team solution rule keeps only the first combination member. Every other scheme
+            // The combination scheme keeps only the first combination member. Every other scheme
             // keeps all receivers except combination members.
-            if (participant.SchemeType == ParticipantSchemeType.TeamSolutionRuleProcessing)
+            if (participant.SchemeType == ParticipantSchemeType.Combination)
             {
                 IMember combineMember = participant.Receivers.FirstOrDefault(t => t is CombinationMember);
                 if (combineMember != null)
