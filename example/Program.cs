@@ -21,23 +21,27 @@ namespace Example
 {
     internal static class Program
     {
+        /// <summary>An SMTP receiver on a free local port: the host's mail goes here.</summary>
+        public static readonly SimpleSmtpServer Smtp = SimpleSmtpServer.Start();
+
         private static void Main()
         {
             Console.OutputEncoding = System.Text.Encoding.UTF8;
             var ctx = Setup.Context();
             Setup.Form();
             // The mail account points at an SMTP receiver on this machine.
-            var smtp = SimpleSmtpServer.Start();
-            Mail.Account.SmtpPort = smtp.Configuration.Port;
+            Mail.Account.SmtpPort = Smtp.Configuration.Port;
             Designer(ctx);
             Run(ctx, Setup.Bill("PR0001", 1500m), "a submitted bill");
             Run(ctx, Setup.Bill("PR0002", 200m, "C"), "a bill that is audited already");
             ApprovalScenario.Run(ctx);
-            Simulation.Run(ctx);
             Section("Mail that the SMTP receiver got");
-            foreach (var mail in smtp.ReceivedEmail)
+            foreach (var mail in Smtp.ReceivedEmail)
                 Console.WriteLine(mail.FromAddress + " -> " + string.Join(",", mail.ToAddresses.Select(a => a.Address)) + ": " + mail.Subject + " | " + mail.MessageParts.First().BodyData.Trim());
-            smtp.Stop();
+            Smtp.ClearReceivedEmail();
+            Messages.Run(ctx);
+            Simulation.Run(ctx);
+            Smtp.Stop();
         }
 
         /// <summary>The designer's calls: set actions up, then validate a process with errors.</summary>

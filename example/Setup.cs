@@ -47,6 +47,7 @@ namespace Example
             var applicant = info.AddField(new BaseDataField("FApplicantId", UserFormId, "ApplicantId") { Name = "申请人" });
             var leader = Platform.Forms[UserFormId].BusinessInfo.GetField("FLeaderId");
             info.AddField(new BasePropertyField("FApplicantLeader", applicant, leader, "ApplicantLeader") { Name = "申请人上级" });
+            info.AddField(new Field("FNotifyEmail", "NotifyEmail") { Name = "通知邮箱" });
             foreach (var key in new[] { "FApproveNode", "FApproveResult", "FApproveOpinion", "FApprover", "FApproveTime" })
                 info.AddField(new Field(key, key.Substring(1)) { Name = key });
             var form = info.GetForm();

@@ -20,8 +20,17 @@ using Scenario = Example.ApprovalScenario;
 namespace Workflow.Tests
 {
     /// <summary>R1-R7, R18: the approval step run for a bill through the engine and the host's approve call.</summary>
+    [Collection("Mail")]
     public class ApprovalTests
     {
+        private readonly MailServer _mail;
+
+        public ApprovalTests(MailServer mail)
+        {
+            _mail = mail;
+            Mail.Account = mail.Account;
+        }
+
         private static ProcessInstance Submit(string billNo, decimal amount, out Assign task)
         {
             Setup.Form();
@@ -42,7 +51,6 @@ namespace Workflow.Tests
         [Fact]
         public void TaskGoesToTheSchemeThatHoldsWithTheDelegateAndNotices()
         {
-            var smtp = TestSmtp.Server;
             var instance = Submit("T-R1", 5000m, out var task);
             MainWorker.WaitAll();
 
@@ -52,7 +60,7 @@ namespace Workflow.Tests
             Assert.Contains(Messaging.Messages.ToList(), m => m.Message.AssignId == task.AssignId && m.ReceiverIds.SequenceEqual(new[] { Setup.Manager, Setup.Deputy }));
             Assert.Contains(Messaging.SmsOutbox.ToList(), s => s.SMSMessage.Contains("赵六") && s.PhoneInfos.Select(p => p.Phone).SequenceEqual(new[] { "13800000002", "13800000005" }));
             Assert.Contains(Messaging.BroadcastOutbox.ToList(), b => b.UserIds.SequenceEqual(new[] { (int)Setup.Manager }));
-            var mail = smtp.ReceivedEmail.Single(m => m.Subject.Contains("T-R1") && m.ToAddresses[0].Address == "zhangsan@localhost");
+            var mail = _mail.Smtp.ReceivedEmail.Single(m => m.Subject.Contains("T-R1 采购") && m.ToAddresses[0].Address == "zhangsan@localhost");
             Assert.Contains("assignid=" + task.AssignId + "&userid=" + Setup.Manager, mail.MessageParts[0].BodyData);
             Assert.True(instance.ActivityInstances.Last().IsSleeping);
         }
