@@ -3,6 +3,7 @@ using System.Linq;
 using Host;
 using Kingdee.BOS;
 using Kingdee.BOS.KDThread;
+using Kingdee.BOS.Workflow.Kernel.Enum;
 using Kingdee.BOS.Workflow.WFTest;
 
 namespace Example
@@ -12,9 +13,15 @@ namespace Example
     {
         public static void Run(Context ctx)
         {
-            Program.Section("Simulation of the approval process");
+            Simulate(ctx, "the approval process", ApprovalScenario.ApprovalProcess(), "PR0200");
+            Simulate(ctx, "the message process", Messages.NewProcess(MessageSenderType.PreOwner), "PR0201");
+        }
+
+        private static void Simulate(Context ctx, string name, Kingdee.BOS.Workflow.Elements.Process process, string billNo)
+        {
+            Program.Section("Simulation of " + name);
             int tasks = Host.Approvals.Assigns.Count, messages = Messaging.Messages.Count, sms = Messaging.SmsOutbox.Count;
-            var instance = FlowSimulation.Simulate(ctx, ApprovalScenario.ApprovalProcess(), Setup.FormId, Setup.Bill("PR0200", 3000m), Setup.Originator);
+            var instance = FlowSimulation.Simulate(ctx, process, Setup.FormId, Setup.Bill(billNo, 3000m), Setup.Originator);
             MainWorker.WaitAll();
             Console.WriteLine("simulated: " + instance.Result + (instance.Error != null ? " - " + instance.Error : "") + ", path " + string.Join(" -> ", instance.ActivityInstances.Select(a => a.MapStateId)));
             Console.WriteLine("ApprovalResult = " + instance.GetCustomerVariable("ApprovalResult"));

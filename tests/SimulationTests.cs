@@ -6,7 +6,9 @@ using Kingdee.BOS.Workflow.ActionEvents;
 using Kingdee.BOS.Workflow.Engine;
 using Kingdee.BOS.Workflow.Models.EnumStatus;
 using Kingdee.BOS.Workflow.Models.Members;
+using Kingdee.BOS.Workflow.Kernel.Enum;
 using Kingdee.BOS.Workflow.WFTest;
+using Kingdee.BOS.WorkflowMember;
 using Xunit;
 using Scenario = Example.ApprovalScenario;
 
@@ -80,6 +82,42 @@ namespace Workflow.Tests
             Assert.Equal("无", LogOf(noScheme, 2)["ReceiverNames"]);
             Assert.Equal(MapResult.Finished, jumped.Result);
             Assert.Equal(MapResult.Finished, shared.Result);
+        }
+
+        [Fact]
+        public void MessageStepIsSimulatedWithItsReceiversAndSendsNothing()
+        {
+            Setup.Form();
+            string billId = Setup.Bill("T-S2", 3000m);
+            var bill = Setup.Load(billId);
+            bill["NotifyEmail"] = "t-s2@example.com";
+            Platform.SaveBill(bill);
+
+            var instance = FlowSimulation.Simulate(Setup.Context(), Example.Messages.NewProcess(MessageSenderType.PreOwner), Setup.FormId, billId, Setup.Originator);
+
+            Assert.Equal(MapResult.Finished, instance.Result);
+            var log = LogOf(instance, 2);
+            Assert.Equal("采购申请 T-S2 已审批", log["Title"]);
+            Assert.Equal("李四,张三,赵六,;t-s2@example.com", log["MessageReceivers"]);
+            lock (Messaging.Messages) Assert.DoesNotContain(Messaging.Messages, m => m.Message.ProcinstId == instance.MapInstanceId);
+        }
+
+        [Fact]
+        public void MessageStepWithoutReceiversStopsTheSimulationUnlessItMayJump()
+        {
+            ProcessInstance Nobody(string billNo, bool jump)
+            {
+                var step = Example.Messages.NewMessageStep(MessageSenderType.System, new UserMember { Id = "999" });
+                step.JumpNoReceiver = Scenario.Const(jump);
+                return Simulate(Example.Messages.Single(step), billNo);
+            }
+
+            var stopped = Nobody("T-S2-N", false);
+            var jumped = Nobody("T-S2-J", true);
+
+            Assert.Equal(MapResult.Suspended, stopped.Result);
+            Assert.Equal("流程终止。", stopped.Error);
+            Assert.Equal(MapResult.Finished, jumped.Result);
         }
     }
 }
