@@ -66,6 +66,22 @@ namespace Workflow.Tests
         }
 
         [Fact]
+        public void SmsGoesOnlyToReceiversWithAPhone()
+        {
+            var process = Scenario.NewProcess("短信");
+            var approval = Scenario.Approval<ApprovalAction>("审核", Scenario.Scheme("默认", null,
+                new UserMember { Id = Setup.Manager.ToString() }, new UserMember { Id = MailServer.NoPhone.ToString() }));
+            Scenario.NoticeAndWriteBack(approval);
+            approval.MessageContent = Scenario.Const("短信 {FBillNo}");
+            Scenario.Step(process, 2, "审核", approval);
+
+            Run(process, "T-R1-P");
+
+            var sms = Messaging.SmsOutbox.ToList().Single(s => s.SMSMessage.Contains("T-R1-P"));
+            Assert.Equal(new[] { "13800000002" }, sms.PhoneInfos.Select(p => p.Phone));
+        }
+
+        [Fact]
         public void HandlerSpecifiedForTheActivityWinsOverTheSchemes()
         {
             Setup.Form();

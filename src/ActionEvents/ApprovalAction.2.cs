@@ -92,9 +92,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             {
                 checkFlag = true;
                 var contactList = ServiceHelper.GetService<ISendMailService>().GetUserContacts(ctx.BOSContext, userIdList.Select(t => Convert.ToInt64(t.Id)).Distinct().ToList());
-                // Blank contact entries are filtered out before reading Phone; a contact with an
-                // empty Phone still passes into the list.
-                var phoneList = contactList.Where(m => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(m)).Select(m => m.Phone).ToList();
+                // Contacts without a phone are left out.
+                var phoneList = contactList.Where(m => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(m.Phone)).Select(m => m.Phone).ToList();
                 if (phoneList.Count > 0)
                 {
                     var smsMsg = (Message)message.Clone();
