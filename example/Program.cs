@@ -28,6 +28,7 @@ namespace Example
             Designer(ctx);
             Run(ctx, Setup.Bill("PR0001", 1500m), "a submitted bill");
             Run(ctx, Setup.Bill("PR0002", 200m, "C"), "a bill that is audited already");
+            BillOperations.Run(ctx);
         }
 
         /// <summary>The designer's calls: set actions up, then validate a process with errors.</summary>

@@ -22,19 +22,24 @@ namespace Example
         public const string FormId = "PUR_Requisition";
         public const string UserFormId = "SEC_User";
         public const string AuditService = "WF_AUDIT";
+        public const string CloseService = "WF_CLOSE";
         public const long Originator = 100001, Manager = 100002, Finance = 100003, Buyer = 100004, Deputy = 100005;
         public const long ManagerRole = 1, EmptyRole = 9;
 
         public static Context Context()
         {
-            return new Context { UserId = 100001, UserName = "administrator" };
+            return new Context { UserId = 100001, UserName = "administrator", CurrentOrganizationInfo = new OrganizationInfo { ID = 1, Name = "总公司" } };
         }
 
         /// <summary>The form with its fields, statuses and operations; registered once.</summary>
         public static BusinessInfo Form()
         {
-            var meta = Platform.Forms.Values.FirstOrDefault(f => f.Id == FormId);
-            if (meta != null) return meta.BusinessInfo;
+            lock (Platform.Forms)
+                return Platform.Forms.TryGetValue(FormId, out var meta) ? meta.BusinessInfo : NewForm();
+        }
+
+        private static BusinessInfo NewForm()
+        {
             Users();
             var info = new BusinessInfo(FormId, "采购申请单") { BillNoFieldKey = "FBillNo" };
             info.AddField(new Field("FBillNo", "BillNo") { Name = "单据编号" });
@@ -42,6 +47,10 @@ namespace Example
             status.StatusItems.Add(new StatusItem("A", "创建"));
             status.StatusItems.Add(new StatusItem("B", "已提交"));
             status.StatusItems.Add(new StatusItem("C", "已审核"));
+            status.StatusItems.Add(new StatusItem("D", "已关闭"));
+            var billType = info.AddField(new BillTypeField("FBillTypeID", "BillTypeId") { Name = "单据类型" });
+            billType.BillTypeInfo.Add(ConvertRules.BillType("CGSQ01", "CGSQ01_SYS", "标准采购申请", true));
+            billType.BillTypeInfo.Add(ConvertRules.BillType("CGSQ02", "CGSQ02_SYS", "资产采购申请"));
             info.AddField(new Field("FAmount", "Amount") { Name = "金额" });
             info.AddField(new Field("FNote", "Note") { Name = "备注" });
             info.AddField(new BaseDataField("FApplicantId", UserFormId, "ApplicantId") { Name = "申请人" });
@@ -51,8 +60,11 @@ namespace Example
             form.FormOperations.Add(new FormOperation { Operation = "Submit", OperationName = "提交", FromStatus = new[] { "A" }, ToStatus = "B" });
             form.FormOperations.Add(new FormOperation { Operation = "Audit", OperationName = "审核", FromStatus = new[] { "B" }, ToStatus = "C" });
             form.FormOperations.Add(new FormOperation { Operation = "UnAudit", OperationName = "反审核", FromStatus = new[] { "C" }, ToStatus = "A" });
+            form.FormOperations.Add(new FormOperation { Operation = "Close", OperationName = "关闭", FromStatus = new[] { "C" }, ToStatus = "D" });
             Platform.AddForm(info);
             Platform.AddBusinessService(AuditService, "审核单据", "Audit");
+            Platform.AddBusinessService(CloseService, "关闭单据", "Close");
+            BillOperations.OrderForm();
             return info;
         }
 
@@ -100,6 +112,7 @@ namespace Example
             bill["DocumentStatus"] = status;
             bill["Amount"] = amount;
             bill["ApplicantId"] = UserRecord(applicant);
+            bill["BillTypeId"] = Form().GetBillTypeField().BillTypeInfo[0];
             return Platform.SaveBill(bill);
         }
 
@@ -109,21 +122,25 @@ namespace Example
         }
 
         /// <summary>
-        /// Script step (sets IsLarge from the amount), a wait that a queued job wakes, a completion
-        /// step that invokes the audit service, and a terminate step before a step that must not run.
+        /// Script step (sets IsLarge from the amount), an audit of the bill that a queued job runs and
+        /// then wakes the step, a push to a purchase order and its submit, a completion step that
+        /// invokes the close service, and a terminate step before a step that must not run.
         /// </summary>
         public static SingleBillProcess NewProcess()
         {
             var process = new SingleBillProcess { Id = "1001", DisplayName = "采购申请审批", FormId = Setup.FormId, FormKey = "PR" };
             process.Variables.Add(new TextVariable { Name = "IsLarge", DisplayName = "大额" });
             process.Variables.Add(new TextVariable { Name = "Remark", DisplayName = "说明" });
+            BillOperations.AddVariables(process);
             var steps = new List<Activity>
             {
                 Step(process, 1, "判断金额", new ScriptAction { DisplayName = "脚本", Script = new InArgument<string>(new ConstExpression("IsLarge = 'Y' if FAmount > 1000 else 'N'")) }),
-                Step(process, 2, "等待唤醒", new WaitForWakeupAction { DisplayName = "异步唤醒" }),
-                Step(process, 3, "结束服务", new ServiceInvokeAction { DisplayName = "服务调用", ServiceModel = new InArgument<InvokeServiceModel>(new ConstExpression(new InvokeServiceModel { ServiceList = { Setup.AuditService } })) }),
-                Step(process, 4, "终止", new TerminationPrcAction { DisplayName = "终止流程" }),
-                Step(process, 5, "终止之后", new ScriptAction { DisplayName = "脚本", Script = new InArgument<string>(new ConstExpression("Remark = 'ran after terminate'")) }),
+                Step(process, 2, "审核单据", BillOperations.AuditStep(true)),
+                Step(process, 3, "下推订单", BillOperations.PushStep()),
+                Step(process, 4, "提交订单", BillOperations.SubmitStep()),
+                Step(process, 5, "结束服务", new ServiceInvokeAction { DisplayName = "服务调用", ServiceModel = new InArgument<InvokeServiceModel>(new ConstExpression(new InvokeServiceModel { ServiceList = { Setup.CloseService } })) }),
+                Step(process, 6, "终止", new TerminationPrcAction { DisplayName = "终止流程" }),
+                Step(process, 7, "终止之后", new ScriptAction { DisplayName = "脚本", Script = new InArgument<string>(new ConstExpression("Remark = 'ran after terminate'")) }),
             };
             for (int i = 1; i < steps.Count; i++) process.Connect(steps[i - 1], steps[i]);
             return process;
@@ -134,16 +151,6 @@ namespace Example
             var activity = process.AddActivity(new Activity { Id = id, DisplayName = name });
             activity.AddActionEvent(action);
             return activity;
-        }
-    }
-
-    /// <summary>A step that waits for an outside event and has a queued job wake it (WakeupAsync).</summary>
-    public class WaitForWakeupAction : ActionEvent
-    {
-        protected override void Execute(ActionEventContext ctx)
-        {
-            ctx.Sleep();
-            ctx.WakeupAsync();
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Kingdee.BOS.Workflow.Models.EnumStatus
 
     public enum AssignResultApprovalType { None, SelectTypeApprove, SelectTypeReject, SelectTypeTerminate }
 
-    public enum ApprovalAssignResult { Consent, Dissent, Reject, Pending }
+    public enum ApprovalAssignResult { Consent, Dissent, Reject, Pending, Agree, Terminate }
 
     public enum ProcessType { Workflow, Approvalflow, Approve }
 }
@@ -50,6 +50,8 @@ namespace Kingdee.BOS.Workflow.Assignment
         public AssignResultApprovalType ApprovalType { get; set; }
         public string OperationKey { get; set; }
         public string OpinionDefaultValue { get; set; }
+        /// <summary>1: choosing this result saves the bill first.</summary>
+        public int bSave { get; set; }
     }
 
     [Serializable]
@@ -303,7 +305,7 @@ namespace Kingdee.BOS.Workflow.Contracts.Repositories
 {
     using Kingdee.BOS.Workflow.Engine;
 
-    public interface IAssignmentRepository
+    public partial interface IAssignmentRepository
     {
         List<Receiver> CreateReceiver(ActionEventContext ctx, IList<UserMember> users, DynamicObjectCollection consignRules, string title, string content);
         DynamicObjectCollection GetConsignInfo(Context ctx, long templateId, int activityId);
@@ -352,12 +354,12 @@ namespace Kingdee.BOS.Workflow.Contracts
         double GetPredictWorkHours(Context ctx, long calendarId, DateTime dealTime);
     }
 
-    public interface IWFInvokeOperationService
+    public partial interface IWFInvokeOperationService
     {
         IOperationResult InvokeService(Context ctx, string operationKey, BusinessInfo businessInfo, DynamicObject[] dataEntities, OperateOption option, bool isAutoExecute);
     }
 
-    public interface IShareCenterService
+    public partial interface IShareCenterService
     {
         void AddAssign(Context ctx, UnDistAssignInfo info);
         /// <summary>The share centre that handles the form's business entrusted by the organisation.</summary>

@@ -181,7 +181,7 @@ namespace Host
         }
     }
 
-    internal class AssignmentRepository : IAssignmentRepository
+    internal partial class AssignmentRepository : IAssignmentRepository
     {
         public List<Receiver> CreateReceiver(ActionEventContext ctx, IList<UserMember> users, DynamicObjectCollection consignRules, string title, string content)
         {
@@ -381,7 +381,7 @@ namespace Host
         }
     }
 
-    internal class AssignmentService : IAssignmentService, ICalendarService, IWFInvokeOperationService, IShareCenterService
+    internal partial class AssignmentService : IAssignmentService, ICalendarService, IWFInvokeOperationService, IShareCenterService
     {
         private static IEnumerable<ApprovalItem> ItemsOfProcess(string procInstId)
         {

@@ -57,6 +57,8 @@ namespace Kingdee.BOS
         public string GateWayIp { get; set; }
         public string CreateContextGuid { get; set; }
         public string NetCtrlMonitorIDForDataCenterM { get; set; }
+        public bool IsMultiOrg { get; set; }
+        public OrganizationInfo CurrentOrganizationInfo { get; set; }
     }
 
     /// <summary>A text per language id (LCID); 2052 is the default language.</summary>
@@ -92,6 +94,8 @@ namespace Kingdee.BOS
     {
         public string Code { get; }
         public KDException(string code, string message) : base(message) { Code = code; }
+        public KDException(string code, string message, Exception inner, bool isFromServer) : base(message, inner) { Code = code; }
+        public string GetErrorInfo() { return Code + ": " + Message; }
     }
 }
 
@@ -255,6 +259,8 @@ namespace Kingdee.BOS.Util
         public int WorkflowMesContentLength { get; set; } = 2000;
         /// <summary>Automatic actions wake their activity from a queued job instead of at once.</summary>
         public bool WorkflowAutoActionWakeupAsync { get; set; }
+        /// <summary>A failed automatic operation is retried in the background instead of going to a person.</summary>
+        public bool WorkflowErrorRetry { get; set; }
     }
 }
 

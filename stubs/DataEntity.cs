@@ -81,8 +81,10 @@ namespace Kingdee.BOS.Orm.DataEntity
         public static DynamicObjectType Open(string name) { return new DynamicObjectType(name) { IsOpen = true }; }
     }
 
+    /// <summary>A typed property bag; its properties can also be read as dynamic members (obj.Id).</summary>
     [Serializable]
-    public class DynamicObject
+    [Newtonsoft.Json.JsonObject]
+    public class DynamicObject : System.Dynamic.DynamicObject
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -116,6 +118,14 @@ namespace Kingdee.BOS.Orm.DataEntity
                 }
                 _values[name] = value;
             }
+        }
+
+        public bool Contains(string name) { return DynamicObjectType.Properties.Contains(name); }
+
+        public override bool TryGetMember(System.Dynamic.GetMemberBinder binder, out object result)
+        {
+            result = Contains(binder.Name) || DynamicObjectType.IsOpen ? this[binder.Name] : null;
+            return Contains(binder.Name) || DynamicObjectType.IsOpen;
         }
 
         public object this[int ordinal]

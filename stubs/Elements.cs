@@ -180,6 +180,23 @@ namespace Kingdee.BOS.Workflow.Elements
             return DynamicText.ExpandEntryFields(ActionEventContext, text);
         }
 
+        /// <summary>Fills the {field} placeholders of a text template from the bill and the variables.</summary>
+        protected string GetDynamicText(ActionEventContext ctx, string text, WorkflowDynamicContext context)
+        {
+            return new DynamicText(text).Parse(context ?? new WorkflowDynamicContext(ctx));
+        }
+
+        /// <summary>The messages of an operation's result, joined by the separator: failed entries, validation errors, the prompt.</summary>
+        protected string GetOperationResultLogInfo(Kingdee.BOS.Core.DynamicForm.IOperationResult result, string separator, bool operateResults, bool validationErrors, bool interaction)
+        {
+            if (result == null) return string.Empty;
+            var messages = new List<string>();
+            if (operateResults) messages.AddRange(result.OperateResult.Where(r => !r.SuccessStatus).Select(r => r.Message));
+            if (validationErrors && result.ValidationErrors != null) messages.AddRange(result.ValidationErrors.Select(v => v.Message));
+            if (interaction && result.InteractionContext != null) messages.Add(result.InteractionContext.SimpleMessage);
+            return string.Join(separator, messages.Where(m => !string.IsNullOrWhiteSpace(m)));
+        }
+
         /// <summary>Removes the placeholders of entry fields that were not filled.</summary>
         public string ClearEntityFieldJSON(string text)
         {
@@ -387,6 +404,13 @@ namespace Kingdee.BOS.Workflow.Elements
     {
         public OutArgument() { }
         public OutArgument(Expression expression) { Expression = expression; }
+
+        /// <summary>Reads the variable that the argument is bound to.</summary>
+        public T GetValue(ActionEventContext ctx)
+        {
+            var expr = Expression as VariableExpression;
+            return expr == null ? default(T) : TypeHelper.Convert<T>(ctx.GetVariable(expr.Scope, expr.VariableName));
+        }
 
         /// <summary>Writes the value into the variable that the argument is bound to.</summary>
         public void SetValue(ActionEventContext ctx, T value)

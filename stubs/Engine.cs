@@ -177,6 +177,8 @@ namespace Kingdee.BOS.Workflow.Engine
 
         public string ProcessInstanceId { get { return ProcessInstance?.MapInstanceId; } }
         public string ActivityInstanceId { get { return ActivityInstance?.StateInstanceId; } }
+        /// <summary>The process (template version) that the instance runs.</summary>
+        public string ProcessId { get { return ProcessInstance?.TempleteId; } }
         public int ActivityId { get { return Activity?.Activity.Id ?? 0; } }
 
         /// <summary>Parks the activity: the process waits until the activity is woken.</summary>
@@ -225,6 +227,11 @@ namespace Kingdee.BOS.Workflow.Engine
                     return ProcessInstance.VariableInstances.TryGetValue(name, out value) ? value : null;
                 case VariableScope.Data:
                     return ScriptEngine.TryGetBillField(this, name, out value) ? value : null;
+                case VariableScope.ExecuteInput:
+                    // The input the instance runs for: its bill's form and key.
+                    if (StringUtils.EqualsIgnoreCase(name, "FormId")) return ProcessInstance.FormId;
+                    if (StringUtils.EqualsIgnoreCase(name, "KeyValue")) return ProcessInstance.KeyValue;
+                    return ProcessInstance.GetCustomerVariable(name);
                 default:
                     return ProcessInstance.GetCustomerVariable(name);
             }
@@ -259,7 +266,7 @@ namespace Kingdee.BOS.Workflow.Engine
     /// Runs process instances for bills: the activities in line order, each activity's action events
     /// in the engine's order. Instances live in memory for the life of the host.
     /// </summary>
-    public static class WorkflowEngine
+    public static partial class WorkflowEngine
     {
         private static readonly Dictionary<string, ProcessInstance> Instances = new Dictionary<string, ProcessInstance>();
         private static int _sequence;

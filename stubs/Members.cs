@@ -249,7 +249,7 @@ namespace Host
     using Kingdee.BOS.Workflow.Contracts.Repositories;
 
     /// <summary>Resolves members to the platform's users; departed (forbidden) users drop out.</summary>
-    internal class UserRepository : IUserRepository, IMemberService, IWorkflowParticipantService
+    internal partial class UserRepository : IUserRepository, IMemberService, IWorkflowParticipantService
     {
         public List<long> GetPostByStaff(Context ctx, List<long> staffIds)
         {

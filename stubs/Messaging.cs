@@ -179,6 +179,8 @@ namespace Kingdee.BOS.App.Data
 
         public TransactionScopeOption Option { get; }
 
+        public void Complete() { }
+
         public void Dispose() { }
     }
 }

@@ -12,7 +12,7 @@ using Kingdee.BOS.Orm.DataEntity;
 
 namespace Kingdee.BOS.Core.Metadata.FormElement
 {
-    public class Form
+    public partial class Form
     {
         public string Id { get; set; }
         public LocaleValue Name { get; set; }
@@ -36,7 +36,7 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
 {
     public enum EntityType { EntityType_MainEntity, EntityType_SubHeadEntity, EntityType_EntryEntity }
 
-    public class Entity
+    public partial class Entity
     {
         public string Key { get; set; }
         public EntityType EntityType { get; set; }
@@ -145,7 +145,7 @@ namespace Kingdee.BOS.Core.Metadata
     }
 
     /// <summary>A form's entities and fields, and the DynamicObject type of its bills.</summary>
-    public class BusinessInfo
+    public partial class BusinessInfo
     {
         private readonly FormElement.Form _form;
         private readonly List<Field> _fields = new List<Field>();
@@ -199,7 +199,7 @@ namespace Kingdee.BOS.Core.Metadata
             {
                 var rowType = new DynamicObjectType(entity.Key);
                 rowType.RegisterSimpleProperty("Id", typeof(string));
-                entity.DynamicProperty = type.RegisterCollectionProperty(entity.Key, rowType);
+                entity.DynamicProperty = type.RegisterCollectionProperty(entity.EntryName ?? entity.Key, rowType);
             }
             foreach (var field in _fields)
             {

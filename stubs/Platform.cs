@@ -72,6 +72,7 @@ namespace Host
             ServiceFactory.Register<IWFInvokeOperationService>(assignments);
             ServiceFactory.Register<IShareCenterService>(assignments);
             Messaging.Register();
+            Operations.Register();
 
             var services = new BusinessInfo(BusinessServiceFormId, "业务服务");
             services.AddField(new Field("FServiceCode", "FServiceCode"));
@@ -155,7 +156,7 @@ namespace Host
                     SaveBill(stored);
                 }
                 result.OperateResult.Add(new OperateResult { Name = operationKey, Number = billNo, PKValue = bill["Id"], Message = operation.OperationName + "成功", SuccessStatus = true });
-                result.SuccessDataEnity.Add(stored);
+                result.SuccessDataEnity = result.SuccessDataEnity.Concat(new[] { stored }).ToList();
             }
             return result;
         }
@@ -229,6 +230,11 @@ namespace Host
         {
             return Enumerable.Range(0, count).Select(_ => Platform.NextSequence()).ToArray();
         }
+
+        public int[] GetSequenceInt32(Context ctx, string tableName, int count)
+        {
+            return Enumerable.Range(0, count).Select(_ => (int)Platform.NextSequence()).ToArray();
+        }
     }
 
     internal class ViewService : IViewService
@@ -245,7 +251,7 @@ namespace Host
         }
     }
 
-    internal class MetaDataService : IMetaDataService
+    internal partial class MetaDataService : IMetaDataService
     {
         public AbstractMetadata Load(Context ctx, string formId, bool isLoadReference)
         {
@@ -254,7 +260,7 @@ namespace Host
         }
     }
 
-    internal class SaveService : ISaveService
+    internal partial class SaveService : ISaveService
     {
         public DynamicObject[] Save(Context ctx, DynamicObject[] dataEntities)
         {
@@ -295,7 +301,7 @@ namespace Host
         }
     }
 
-    internal class BOSWorkflowService : IBOSWorkflowService
+    internal partial class BOSWorkflowService : IBOSWorkflowService
     {
         public bool CheckActInstExists(Context ctx, string actInstId) { return WorkflowEngine.FindActivityInstance(actInstId) != null; }
 

@@ -162,6 +162,8 @@ namespace Kingdee.BOS.Workflow.Engine
         }
 
         public ActionEventContext ActionEventContext { get; }
+        /// <summary>A base-data field gives the record's number instead of its name.</summary>
+        public bool GetBaseNumber { get; set; }
 
         public void Set(string name, object value) { _values[name] = value; }
 
@@ -175,7 +177,8 @@ namespace Kingdee.BOS.Workflow.Engine
                 var field = ctx.BusinessInfo.GetField(name);
                 if (field != null && field.Entity.IsHead)
                 {
-                    value = DynamicText.Display(field.DynamicProperty.GetValue(ctx.BOSBill.ActiveObject));
+                    value = field.DynamicProperty.GetValue(ctx.BOSBill.ActiveObject);
+                    value = GetBaseNumber && value is DynamicObject record && record.Contains("Number") ? record["Number"] : DynamicText.Display(value);
                     return true;
                 }
             }

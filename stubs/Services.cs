@@ -26,13 +26,14 @@ namespace Kingdee.BOS.Contracts
     public interface ISystemParameterService
     {
         object GetParamter(Context ctx, long orgId, long acctBookId, string formId, string key, long userId = 0);
-        DynamicObject Load(Context ctx, long orgId, long acctBookId, string formId, long userId, bool isRefresh);
+        DynamicObject Load(Context ctx, long orgId, long acctBookId, string formId, long userId = 0, bool isRefresh = false);
     }
 
     public interface IDBService
     {
         string[] GetSequenceString(int count);
         long[] GetSequenceInt64(Context ctx, string tableName, int count);
+        int[] GetSequenceInt32(Context ctx, string tableName, int count);
     }
 
     public interface IViewService
@@ -41,12 +42,12 @@ namespace Kingdee.BOS.Contracts
         DynamicObject LoadSingle(Context ctx, object pkValue, DynamicObjectType type);
     }
 
-    public interface IMetaDataService
+    public partial interface IMetaDataService
     {
         AbstractMetadata Load(Context ctx, string formId, bool isLoadReference);
     }
 
-    public interface ISaveService
+    public partial interface ISaveService
     {
         DynamicObject[] Save(Context ctx, DynamicObject[] dataEntities);
     }
@@ -89,7 +90,7 @@ namespace Kingdee.BOS.App
 
 namespace Kingdee.BOS.Workflow.Contracts
 {
-    public interface IBOSWorkflowService
+    public partial interface IBOSWorkflowService
     {
         bool CheckActInstExists(Context ctx, string actInstId);
         string GetProcInstStatus(Context ctx, string procInstId);
@@ -112,7 +113,7 @@ namespace Kingdee.BOS.Workflow.Contracts
         void WriteActionEventExecuteLog(Context ctx, string actInstId, string actionEventId, string log);
     }
 
-    public interface IWorkflowParticipantService
+    public partial interface IWorkflowParticipantService
     {
         List<long> GetPostByStaff(Context ctx, List<long> staffIds);
         List<KeyValuePair<int, string>> GetUserPostList(Context ctx, long userId);
@@ -122,6 +123,7 @@ namespace Kingdee.BOS.Workflow.Contracts
     public class ServiceFactory : Kingdee.BOS.Contracts.ServiceFactory
     {
         public static IWorkflowParticipantService GetWorkflowParticipantService(Context ctx) { return GetService<IWorkflowParticipantService>(ctx); }
+        public static IShareCenterService GetShareCenterService(Context ctx) { return GetService<IShareCenterService>(ctx); }
     }
 }
 
@@ -150,6 +152,7 @@ namespace Kingdee.BOS.Workflow.Providers
     {
         public static IBillService Bill { get { return Kingdee.BOS.Contracts.ServiceFactory.GetService<IBillService>(null); } }
         public static IWorkflowLogService LogService { get { return Kingdee.BOS.Contracts.ServiceFactory.GetService<IWorkflowLogService>(null); } }
+        public static IWorkflowParticipantService Participant { get { return Kingdee.BOS.Contracts.ServiceFactory.GetService<IWorkflowParticipantService>(null); } }
     }
 }
 
@@ -218,9 +221,26 @@ namespace Kingdee.BOS.Core.DynamicForm
             object value;
             return _variables.TryGetValue(name, out value) ? value : null;
         }
+
+        /// <summary>The named value as T; false (and default) when there is none.</summary>
+        public bool TryGetVariableValue<T>(string name, out T value)
+        {
+            object raw;
+            value = default(T);
+            if (!_variables.TryGetValue(name, out raw)) return false;
+            value = (T)raw;
+            return true;
+        }
+
+        public OperateOption Copy()
+        {
+            var copy = new OperateOption();
+            foreach (var pair in _variables) copy._variables[pair.Key] = pair.Value;
+            return copy;
+        }
     }
 
-    public static class OperateOptionUtils
+    public static partial class OperateOptionUtils
     {
         public static void SetWFIsAutoExecuteFlag(OperateOption option, bool value) { option.SetVariableValue("WF_IsAutoExecute", value); }
     }
@@ -254,18 +274,26 @@ namespace Kingdee.BOS.Core.DynamicForm
     {
         bool IsSuccess { get; set; }
         OperateResultCollection OperateResult { get; }
-        List<ValidationErrorInfo> ValidationErrors { get; }
+        List<ValidationErrorInfo> ValidationErrors { get; set; }
         /// <summary>The bills the operation succeeded on.</summary>
-        List<DynamicObject> SuccessDataEnity { get; }
+        IEnumerable<DynamicObject> SuccessDataEnity { get; set; }
         InteractionContext InteractionContext { get; set; }
+        /// <summary>Adds the validation errors to OperateResult as failed entries.</summary>
+        void MergeValidateErrors();
     }
 
     public class OperationResult : IOperationResult
     {
         public bool IsSuccess { get; set; } = true;
         public OperateResultCollection OperateResult { get; } = new OperateResultCollection();
-        public List<ValidationErrorInfo> ValidationErrors { get; } = new List<ValidationErrorInfo>();
-        public List<DynamicObject> SuccessDataEnity { get; } = new List<DynamicObject>();
+        public List<ValidationErrorInfo> ValidationErrors { get; set; } = new List<ValidationErrorInfo>();
+        public IEnumerable<DynamicObject> SuccessDataEnity { get; set; } = new List<DynamicObject>();
         public InteractionContext InteractionContext { get; set; }
+
+        public void MergeValidateErrors()
+        {
+            foreach (var error in ValidationErrors ?? new List<ValidationErrorInfo>())
+                OperateResult.Add(new OperateResult { Name = error.Title, Message = error.Message, SuccessStatus = false });
+        }
     }
 }

@@ -103,7 +103,8 @@ namespace Workflow.Tests
 
             extend.LoadVarList(activity.Variables, process.Variables);
 
-            Assert.Equal(new[] { "Note:节点变量:", "FormId:流程变量:PUR_Requisition", "FormKey:流程变量:PR", "IsLarge:流程变量:", "Remark:流程变量:" },
+            Assert.Equal(new[] { "Note:节点变量:", "FormId:流程变量:PUR_Requisition", "FormKey:流程变量:PR", "IsLarge:流程变量:", "Remark:流程变量:",
+                    "KeyValue:流程变量:", "TargetFormId:流程变量:", "TargetKeyValue:流程变量:", "TargetFormName:流程变量:" },
                 extend.VarList.Select(v => v.VarName + ":" + v.ScopeName + ":" + v.VarDefValue));
             Assert.Equal("", new SingleBillProcess().FormKey);
         }

@@ -46,26 +46,28 @@ namespace Workflow.Tests
         }
 
         [Fact]
-        public void ServiceInvokeAuditsTheBillAndTerminateEndsTheProcess()
+        public void ServiceInvokeClosesTheBillAndTerminateEndsTheProcess()
         {
             string id = Setup.Bill("T-R15", 100m);
 
             var instance = Run(id);
 
-            Assert.Equal("C", Setup.Load(id)["DocumentStatus"]);
+            Assert.Equal("D", Setup.Load(id)["DocumentStatus"]);
             Assert.Equal(MapResult.Finished, instance.Result);
-            Assert.Equal(new[] { 1, 2, 3, 4 }, instance.ActivityInstances.Select(a => a.MapStateId));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, instance.ActivityInstances.Select(a => a.MapStateId));
             Assert.Null(instance.VariableInstances["Remark"].Value);
         }
 
         [Fact]
         public void FailingServiceStopsCompletionWithItsMessage()
         {
-            var instance = Run(Setup.Bill("T-R15-F", 100m, "A"));
+            var process = new Process { DisplayName = "p" };
+            Setup.Step(process, 1, "结束", Setup.NewProcess().Activities.Single(a => a.Id == 5).ActionEvents[0]);
+
+            var instance = WorkflowEngine.Start(Setup.Context(), process, Setup.FormId, Setup.Bill("T-R15-F", 100m));
 
             Assert.Equal(MapResult.Suspended, instance.Result);
-            Assert.Equal("单据T-R15-F的状态A不允许审核", instance.Error.Trim());
-            Assert.Equal(3, instance.ActivityInstances.Count);
+            Assert.Equal("单据T-R15-F的状态B不允许关闭", instance.Error.Trim());
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using Kingdee.BOS.Context;
 using Kingdee.BOS.Core.DynamicForm.Operation;
 using Kingdee.BOS.Core.Interaction;
 using Kingdee.BOS.Core.List;
@@ -441,7 +440,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
         /// <param name="targetInfo">目标单据元数据</param>
         /// <param name="errorMessage">错误信息</param>
         /// <returns></returns>
-        private ServiceArgs.PushArgs BuildPushArgs(ActionEventContext ctx, Context ctxBos, BusinessInfo targetInfo, ref string errorMessage)
+        private PushArgs BuildPushArgs(ActionEventContext ctx, Context ctxBos, BusinessInfo targetInfo, ref string errorMessage)
         {
             //获取对应的转换规则
             ConvertRuleElement rule;
@@ -486,7 +485,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             Dictionary<string, object> customParams = new Dictionary<string, object>();
 
             // The custom parameter dictionary is always empty but never null.
-            ServiceArgs.PushArgs args = new ServiceArgs.PushArgs(rule, new ListSelectedRow[] { row })
+            PushArgs args = new PushArgs(rule, new ListSelectedRow[] { row })
             { TargetOrgId = targetOrgId, TargetBillTypeId = targetBillTypeId, CustomParams = customParams };
 
             return args;
@@ -1157,7 +1156,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             {
                 // For variable arguments only the bound variable name is checked, not its runtime
                 // value.
-                string strRealSourceFormID = this.RealSourceFormID.GetVariable().VarName;
+                string strRealSourceFormID = this.RealSourceFormID.GetVariable()?.VarName;
                 if (strRealSourceFormID == null)
                 {
                     stream.Append(this, ResManager.LoadKDString("源单单据变量", "002534030016891", SubSystemType.WF), ResManager.LoadKDString("自动单据转换动作的“源单单据变量”不能为空!", "002534030016894", SubSystemType.WF));
@@ -1169,7 +1168,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             }
             else
             {
-                string strSourceKeyValue = this.SourceKeyValue.GetVariable().VarName;
+                string strSourceKeyValue = this.SourceKeyValue.GetVariable()?.VarName;
                 if (strSourceKeyValue == null)
                 {
                     stream.Append(this, ResManager.LoadKDString("单据编码变量", "002534030016708", SubSystemType.WF), ResManager.LoadKDString("自动单据转换动作的“单据编码变量”不能为空!", "002534030016906", SubSystemType.WF));
@@ -1181,7 +1180,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             }
             else
             {
-                string strOutTargetFormID = this.OutTargetFormID.GetVariable().VarName;
+                string strOutTargetFormID = this.OutTargetFormID.GetVariable()?.VarName;
                 if (strOutTargetFormID == null)
                 {
                     stream.Append(this, ResManager.LoadKDString("目标单据变量", "002534030016915", SubSystemType.WF), ResManager.LoadKDString("自动单据转换动作的“目标单据变量”不能为空!", "002534030016918", SubSystemType.WF));
@@ -1193,7 +1192,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             }
             else
             {
-                string strTargetKeyValue = this.TargetKeyValue.GetVariable().VarName;
+                string strTargetKeyValue = this.TargetKeyValue.GetVariable()?.VarName;
                 if (strTargetKeyValue == null)
                 {
                     stream.Append(this, ResManager.LoadKDString("目标单编码变量", "002534030016927", SubSystemType.WF), ResManager.LoadKDString("自动单据转换动作的“目标单编码变量”不能为空!", "002534030016930", SubSystemType.WF));

@@ -111,6 +111,35 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             DisplayName = MultiLangUtil.LoadUseLanguageValue(this.BOSContext, "自动提交", "002534000001831", SubSystemType.WF);
         }
 
+        /// <summary>
+        /// 执行自动提交：逐张提交单据，提交人为流程最后的审批人
+        /// </summary>
+        /// <param name="ctx"></param>
+        protected override void Execute(ActionEventContext ctx)
+        {
+            string formId = this.FormID.GetValue(ctx);
+            string keyValue = this.KeyValue.GetValue(ctx);
+            Context ctxBos = ctx.BOSContext;
+            long executorId = this.GetLastExecutorId(ctx);
+            if (executorId != ctxBos.UserId && executorId > 0L)
+            {
+                ctxBos = CloneContext(ctxBos);
+                ctxBos.UserId = executorId;
+            }
+            FormMetadata metaData = ServiceHelper.GetService<IMetaDataService>().Load(ctxBos, formId, true) as FormMetadata;
+            BusinessInfo bizInfo = metaData.BusinessInfo;
+            string[] ids = (keyValue ?? string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            int? postId = this.GetPostId(ctx, ctxBos, bizInfo, ids);
+            IWorkflowSubmitService submitService = ServiceFactory.GetService<IWorkflowSubmitService>(ctxBos);
+            foreach (string id in ids)
+            {
+                // The submit right tells whether the bill is audited right after it is submitted.
+                PermissionResult[] rights = submitService.ValidatePermission(ctxBos, formId, new object[] { id }, "dd4d4cb1f143409da5777ec417cff26b");
+                bool submitAndAudit = !ListUtils.IsEmpty(rights) && rights[0].ResultType == PermissionResultType.SubmitWithAudit;
+                this.SubmitOne(ctx, ctxBos, formId, id, bizInfo, submitAndAudit, "Audit", postId);
+            }
+        }
+
         #endregion 重写方法
 
         #region 辅助方法
@@ -238,19 +267,19 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             // Only the first lookup result is used, since a single document id was passed.
             FindPrcResult findPrcResult = list[0];
             string text2 = string.Empty;
-            if (findPrcResult.Result == EnumStatus.TemplateResultType.NoProcess)
+            if (findPrcResult.Result == Models.EnumStatus.TemplateResultType.NoProcess)
             {
                 string text3 = ResManager.LoadKDString("没有符合条件的流程。", "002012030003565", SubSystemType.SMC);
                 text3 = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text3);
                 throw new WorkflowException(text3);
             }
-            if (findPrcResult.Result == EnumStatus.TemplateResultType.NoSubmitPermissions)
+            if (findPrcResult.Result == Models.EnumStatus.TemplateResultType.NoSubmitPermissions)
             {
                 string text4 = ResManager.LoadKDString("没有流程发起权限或者提交权限", "002529000009059", SubSystemType.SMC);
                 text4 = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text4);
                 throw new WorkflowException(text4);
             }
-            if (findPrcResult.Result == EnumStatus.TemplateResultType.NoVersions)
+            if (findPrcResult.Result == Models.EnumStatus.TemplateResultType.NoVersions)
             {
                 string text5 = ResManager.LoadKDString("找不到符合条件的流程版本", "002529000009061", SubSystemType.SMC);
                 text5 = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text5);
@@ -259,7 +288,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             // ExistsMultiInstance is started through the workflow service's ListSubmit. With more
             // than one candidate process the step cannot choose, so it stops and asks for a manual
             // submit.
-            if (findPrcResult.Result == EnumStatus.TemplateResultType.ExistsMultiInstance)
+            if (findPrcResult.Result == Models.EnumStatus.TemplateResultType.ExistsMultiInstance)
             {
                 if (findPrcResult.ProcessIdList.Count > 1)
                 {
@@ -290,7 +319,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             {
                 // Result types not handled above fall through here and end the step with no log
                 // entry.
-                if (findPrcResult.Result != EnumStatus.TemplateResultType.SubmitUseTemplate && findPrcResult.Result != EnumStatus.TemplateResultType.SubmitDirect)
+                if (findPrcResult.Result != Models.EnumStatus.TemplateResultType.SubmitUseTemplate && findPrcResult.Result != Models.EnumStatus.TemplateResultType.SubmitDirect)
                 {
                     return;
                 }
@@ -495,15 +524,15 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
         public override void InitDefault()
         {
             base.InitDefault();
-            // By default the step reads the target form and key from the process-level variables
-            // TargetFormId and TargetKeyValue.
+            // By default the step reads the target form and key from the process variables
+            // TargetFormId and TargetKeyValue, which the auto convert step writes.
             this.FormID = new InArgument<string>
             {
-                Expression = new VariableExpression(VariableScope.ProcessLevel, "TargetFormId")
+                Expression = new VariableExpression(VariableScope.Process, "TargetFormId")
             };
             this.KeyValue = new InArgument<string>
             {
-                Expression = new VariableExpression(VariableScope.ProcessLevel, "TargetKeyValue")
+                Expression = new VariableExpression(VariableScope.Process, "TargetKeyValue")
             };
             this.CheckPermission = new InArgument<bool>
             {

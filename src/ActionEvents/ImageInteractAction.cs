@@ -28,7 +28,6 @@ using Kingdee.BOS.Workflow.Models.ShareCenter;
 using Kingdee.BOS.Util;
 using System;
 using System.Collections.Generic;
-using System.Dynamic;
 using System.Linq;
 using System.Transactions;
 using Kingdee.BOS.Scripting;
