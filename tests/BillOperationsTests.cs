@@ -128,7 +128,7 @@ namespace Workflow.Tests
             Assert.Equal("采购申请单T-R11-2自动执行审核失败，请处理", task.Receivers[0].Title);
             Assert.Equal(new[] { "Agree:Audit", "Terminate:AbortProcInst" }, Approvals.PolicyOf(task.AssignId).ApprovalAction.Select(a => a.Id + ":" + a.OperationKey));
             Assert.Contains(Logs(instance), l => l.StartsWith("服务执行失败;单据T-R11-2的状态A不允许审核"));
-            Assert.Contains(Messaging.MobileOutbox.ToList(), p => p.Assign == task && p.BillId == id);
+            lock (Messaging.MobileOutbox) Assert.Contains(Messaging.MobileOutbox, p => p.Assign == task && p.BillId == id);
         }
 
         [Fact]
