@@ -34,6 +34,7 @@ namespace Example
             Designer(ctx);
             Run(ctx, Setup.Bill("PR0001", 1500m), "a submitted bill");
             Run(ctx, Setup.Bill("PR0002", 200m, "C"), "a bill that is audited already");
+            BillOperations.Run(ctx);
             ApprovalScenario.Run(ctx);
             Section("Mail that the SMTP receiver got");
             foreach (var mail in Smtp.ReceivedEmail)
