@@ -32,8 +32,11 @@ namespace Example
             // The mail account points at an SMTP receiver on this machine.
             Mail.Account.SmtpPort = Smtp.Configuration.Port;
             Designer(ctx);
-            Run(ctx, Setup.Bill("PR0001", 1500m), "a submitted bill");
-            Run(ctx, Setup.Bill("PR0002", 200m, "C"), "a bill that is audited already");
+            Run(ctx, Setup.Bill("PR0001", 1500m), "a submitted bill", Setup.NewProcess());
+            // A completion step whose service (close) the bill's status does not allow.
+            var completion = new Process { Id = "1002", DisplayName = "结束服务" };
+            Setup.Step(completion, 1, "结束服务", new ServiceInvokeAction { DisplayName = "服务调用", ServiceModel = new InArgument<InvokeServiceModel>(new ConstExpression(new InvokeServiceModel { ServiceList = { Setup.CloseService } })) });
+            Run(ctx, Setup.Bill("PR0002", 200m), "a bill whose completion service fails", completion);
             BillOperations.Run(ctx);
             ApprovalScenario.Run(ctx);
             Section("Mail that the SMTP receiver got");
@@ -84,12 +87,12 @@ namespace Example
                 Console.WriteLine(result.Name + ": " + result.Message);
         }
 
-        private static void Run(Context ctx, string billId, string title)
+        private static void Run(Context ctx, string billId, string title, Process process)
         {
             Section("Run the process for " + title);
             var before = Setup.Load(billId);
             Console.WriteLine("bill " + before["BillNo"] + " amount " + before["Amount"] + " status " + before["DocumentStatus"]);
-            var instance = WorkflowEngine.Start(ctx, Setup.NewProcess(), Setup.FormId, billId);
+            var instance = WorkflowEngine.Start(ctx, process, Setup.FormId, billId);
             Console.WriteLine("after start: " + instance.Result + ", sleeping: " + string.Join(",", instance.ActivityInstances.Where(a => a.IsSleeping).Select(a => a.MapStateId)));
             MainWorker.WaitAll();
             Console.WriteLine("instance " + instance.MapInstanceId + ": " + instance.Result + (instance.Error != null ? " - " + instance.Error.Trim() : ""));
