@@ -28,7 +28,7 @@ namespace Host
     {
         public const string BusinessServiceFormId = "WF_BusinessService";
         /// <summary>The address of the platform's web pages, for task links.</summary>
-        public static string WebUrl { get; set; } = "http://localhost/k3cloud/";
+        public static string WebUrl { get; set; } = "http://localhost/workflow/";
 
         private static int _registered;
         private static long _sequence = 100000;
