@@ -353,7 +353,11 @@ namespace Kingdee.BOS.KDThread
             while (true)
             {
                 Task[] tasks;
-                lock (Pending) { tasks = Pending.ToArray(); Pending.Clear(); }
+                lock (Pending)
+                {
+                    Pending.RemoveAll(t => t.IsCompleted);
+                    tasks = Pending.ToArray();
+                }
                 if (tasks.Length == 0) return;
                 Task.WaitAll(tasks);
             }
