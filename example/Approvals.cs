@@ -98,7 +98,8 @@ namespace Example
 
         /// <summary>
         /// 1 the originator's step, 2 the managers' countersign (a large amount would go to an
-        /// empty role first), 3 the applicant's approval, 4 the end. A reject goes back to 1.
+        /// empty role first, a middle one to the applicant's leader), 3 the applicant's approval,
+        /// 4 the end. A reject goes back to 1.
         /// </summary>
         public static SingleBillProcess ApprovalProcess()
         {
@@ -106,6 +107,7 @@ namespace Example
             var originator = Step(process, 1, "发起人", Approval<OriginatorModifyAction>("发起人修改", Scheme("发起人", null, new UserMember { Id = Setup.Originator.ToString() })));
             var managers = Approval<ApprovalAction>("经理审批",
                 Scheme("大额", "FAmount > 100000", new RoleMember { Id = Setup.EmptyRole.ToString(), Name = "总监" }),
+                Scheme("上级", "FAmount > 50000", new VariableMember { Id = "FApplicantId.FLeaderId", Name = "申请人的上级" }),
                 Scheme("默认", "FAmount <= 100000", new RoleMember { Id = Setup.ManagerRole.ToString(), Name = "经理" }));
             Countersign(managers);
             NoticeAndWriteBack(managers);
@@ -150,6 +152,13 @@ namespace Example
             var bill = Setup.Load(billId);
             Console.WriteLine("written back: " + string.Join(", ", new[] { "ApproveNode", "ApproveResult", "ApproveOpinion", "Approver", "ApproveTime" }.Select(p => p + "=" + bill[p])));
             Program.PrintLogs(instance);
+
+            // A middle amount goes to the applicant's leader, read from the applicant's user record.
+            var middle = WorkflowEngine.Start(ctx, ApprovalProcess(), Setup.FormId, Setup.Bill("PR0104", 60000m), Setup.Originator);
+            WorkflowEngine.Wakeup(middle.ActivityInstances[0].StateInstanceId);
+            Console.WriteLine("amount 60000 goes to the applicant's leader: " + Host.Approvals.Assigns.Last(a => a.ProcessInstanceId == middle.MapInstanceId).ReceiverNames);
+            MainWorker.WaitAll();
+            Program.PrintNotices();
 
             NoParticipant(ctx);
             ShareCentre(ctx);

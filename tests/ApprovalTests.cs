@@ -240,7 +240,7 @@ namespace Workflow.Tests
             var scheme = Assert.Single(preview);
             Assert.Equal("默认", scheme.SchemeName);
             Assert.Equal(new[] { "张三", "王五" }, scheme.ActualUserMember.Select(u => u.Name));
-            Assert.Equal(new[] { "总监", "经理" }, approval.GetMembers().Select(m => m.Name));
+            Assert.Equal(new[] { "总监", "申请人的上级", "经理" }, approval.GetMembers().Select(m => m.Name));
         }
 
         [Fact]
