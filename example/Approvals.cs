@@ -124,6 +124,7 @@ namespace Example
         public static void Run(Context ctx)
         {
             Program.Section("Approval: a purchase requisition through the managers' countersign");
+            Messaging.MobileOutbox.Clear();
             string billId = Setup.Bill("PR0100", 5000m);
             var instance = WorkflowEngine.Start(ctx, ApprovalProcess(), Setup.FormId, billId, Setup.Originator);
             var start = instance.ActivityInstances.Last();

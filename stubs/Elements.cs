@@ -161,10 +161,10 @@ namespace Kingdee.BOS.Workflow.Elements
 
         protected virtual JSONObject GetExecuteLog(ActionEventContext ctx) { return null; }
 
-        /// <summary>Stores the action's execute log for the activity instance.</summary>
+        /// <summary>Stores the action's execute log for the activity instance; an empty log is not stored.</summary>
         protected virtual void WriteActionEventExecuteLog(ActionEventContext ctx, JSONObject log)
         {
-            if (log == null) return;
+            if (log == null || log.Count == 0) return;
             ServiceProvider.LogService.WriteActionEventExecuteLog(ctx.BOSContext, ctx.ActivityInstance.StateInstanceId, ActionEventId, log.ToJSONString());
         }
 
