@@ -69,13 +69,27 @@ namespace Kingdee.BOS.Orm.DataEntity
 
         private DynamicProperty Register(DynamicProperty property)
         {
-            if (Properties.Contains(property.Name)) return Properties[property.Name];
-            property.Ordinal = Properties.Count;
-            Properties.Add(property);
+            // Records of one open type are written from several threads; the type grows under a lock.
+            lock (Properties)
+            {
+                if (Properties.Contains(property.Name)) return Properties[property.Name];
+                property.Ordinal = Properties.Count;
+                Properties.Add(property);
+            }
             return property;
         }
 
         public object CreateInstance() { return new DynamicObject(this); }
+
+        internal bool Has(string name)
+        {
+            lock (Properties) return Properties.Contains(name);
+        }
+
+        internal DynamicProperty[] Snapshot()
+        {
+            lock (Properties) return Properties.ToArray();
+        }
 
         /// <summary>An open type, for records whose columns are named by the code that writes them.</summary>
         public static DynamicObjectType Open(string name) { return new DynamicObjectType(name) { IsOpen = true }; }
@@ -91,7 +105,7 @@ namespace Kingdee.BOS.Orm.DataEntity
         public DynamicObject(DynamicObjectType type)
         {
             DynamicObjectType = type;
-            foreach (var p in type.Properties)
+            foreach (var p in type.Snapshot())
             {
                 if (p.IsCollection) _values[p.Name] = new DynamicObjectCollection(p.ItemType, this);
             }
@@ -105,12 +119,12 @@ namespace Kingdee.BOS.Orm.DataEntity
             {
                 object value;
                 if (_values.TryGetValue(name, out value)) return value;
-                if (DynamicObjectType.Properties.Contains(name) || DynamicObjectType.IsOpen) return null;
+                if (DynamicObjectType.IsOpen || DynamicObjectType.Has(name)) return null;
                 throw new ArgumentException("Property " + name + " is not a member of " + DynamicObjectType.Name);
             }
             set
             {
-                if (!DynamicObjectType.Properties.Contains(name))
+                if (!DynamicObjectType.Has(name))
                 {
                     if (!DynamicObjectType.IsOpen)
                         throw new ArgumentException("Property " + name + " is not a member of " + DynamicObjectType.Name);
@@ -120,7 +134,7 @@ namespace Kingdee.BOS.Orm.DataEntity
             }
         }
 
-        public bool Contains(string name) { return DynamicObjectType.Properties.Contains(name); }
+        public bool Contains(string name) { return DynamicObjectType.Has(name); }
 
         public override bool TryGetMember(System.Dynamic.GetMemberBinder binder, out object result)
         {
@@ -150,7 +164,7 @@ namespace Kingdee.BOS.Orm.DataEntity
 
     public static class DynamicObjectUtils
     {
-        public static bool Contains(DynamicObject obj, string propertyName) { return obj.DynamicObjectType.Properties.Contains(propertyName); }
+        public static bool Contains(DynamicObject obj, string propertyName) { return obj.DynamicObjectType.Has(propertyName); }
     }
 
     /// <summary>A record class whose values live in an open DynamicObject (DataEntity).</summary>

@@ -8,6 +8,9 @@ using Kingdee.BOS.Workflow.Engine;
 using Kingdee.BOS.Workflow.Models.EnumStatus;
 using Xunit;
 
+// The host's stores are shared by all tests; the tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Workflow.Tests
 {
     /// <summary>R15, R16, R17 and R19: the example's process run for a bill through the engine.</summary>
