@@ -318,15 +318,7 @@ namespace Workflow.Tests
         [Fact]
         public void PushAndSubmitRunAsTheLastApprover()
         {
-            var approval = new ApprovalAction();
-            approval.InitDefault();
-            approval.NewElementDefault();
-            approval.DisplayName = "审批";
-            approval.MessageTitle = new InArgument<string>(new ConstExpression("请审批 {FBillNo}"));
-            approval.MessageContent = new InArgument<string>(new ConstExpression("金额 {FAmount}"));
-            approval.Actions = new InArgument<IEnumerable<AssignResult>>(new ConstExpression(new List<AssignResult> { new AssignResult { Id = "1", Name = "同意", ApprovalType = AssignResultApprovalType.SelectTypeApprove } }));
-            var scheme = new ActionParticipant(new LocaleValue("缺省方案")) { Receivers = new List<IMember> { new UserMember { Id = Setup.Manager.ToString() } } };
-            approval.Participants = new InArgument<IEnumerable<ActionParticipant>>(new ConstExpression(new[] { scheme }));
+            var approval = Example.Messages.NewApprovalStep(Setup.Manager);
             Operations.Grant(Setup.Manager, BillOperations.OrderFormId, Operations.SubmitPermission);
             var process = Process(approval, BillOperations.PushStep(), BillOperations.SubmitStep());
             process.Activities[0].Variables.Add(new TextVariable { Name = "ActionResult" });
