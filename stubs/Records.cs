@@ -1,6 +1,6 @@
-// Stand-in for the platform's workflow records (host): logs, messages, members, participant
-// settings and assignments, each a record whose values live in a DynamicObject.
-// Not the product's code; only what src/ calls.
+// Stand-in for the platform's workflow records (host): the workflow log, participant scheme
+// types, rule expressions and the designer's name/value pairs. Not the product's code; only what
+// src/ calls.
 using System;
 using System.Collections.Generic;
 using Kingdee.BOS.Orm.DataEntity;
