@@ -414,7 +414,6 @@ namespace Kingdee.BOS.Workflow.Engine
         {
             instance.Result = MapResult.Suspended;
             instance.Error = ex.Message;
-            if (Environment.GetEnvironmentVariable("HOST_TRACE") == "1") Console.Error.WriteLine(ex);
             Logger.Error("Workflow", ex.Message, ex);
         }
 
