@@ -68,10 +68,15 @@ namespace Example
             approval.IsSMSNotice = Const(true);
             approval.SendMailTime = new InArgument<int>();
             approval.SendSMSTime = new InArgument<int>();
+            approval.NodeNameWrite = Const("审批节点");
             approval.NodeNameWriteKey = Const("FApproveNode");
+            approval.ApprovalItemWrite = Const("审批结果");
             approval.ApprovalItemWriteKey = Const("FApproveResult");
+            approval.ApprovalOpinionWrite = Const("审批意见");
             approval.ApprovalOpinionWriteKey = Const("FApproveOpinion");
+            approval.ApprovalUsersWrite = Const("审批人");
             approval.ApprovalUsersWriteKey = Const("FApprover");
+            approval.ApprovaltimeWrite = Const("审批时间");
             approval.ApprovaltimeWriteKey = Const("FApproveTime");
         }
 
@@ -121,6 +126,16 @@ namespace Example
             return process;
         }
 
+        /// <summary>A branch on a base-data property of the bill: 2 when the applicant's leader is 张三, else 3.</summary>
+        public static SingleBillProcess LeaderBranchProcess()
+        {
+            var process = NewProcess("按申请人上级分支");
+            var start = Setup.Step(process, 1, "开始", new ScriptAction { DisplayName = "脚本", Script = Const("Remark = 'start'") });
+            process.Connect(start, Setup.Step(process, 2, "张三的下属", new ScriptAction { DisplayName = "脚本", Script = Const("Remark = 'leader 张三'") }), "FApplicantId.FLeaderId == '" + Setup.Manager + "'");
+            process.Connect(start, Setup.Step(process, 3, "其他", new ScriptAction { DisplayName = "脚本", Script = Const("Remark = 'another leader'") }), "FApplicantId.FLeaderId != '" + Setup.Manager + "'");
+            return process;
+        }
+
         public static void Run(Context ctx)
         {
             Program.Section("Approval: a purchase requisition through the managers' countersign");
@@ -160,6 +175,21 @@ namespace Example
             Console.WriteLine("amount 60000 goes to the applicant's leader: " + Host.Approvals.Assigns.Last(a => a.ProcessInstanceId == middle.MapInstanceId).ReceiverNames);
             MainWorker.WaitAll();
             Program.PrintNotices();
+
+            // 王五's own claim: his delegation may not act for the originator, so the task is his.
+            var own = WorkflowEngine.Start(ctx, ApprovalProcess(), Setup.FormId, Setup.Bill("PR0108", 5000m), Setup.Buyer);
+            WorkflowEngine.Wakeup(own.ActivityInstances[0].StateInstanceId);
+            MainWorker.WaitAll();
+            Console.WriteLine("王五's own claim:");
+            Print(Host.Approvals.Assigns.Last(a => a.ProcessInstanceId == own.MapInstanceId));
+            Program.PrintNotices();
+
+            Program.Section("A line condition on a base-data property: FApplicantId.FLeaderId");
+            foreach (long applicant in new[] { Setup.Deputy, Setup.Finance })
+            {
+                var branch = WorkflowEngine.Start(ctx, LeaderBranchProcess(), Setup.FormId, Setup.Bill("PR010" + (applicant == Setup.Deputy ? 6 : 7), 100m, "B", applicant), Setup.Originator);
+                Console.WriteLine("applicant " + applicant + ": path " + string.Join(" -> ", branch.ActivityInstances.Select(a => a.MapStateId)) + ", Remark = " + branch.VariableInstances["Remark"].Value);
+            }
 
             NoParticipant(ctx);
             ShareCentre(ctx);

@@ -26,7 +26,7 @@ namespace Example
     public static class Messages
     {
         public const string PrintTemplate = "PUR_Requisition_Print";
-        public const long Departed = 100009;
+        public const long Departed = 100009, BadPhone = 100010;
 
         public static void Run(Context ctx)
         {
@@ -58,6 +58,12 @@ namespace Example
                         Console.WriteLine("  attachment: " + attachment.Name);
                 }
             }
+
+            Section("Message step to a receiver whose phone is malformed: the SMS gateway refuses it");
+            Platform.AddUser(BadPhone, "钱十", "qianshi@localhost", "138-0000-0010");
+            var badPhone = WorkflowEngine.Start(ctx, Single(NewMessageStep(MessageSenderType.System, new UserMember { Id = BadPhone.ToString() })), Setup.FormId, Setup.Bill("PR0006", 50m));
+            MainWorker.WaitAll();
+            Report(badPhone);
 
             Section("Message step whose mail server refuses the connection");
             Mail.Account = new MailAccount { SmtpHost = "127.0.0.1", SmtpPort = FreePort(), From = "workflow@localhost" };

@@ -73,7 +73,7 @@ namespace Example
 
         /// <summary>
         /// The users: the originator, a manager and a buyer in the manager role, finance, and the
-        /// buyer's deputy, who takes the buyer's tasks. The users are also records of the user form,
+        /// buyer's deputy, who takes the buyer's tasks but those of his own claims. The users are also records of the user form,
         /// which names each user's leader.
         /// </summary>
         private static void Users()
@@ -91,7 +91,8 @@ namespace Example
             Platform.AddUser(Finance, "李四", "lisi@localhost", "13800000003");
             Platform.AddUser(Buyer, "王五", "wangwu@localhost", "13800000004").RoleIds.Add(ManagerRole);
             Platform.AddUser(Deputy, "赵六", "zhaoliu@localhost", "13800000005");
-            Approvals.Delegations.Add(new Delegation { ConsignerId = Buyer, ConsigneeId = Deputy });
+            // The delegation does not act for the buyer's own claims.
+            Approvals.Delegations.Add(new Delegation { ConsignerId = Buyer, ConsigneeId = Deputy, NotAllowEntrustSponsor = true });
             foreach (var user in Platform.Users.Values)
             {
                 var record = new DynamicObject(users.GetDynamicObjectType());

@@ -165,17 +165,20 @@ namespace Host
             return true;
         }
 
-        /// <summary>The write-back fields that the approval action of the task names (its *WriteKey arguments).</summary>
+        /// <summary>
+        /// The write-back fields that the approval action of the task names: a *WriteKey argument
+        /// counts only when its paired *Write argument is set, as the action's own write-back reads them.
+        /// </summary>
         private static WfWriteBackDefine WriteBackDefine(ActivityInstance actInst, string actionEventId)
         {
             var action = actInst.Activity.ActionEvents.FirstOrDefault(a => a.ActionEventId == actionEventId);
             if (action == null) return null;
             Func<string, string> key = name =>
             {
-                var arg = action.GetType().GetProperty(name)?.GetValue(action) as Kingdee.BOS.Workflow.Elements.InArgument<string>;
-                return arg == null ? string.Empty : arg.GetValue(actInst.Context);
+                var arg = action.GetType().GetProperty(name + "Key")?.GetValue(action) as Kingdee.BOS.Workflow.Elements.InArgument<string>;
+                return arg == null || action.GetType().GetProperty(name).GetValue(action) == null ? string.Empty : arg.GetValue(actInst.Context);
             };
-            var define = new WfWriteBackDefine(key("ApprovalUsersWriteKey"), key("ApprovalOpinionWriteKey"), key("ApprovalItemWriteKey"), key("ApprovaltimeWriteKey"), key("NodeNameWriteKey"));
+            var define = new WfWriteBackDefine(key("ApprovalUsersWrite"), key("ApprovalOpinionWrite"), key("ApprovalItemWrite"), key("ApprovaltimeWrite"), key("NodeNameWrite"));
             bool any = new[] { define.UserField, define.IdeaField, define.IdeaTypeField, define.IdeaTimeField, define.NodeNameField }.Any(f => !string.IsNullOrWhiteSpace(f));
             return any ? define : null;
         }

@@ -165,7 +165,13 @@ namespace Kingdee.BOS.Workflow.Engine
     public class ActionEventContext
     {
         public Context BOSContext { get; set; }
-        public BOSDynamicRow BOSBill { get; set; }
+        private BOSDynamicRow _bosBill;
+        /// <summary>The bill; read while null (an action let it go), it is loaded again for the instance.</summary>
+        public BOSDynamicRow BOSBill
+        {
+            get { return _bosBill ?? (_bosBill = ProcessInstance == null ? null : ServiceProvider.Bill.GetBill(BOSContext, ProcessInstance.KeyValue, ProcessInstance.FormId)); }
+            set { _bosBill = value; }
+        }
         public BusinessInfo BusinessInfo { get; set; }
         public ProcessInstance ProcessInstance { get; set; }
         public ActivityInstance ActivityInstance { get; set; }
@@ -399,7 +405,7 @@ namespace Kingdee.BOS.Workflow.Engine
             var instance = ctx.ProcessInstance;
             foreach (var line in instance.Entries.ToList())
             {
-                if (string.IsNullOrWhiteSpace(line.Condition) || ObjectUtils.Object2Bool(ScriptEngine.Evaluate(ctx, line.Condition, null)))
+                if (string.IsNullOrWhiteSpace(line.Condition) || ObjectUtils.Object2Bool(ScriptEngine.Evaluate(ctx, line.Condition, ScriptEngine.MemberContext(ctx))))
                     return instance.Process.Activities.First(a => a.Id == line.TargetId);
             }
             return null;

@@ -294,7 +294,6 @@ namespace Host
                 HostUser hostUser;
                 if (!Platform.Users.TryGetValue(ObjectUtils.Object2Int64(user.Id), out hostUser) || hostUser.Forbidden) continue;
                 user.Name = hostUser.Name;
-                if (user.PostId == 0) user.PostId = hostUser.PostIds.FirstOrDefault();
                 result.Add(user);
             }
             return result;

@@ -452,8 +452,10 @@ namespace Host
 
     internal class SMSService : ISMSService
     {
+        /// <summary>The gateway refuses a request without a number or with a number that is not all digits.</summary>
         public bool SendSMS(Context ctx, SMSMessageInfo info)
         {
+            if (info.PhoneInfos == null || info.PhoneInfos.Count == 0 || info.PhoneInfos.Any(p => string.IsNullOrEmpty(p.Phone) || !p.Phone.All(c => c >= '0' && c <= '9'))) return false;
             Messaging.Add(Messaging.SmsOutbox, info);
             return true;
         }

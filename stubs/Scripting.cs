@@ -58,6 +58,7 @@ namespace Kingdee.BOS.Workflow.Scripts
         private static readonly Lazy<Microsoft.Scripting.Hosting.ScriptEngine> Python =
             new Lazy<Microsoft.Scripting.Hosting.ScriptEngine>(() => IronPython.Hosting.Python.CreateEngine());
         private static readonly Regex UnboundName = new Regex("name '(\\w+)' is not defined");
+        private static readonly Regex DottedPath = new Regex("\\b([A-Za-z_]\\w*)\\.[A-Za-z_]\\w*\\b");
 
         /// <summary>Evaluates an expression (or runs statements) and returns its value.</summary>
         public static object Evaluate(ActionEventContext ctx, string script, BOSExpressionContext names)
@@ -65,10 +66,20 @@ namespace Kingdee.BOS.Workflow.Scripts
             return Run(ctx, script, names, false);
         }
 
-        /// <summary>Runs a platform expression; customer logic may write variables and bill fields.</summary>
+        /// <summary>
+        /// Runs a platform expression; customer logic may write variables and bill fields, and a Map
+        /// expression reads the bill through the process's member context.
+        /// </summary>
         public static object Execute(ActionEventContext ctx, BOSExpression expression)
         {
-            return Run(ctx, expression.Expression, null, expression.Kind == ExpressionKind.CustomerLogic);
+            return Run(ctx, expression.Expression, expression.Kind == ExpressionKind.Map ? MemberContext(ctx) : null, expression.Kind == ExpressionKind.CustomerLogic);
+        }
+
+        /// <summary>The context through which the engine evaluates conditions on the instance's bill: src/'s WorkflowMemberContext, by its type name.</summary>
+        public static BOSExpressionContext MemberContext(ActionEventContext ctx)
+        {
+            var type = Type.GetType("Kingdee.BOS.Workflow.Extends.Common.WorkflowMemberContext, Workflow", true);
+            return (BOSExpressionContext)Activator.CreateInstance(type, ctx.BOSContext, ctx.ProcessInstance.FormId, ctx.ProcessInstance.KeyValue);
         }
 
         private static object Run(ActionEventContext ctx, string script, BOSExpressionContext names, bool writeBack)
@@ -86,6 +97,18 @@ namespace Kingdee.BOS.Workflow.Scripts
             }
             foreach (var pair in before) scope.SetVariable(pair.Key, pair.Value);
 
+            // A dotted path from a bill field (a base-data property, such as FApplicantId.FLeaderId) is asked of the expression context.
+            if (names != null && ctx != null)
+            {
+                script = DottedPath.Replace(script, m =>
+                {
+                    object value;
+                    if (!BillFields(ctx).Any(f => f.Key == m.Groups[1].Value) || !names.TryGetField(m.Value, out value)) return m.Value;
+                    string name = m.Value.Replace('.', '_');
+                    scope.SetVariable(name, value);
+                    return name;
+                });
+            }
             var source = engine.CreateScriptSourceFromString(script.Trim(), SourceCodeKind.AutoDetect);
             // A name that is not in the scope is asked of the expression context, then the run is retried.
             for (int attempt = 0; ; attempt++)

@@ -31,10 +31,10 @@ namespace Workflow.Tests
             Mail.Account = mail.Account;
         }
 
-        private static ProcessInstance Submit(string billNo, decimal amount, out Assign task)
+        private static ProcessInstance Submit(string billNo, decimal amount, out Assign task, long originator = Setup.Originator)
         {
             Setup.Form();
-            var instance = WorkflowEngine.Start(Setup.Context(), Scenario.ApprovalProcess(), Setup.FormId, Setup.Bill(billNo, amount), Setup.Originator);
+            var instance = WorkflowEngine.Start(Setup.Context(), Scenario.ApprovalProcess(), Setup.FormId, Setup.Bill(billNo, amount), originator);
             WorkflowEngine.Wakeup(instance.ActivityInstances[0].StateInstanceId);
             task = Host.Approvals.Assigns.Last(a => a.ProcessInstanceId == instance.MapInstanceId);
             return instance;
@@ -63,6 +63,16 @@ namespace Workflow.Tests
             var mail = _mail.Smtp.ReceivedEmail.Single(m => m.Subject.Contains("T-R1 采购") && m.ToAddresses[0].Address == "zhangsan@localhost");
             Assert.Contains("assignid=" + task.AssignId + "&userid=" + Setup.Manager, mail.MessageParts[0].BodyData);
             Assert.True(instance.ActivityInstances.Last().IsSleeping);
+        }
+
+        [Fact]
+        public void DelegationThatMayNotActForTheOriginatorLeavesHisOwnClaimWithHim()
+        {
+            Submit("T-R1-O", 5000m, out var task, Setup.Buyer);
+            MainWorker.WaitAll();
+
+            Assert.Equal(new long[] { Setup.Manager, Setup.Buyer }, task.Receivers.Select(r => r.ReceiverId));
+            Assert.All(task.Receivers, r => Assert.Equal(0, r.ConsignerId));
         }
 
         [Fact]

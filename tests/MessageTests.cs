@@ -141,25 +141,23 @@ namespace Workflow.Tests
         }
 
         [Fact]
-        public void WithoutReceiversTheStepFailsWithTheNoMemberMessageUnlessItMayJump()
+        public void WithoutReceiversTheStepFailsWithTheNoMemberMessageUnlessItMayJumpAndNoSchemeAlwaysFails()
         {
             var departedOnly = Run(Step(MessageSenderType.System, User(Messages.Departed)), "T-R8-3");
-            var noScheme = Step(MessageSenderType.System, User(Setup.Finance));
-            noScheme.Participants.GetConstValue<IEnumerable<ActionParticipant>>().Single().Condition = new RuleExpression { CompiledExpression = "FAmount > 1000" };
-            var noSchemeHolds = Run(noScheme, "T-R8-4");
             var jumping = Step(MessageSenderType.System, User(Messages.Departed));
             jumping.JumpNoReceiver = new InArgument<bool>(new ConstExpression(true));
+            var noScheme = Step(MessageSenderType.System, User(Setup.Finance));
+            noScheme.Participants.GetConstValue<IEnumerable<ActionParticipant>>().Single().Condition = new RuleExpression { CompiledExpression = "FAmount > 1000" };
             noScheme.JumpNoReceiver = jumping.JumpNoReceiver;
 
             var jumped = Run(jumping, "T-R8-5");
-            var jumpedScheme = Run(noScheme, "T-R8-6");
+            var noSchemeHolds = Run(noScheme, "T-R8-4");
 
             Assert.Equal(MapResult.Suspended, departedOnly.Result);
             Assert.Equal("未找到接收人，请检查用户、角色、员工、岗位、部门、汇报关系中是否存在有效的用户", departedOnly.Error);
             Assert.Equal(MapResult.Suspended, noSchemeHolds.Result);
             Assert.Equal("没有符合条件的参与人方案。", noSchemeHolds.Error);
             Assert.Equal(MapResult.Finished, jumped.Result);
-            Assert.Equal(MapResult.Finished, jumpedScheme.Result);
             Assert.Empty(Stored(jumped.MapInstanceId, MessageChannel.Workflow));
             Assert.Empty(Platform.ExecuteLogs.Where(l => l.Key == jumped.ActivityInstances[0].StateInstanceId));
         }
@@ -306,15 +304,21 @@ namespace Workflow.Tests
         }
 
         [Fact]
-        public void SmsProviderHandsPhonesAndTextToTheGateway()
+        public void SmsProviderHandsPhonesAndTextToTheGatewayAndReportsARefusal()
         {
             var sms = new SMSProvider { PhoneList = new List<string> { "13900000011", "13900000012" } };
+            var refused = new SMSProvider { PhoneList = new List<string> { "13900000013", "139-0000-0014" } };
 
             sms.SendMessage(new ActionEventContext { BOSContext = Ctx }, new Message { Title = "title", Content = "T-R10-1" }, new UserMember[0], "", "");
+            refused.SendMessage(new ActionEventContext { BOSContext = Ctx }, new Message { Title = "title", Content = "T-R10-4" }, new UserMember[0], "", "");
 
             Assert.True(sms.Result);
+            Assert.False(refused.Result);
             lock (Messaging.SmsOutbox)
+            {
                 Assert.Equal(new[] { "13900000011", "13900000012" }, Messaging.SmsOutbox.Single(s => s.SMSMessage == "T-R10-1").PhoneInfos.Select(p => p.Phone));
+                Assert.DoesNotContain(Messaging.SmsOutbox, s => s.SMSMessage == "T-R10-4");
+            }
         }
 
         [Fact]

@@ -34,6 +34,16 @@ namespace Workflow.Tests
         }
 
         [Fact]
+        public void LineConditionReadsABaseDataPropertyOfTheBill()
+        {
+            var deputys = WorkflowEngine.Start(Setup.Context(), ApprovalScenario.LeaderBranchProcess(), Setup.FormId, Setup.Bill("T-R18-L1", 1m, "B", Setup.Deputy), Setup.Originator);
+            var finances = WorkflowEngine.Start(Setup.Context(), ApprovalScenario.LeaderBranchProcess(), Setup.FormId, Setup.Bill("T-R18-L2", 1m, "B", Setup.Finance), Setup.Originator);
+
+            Assert.Equal(new[] { 1, 2 }, deputys.ActivityInstances.Select(a => a.MapStateId));
+            Assert.Equal(new[] { 1, 3 }, finances.ActivityInstances.Select(a => a.MapStateId));
+        }
+
+        [Fact]
         public void WakeupAsyncWakesTheSleepingActivityAndStoresTheMessage()
         {
             var instance = WorkflowEngine.Start(Setup.Context(), Setup.NewProcess(), Setup.FormId, Setup.Bill("T-R19", 1m));

@@ -45,6 +45,23 @@ namespace Workflow.Tests
         }
 
         [Fact]
+        public void ExecutorReachedThroughHisSecondPostIsLoggedWithThatPost()
+        {
+            Setup.Form();
+            Platform.Posts[21] = "仓管员";
+            Platform.Posts[22] = "质检主管";
+            var user = Platform.AddUser(100050, "吴九");
+            user.PostIds.AddRange(new long[] { 21, 22 });
+            var process = Scenario.NewProcess("岗位");
+            Scenario.Step(process, 2, "质检审批", Scenario.Approval<ApprovalAction>("质检审批", Scenario.Scheme("质检", null, new PostMemeber { Id = "22", Name = "质检主管" })));
+
+            var log = LogOf(Simulate(process, "T-S1-P"), 2);
+
+            Assert.Equal(22L, log["ExecutorPostId"]);
+            Assert.Equal("质检主管", log["ExecutorPostName"]);
+        }
+
+        [Fact]
         public void ApprovalOutcomeIsTheFirstThatPassesTheRule()
         {
             var process = Scenario.ApprovalProcess();

@@ -638,6 +638,11 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
             var repository = RepositoryFactory.GetService<IAssignmentRepository>(ctx.BOSContext);
             var consignRules = repository.GetConsignInfo(ctx.BOSContext, Convert.ToInt64(ctx.ProcessInstance.TempleteId), ctx.ActivityId);
+            // A rule that may not act for the originator is dropped where the consigner is the originator.
+            foreach (var rule in consignRules.Where(r => Convert.ToInt64(r["FNOTALLOWENTRUSTSPONSOR"]) > 0 && Convert.ToInt64(r["FCONSIGNER"]) == ctx.ProcessInstance.OriginatorId).ToList())
+            {
+                consignRules.Remove(rule);
+            }
             var assign = BuildAssign(ctx, users, consignRules);
             SaveAssign(ctx, policy, assign);
             BuildReadyApprovalItems(ctx, assign, policy).ForEach(item => repository.SaveApprovalItem(ctx.BOSContext, item));

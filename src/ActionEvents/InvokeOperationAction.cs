@@ -237,9 +237,9 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 //操作执行后，执行记录操作后单据状态
                 var dictAfterBilNoStatus = billDataService.GetBillStatusDisplayByPKVaules(ctx.BOSContext, metaData.BusinessInfo, pkVals);
 
-                //跳过保存，不检查单据是否被修改，换成操作后重新读取的单据（失败任务、影像扫描还要读取单据）
+                //跳过保存，不检查单据是否被修改，直接置为空
                 //RuleRow是记录当前单据被修改的情况（在依赖发生时会生成这个对象），在跳过保存时这个对象的值不会置空，导致单据提交保存事先检查单据已被修改
-                ctx.BOSBill = ServiceFactory.GetService<IBillService>(ctx.BOSContext).GetBill(ctx.BOSContext, ctx.ProcessInstance.KeyValue, ctx.ProcessInstance.FormId);
+                ctx.BOSBill = null;
 
                 if (operateResult != null)
                 {

@@ -691,16 +691,13 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         }
 
         /// <summary>
-        /// No scheme's condition holds: the step fails with the no-member message unless it may jump
-        /// (JumpNoReceiver), as ApprovalAction does with its auto-jump.
+        /// 抛出异常信息
         /// </summary>
+        /// <param name="ctx"></param>
         private void ThrowException(ActionEventContext ctx)
         {
-            if (JumpNoReceiver != null && JumpNoReceiver.GetValue(ctx))
-            {
-                return;
-            }
-            throw new WFNoMemberException(ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS));
+            var ex = ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS);
+            throw new WFNoMemberException(ex);
         }
 
         private static void SetMemberWarpper(ApprovalActionParticipantContext pec, IEnumerable<IMember> members)

@@ -296,14 +296,14 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
             return new List<UserMember>();
         }
 
-        /// <summary>No participant's condition holds: the simulation stops unless the step may jump.</summary>
+        /// <summary>
+        /// 抛出异常信息
+        /// </summary>
+        /// <param name="ctx"></param>
         private void ThrowException(ActionEventContext ctx)
         {
-            if (JumpNoReceiver != null && JumpNoReceiver.GetValue(ctx))
-            {
-                return;
-            }
-            throw new WFNoMemberException(ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS, new object[0]));
+            var ex = ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS);
+            throw new WFNoMemberException(ex);
         }
 
         private void SetMemberWarpper(WFTestApprovalActionParticipantContext pec, IEnumerable<IMember> members)
