@@ -30,9 +30,9 @@ namespace Kingdee.BOS.Workflow.Models.EnumStatus
 
     public enum ApprovalItemStatus { Initial = 0, APPROVED = 1, Planned = 2 }
 
-    public enum AssignResultApprovalType { None, SelectTypeApprove, SelectTypeReject, SelectTypeTerminate }
+    public enum AssignResultApprovalType { None, SelectTypeApprove, SelectTypeReject }
 
-    public enum ApprovalAssignResult { Consent, Dissent, Reject, Pending, Agree, Terminate }
+    public enum ApprovalAssignResult { Consent, Reject, Pending, Agree, Terminate }
 
     public enum ProcessType { Workflow, Approvalflow, Approve }
 }
@@ -261,9 +261,9 @@ namespace Kingdee.BOS.Workflow.Models.ShareCenter
 
     public enum ASCEntrustType { Variable = 0, Constant = 1 }
 
-    public enum ASCAssignPriority { General, Urgent }
+    public enum ASCAssignPriority { General }
 
-    public enum ASCAssignStatus { Waiting, Distributed, Completed }
+    public enum ASCAssignStatus { Waiting, Completed }
 
     /// <summary>A task handed to the share centre, stored as a record.</summary>
     public class ASCAssign : DynamicObject

@@ -178,8 +178,6 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
     /// <summary>An attachment copied to the target bill by a push.</summary>
     public class ConvertAttachmentResultInfo
     {
-        public string SourceAttachmentId { get; set; }
-        public string TargetAttachmentId { get; set; }
     }
 }
 

@@ -27,7 +27,6 @@ namespace Kingdee.BOS
         public long UserId { get; set; }
         public string UserName { get; set; }
         public string DBId { get; set; } = "default";
-        public long CurrentOrganizationInfoId { get; set; }
         public int UserLocaleId { get; set; } = LocaleValue.DefaultLCID;
         [JsonIgnore]
         public CultureInfo UserLocale { get { return CultureInfo.GetCultureInfo(UserLocaleId); } set { UserLocaleId = value.LCID; } }
@@ -274,11 +273,6 @@ namespace Kingdee.BOS.JSON
 
         public string ToJSONString() { return JsonConvert.SerializeObject(this); }
         public override string ToString() { return ToJSONString(); }
-    }
-
-    public class JSONArray : List<object>
-    {
-        public string ToJSONString() { return JsonConvert.SerializeObject(this); }
     }
 
     public static class KDJsonConverterHelper

@@ -57,11 +57,6 @@ namespace Kingdee.BOS.Orm.DataEntity
             return Register(new DynamicProperty { Name = name, PropertyType = type });
         }
 
-        public DynamicProperty RegisterComplexProperty(string name, DynamicObjectType itemType)
-        {
-            return Register(new DynamicProperty { Name = name, PropertyType = typeof(DynamicObject), ItemType = itemType });
-        }
-
         public DynamicProperty RegisterCollectionProperty(string name, DynamicObjectType itemType)
         {
             return Register(new DynamicProperty { Name = name, PropertyType = typeof(DynamicObjectCollection), ItemType = itemType, IsCollection = true });

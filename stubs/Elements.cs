@@ -298,7 +298,7 @@ namespace Kingdee.BOS.Workflow.Elements
         }
     }
 
-    public enum VariableScope { Process, Activity, ProcessLevel, Data, ExecuteInput }
+    public enum VariableScope { Process, Activity, Data, ExecuteInput }
 
     [Serializable]
     public class Variable

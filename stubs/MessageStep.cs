@@ -1,6 +1,9 @@
 // Stand-in for the workflow engine's message step (host): the sender and message kinds, the
-// interface by which the engine asks an action whether it sends a kind of message, and the
-// variable e-mail and phone members. Not the product's code; only what src/ calls.
+// interface by which the engine asks an action whether it sends a kind of message, the variable
+// e-mail and phone members, MapStateContextExtensions (an action's context taken from the
+// activity's state context), IWorkflowDataService (the originator of an instance) and
+// ProcessLoader (BeginInit/EndInit after a process is loaded). Not the product's code; only what
+// src/ calls.
 using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS.Workflow.Engine;

@@ -196,7 +196,6 @@ namespace Kingdee.BOS.Workflow.Models.Msg
     /// <summary>A configured notice being prepared: the caller's callback may change MsgObj.</summary>
     public class MsgConfig
     {
-        public MsgScene Scene { get; set; }
         public CallBackStage CallBackStage { get; set; }
         public Message MsgObj { get; set; }
     }
@@ -302,10 +301,8 @@ namespace Host
         public string Title { get; set; }
         public string Content { get; set; }
         public string Level { get; set; }
-        public DateTime ExpireTime { get; set; }
         public List<int> UserIds { get; set; }
         public string Entry { get; set; }
-        public bool SendToWindows { get; set; }
 
         public override string ToString()
         {
@@ -324,8 +321,6 @@ namespace Host
         public static readonly List<MobilePush> MobileOutbox = new List<MobilePush>();
         /// <summary>What the desktop broadcast was asked to show.</summary>
         public static readonly List<Broadcast> BroadcastOutbox = new List<Broadcast>();
-        /// <summary>The platform's log (ILogService).</summary>
-        public static readonly List<LogObject> PlatformLogs = new List<LogObject>();
         /// <summary>The users that administrator notices go to; the workflow's administrator is 16394.</summary>
         public static readonly List<long> AdministratorIds = new List<long> { 16394 };
 
@@ -391,7 +386,7 @@ namespace Host
                 msg.ObjectTypeId = instance.FormId;
                 msg.KeyValue = instance.KeyValue;
             }
-            var config = new MsgConfig { Scene = scene, CallBackStage = CallBackStage.Administrator, MsgObj = msg };
+            var config = new MsgConfig { CallBackStage = CallBackStage.Administrator, MsgObj = msg };
             if (callback != null) callback(config);
             List<long> receivers;
             lock (Messaging.AdministratorIds) receivers = (receiverIds ?? Messaging.AdministratorIds).ToList();
@@ -470,16 +465,14 @@ namespace Host
                 Title = title,
                 Content = content,
                 Level = level,
-                ExpireTime = expireTime,
                 UserIds = userIds == null ? new List<int>() : userIds.ToList(),
                 Entry = entry,
-                SendToWindows = sendToWindows,
             });
         }
     }
 
     internal class PlatformLogService : ILogService
     {
-        public void WriteLog(Context ctx, LogObject log) { Messaging.Add(Messaging.PlatformLogs, log); }
+        public void WriteLog(Context ctx, LogObject log) { Kingdee.BOS.Log.Logger.Info("Platform", log.ToString()); }
     }
 }

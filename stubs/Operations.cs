@@ -46,7 +46,7 @@ namespace Kingdee.BOS.Core.Enums
     public static class BOSEnums
     {
         /// <summary>How a kind of base data is shared between organisations.</summary>
-        public enum Enu_BaseDataPolicyType { Global = 1, Share = 2, Private = 3 }
+        public enum Enu_BaseDataPolicyType { Global = 1 }
     }
 }
 
@@ -122,7 +122,6 @@ namespace Kingdee.BOS.Workflow.Runtime
 
     public class PermissionResult
     {
-        public object PKValue { get; set; }
         public PermissionResultType ResultType { get; set; }
     }
 }
@@ -258,10 +257,10 @@ namespace Kingdee.BOS.Workflow.Engine
 {
     public static partial class WorkflowEngine
     {
-        /// <summary>The instances that run, or ran, for a bill.</summary>
-        public static List<ProcessInstance> InstancesOf(string formId, string keyValue)
+        /// <summary>Whether an instance still runs for a bill.</summary>
+        internal static bool Runs(string formId, string keyValue)
         {
-            lock (Instances) return Instances.Values.Where(p => p.FormId == formId && p.KeyValue == keyValue).ToList();
+            lock (Instances) return Instances.Values.Any(p => p.FormId == formId && p.KeyValue == keyValue && p.Result == MapResult.Undertaking);
         }
     }
 }
@@ -531,7 +530,7 @@ namespace Host
 
         public bool CheckUnCompletePrcInstExsit(Context ctx, string formId, string keyValue)
         {
-            return WorkflowEngine.InstancesOf(formId, keyValue).Any(p => p.Result == MapResult.Undertaking);
+            return WorkflowEngine.Runs(formId, keyValue);
         }
 
         /// <summary>
@@ -574,7 +573,6 @@ namespace Host
             bool granted = Operations.Granted(ctx.UserId, formId, permissionItemId);
             return pkValues.Select(pk => new PermissionResult
             {
-                PKValue = pk,
                 ResultType = !granted ? PermissionResultType.None
                     : Operations.Matching(formId, Platform.LoadBill(formId, ObjectUtils.Object2String(pk))).Count == 0 ? PermissionResultType.SubmitWithAudit : PermissionResultType.Submit,
             }).ToArray();

@@ -216,8 +216,6 @@ namespace Kingdee.BOS.Core.DynamicForm
 
         public void SetVariableValue(string name, object value) { _variables[name] = value; }
 
-        public bool ContainsVariable(string name) { return _variables.ContainsKey(name); }
-
         public object GetVariableValue(string name)
         {
             object value;

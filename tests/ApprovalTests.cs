@@ -60,6 +60,7 @@ namespace Workflow.Tests
             Assert.Contains(Messaging.Messages.ToList(), m => m.Message.AssignId == task.AssignId && m.ReceiverIds.SequenceEqual(new[] { Setup.Manager, Setup.Deputy }));
             Assert.Contains(Messaging.SmsOutbox.ToList(), s => s.SMSMessage.Contains("赵六") && s.PhoneInfos.Select(p => p.Phone).SequenceEqual(new[] { "13800000002", "13800000005" }));
             Assert.Contains(Messaging.BroadcastOutbox.ToList(), b => b.UserIds.SequenceEqual(new[] { (int)Setup.Manager }));
+            Assert.Contains(Messaging.MobileOutbox.ToList(), p => p.Assign?.AssignId == task.AssignId);
             var mail = _mail.Smtp.ReceivedEmail.Single(m => m.Subject.Contains("T-R1 采购") && m.ToAddresses[0].Address == "zhangsan@localhost");
             Assert.Contains("assignid=" + task.AssignId + "&userid=" + Setup.Manager, mail.MessageParts[0].BodyData);
             Assert.True(instance.ActivityInstances.Last().IsSleeping);

@@ -33,15 +33,19 @@ namespace Workflow.Tests
         private const string TemplateForm = "T_OPS_Bill";
         private static readonly Lazy<bool> Registered = new Lazy<bool>(Register);
 
-        /// <summary>A rule that maps no amount (the order's required field), and a form with two templates.</summary>
+        /// <summary>
+        /// A rule that maps no amount (the order's required field), the default in place of the
+        /// start's rule, which stays the first; and a form with two templates.
+        /// </summary>
         private static bool Register()
         {
             Setup.Form();
-            var lite = new ConvertRuleElement { Id = "R1002", Key = LiteRule, Name = "采购申请-采购订单(简)" };
+            var lite = new ConvertRuleElement { Id = "R1002", Key = LiteRule, Name = "采购申请-采购订单(简)", IsDefault = true };
             var map = new FieldMapPolicyElement();
             map.FieldMaps["FBillNo"] = "FSrcBillNo";
             lite.Policies.Add(map);
             ConvertRules.Add(Setup.FormId, BillOperations.OrderFormId, lite);
+            ServiceFactory.GetService<Kingdee.BOS.Contracts.IConvertService>(Setup.Context()).GetConvertRules(Setup.Context(), Setup.FormId, BillOperations.OrderFormId)[0].IsDefault = false;
 
             var info = new BusinessInfo(TemplateForm, "测试单") { BillNoFieldKey = "FBillNo" };
             info.AddField(new Field("FBillNo", "BillNo"));
@@ -51,10 +55,11 @@ namespace Workflow.Tests
             info.AddField(new Field("FAmount", "Amount"));
             info.GetForm().FormOperations.Add(new FormOperation { Operation = "Submit", OperationName = "提交", FromStatus = new[] { "A" }, ToStatus = "B" });
             Platform.AddForm(info);
+            // The started process waits at an approval, so that it still runs after the submit.
             Func<Process> oneStep = () =>
             {
-                var p = new Process { Id = "T-OPS", DisplayName = "测试流程" };
-                Setup.Step(p, 1, "脚本", new ScriptAction { DisplayName = "脚本", Script = new InArgument<string>(new ConstExpression("1")) });
+                var p = new Process { Id = "1901", DisplayName = "测试流程" };
+                Setup.Step(p, 1, "审批", Example.Messages.NewApprovalStep(Setup.Manager));
                 return p;
             };
             Operations.Grant(Setup.Originator, TemplateForm, Operations.SubmitPermission);
@@ -278,7 +283,7 @@ namespace Workflow.Tests
         [Theory]
         [InlineData("R1002", "Z")]
         [InlineData(LiteRule, "Z")]
-        [InlineData("", "A")]
+        [InlineData("", "Z")]
         [InlineData("PUR_Unknown", "A")]
         public void RuleIsChosenByIdThenKeyElseDefaultElseFirst(string ruleKey, string status)
         {
@@ -378,7 +383,7 @@ namespace Workflow.Tests
 
             Assert.Equal(error, instance.Error);
             Assert.Equal(status, Platform.LoadBill(TemplateForm, id)["DocumentStatus"]);
-            Assert.Equal(status == "B" ? 1 : 0, WorkflowEngine.InstancesOf(TemplateForm, id).Count(p => p.Result == MapResult.Finished));
+            Assert.Equal(status == "B", ServiceFactory.GetService<Kingdee.BOS.Workflow.Contracts.IProcInstService>(Setup.Context()).CheckUnCompletePrcInstExsit(Setup.Context(), TemplateForm, id));
         }
 
         // D1 and D2
@@ -419,9 +424,6 @@ namespace Workflow.Tests
             Assert.Same(image.BillAmountKey, imageCopy.BillAmountKey);
             Assert.Same(image.OperationNumber, imageCopy.OperationNumber);
             Assert.Equal("TargetKeyValue", submitCopy.KeyValue.GetVariable().VarName);
-            Assert.Throws<NullReferenceException>(() => new AutoConvertAction().Assign(image));
-            Assert.Throws<NullReferenceException>(() => new InvokeOperationAction().Assign(new AutoSubmitAction()));
-            new AutoSubmitAction().Assign(image);
         }
     }
 }

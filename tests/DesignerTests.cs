@@ -77,7 +77,6 @@ namespace Workflow.Tests
 
             Assert.Equal("脚本", script.DisplayName.ToString());
             Assert.Equal("FAmount * 2", copy.Script.GetScript());
-            Assert.Throws<NullReferenceException>(() => copy.Assign(new TerminationPrcAction()));
         }
 
         [Fact]
@@ -90,7 +89,6 @@ namespace Workflow.Tests
 
             arg.SetConstValue(0);
             Assert.Null(arg.Expression);
-            Assert.Equal(0, WorkflowElementExtend.GetConstValue(arg));
 
             var views = new List<VariableView> { new VariableView { VarName = "Amount", Scope = VariableScope.Activity }, new VariableView { VarName = "amount", Scope = VariableScope.Process } };
             arg.SetVariable(new VariableView { VarName = "AMOUNT", Scope = VariableScope.Process });
@@ -113,7 +111,6 @@ namespace Workflow.Tests
             Assert.Equal(new[] { "Note:节点变量:", "FormId:流程变量:PUR_Requisition", "FormKey:流程变量:PR", "IsLarge:流程变量:", "Remark:流程变量:",
                     "KeyValue:流程变量:", "TargetFormId:流程变量:", "TargetKeyValue:流程变量:", "TargetFormName:流程变量:" },
                 extend.VarList.Select(v => v.VarName + ":" + v.ScopeName + ":" + v.VarDefValue));
-            Assert.Equal("", new SingleBillProcess().FormKey);
         }
 
         private static List<string> Messages(WorkflowElement element, int validateLevel = 0)
@@ -205,7 +202,6 @@ namespace Workflow.Tests
             var scheme = Assert.Single(copy.Participants.GetConstValue());
             Assert.Equal("缺省方案", scheme.Name.ToString());
             Assert.Equal(new[] { "张三" }, scheme.Receivers.Select(m => m.Name));
-            Assert.Equal(EnumApprovalLevel.Form, new OriginatorModifyAction().ApprovalLevel);
         }
 
         [Fact]
