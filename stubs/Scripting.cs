@@ -97,13 +97,13 @@ namespace Kingdee.BOS.Workflow.Scripts
             }
             foreach (var pair in before) scope.SetVariable(pair.Key, pair.Value);
 
-            // A dotted path from a bill field (a base-data property, such as FApplicantId.FLeaderId) is asked of the expression context.
+            // A dotted path from a base-data field of the bill (a property, such as FApplicantId.FLeaderId) is asked of the expression context.
             if (names != null && ctx != null)
             {
                 script = DottedPath.Replace(script, m =>
                 {
                     object value;
-                    if (!BillFields(ctx).Any(f => f.Key == m.Groups[1].Value) || !names.TryGetField(m.Value, out value)) return m.Value;
+                    if (!(ctx.BusinessInfo?.GetField(m.Groups[1].Value) is Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField) || !names.TryGetField(m.Value, out value)) return m.Value;
                     string name = m.Value.Replace('.', '_');
                     scope.SetVariable(name, value);
                     return name;
