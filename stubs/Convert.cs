@@ -150,13 +150,13 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
         public bool NoMapAllowPush { get; set; }
 
         /// <summary>
-        /// The maps of the source type. isAllowPush tells that no source type was given (so no map
-        /// can be used); cannotSelectedTypes are the target types mapped only from other source types.
+        /// The maps of the source type. isAllowPush tells that a source type was given (without one no
+        /// map can be used); cannotSelectedTypes are the target types mapped only from other source types.
         /// </summary>
         public List<BillTypeMapElement> GetCanPushBillTypeMap(string srcBillTypeId, out bool isNoMapAllowPush, out bool isAllowPush, out List<string> cannotSelectedTypes)
         {
             isNoMapAllowPush = NoMapAllowPush;
-            isAllowPush = string.IsNullOrWhiteSpace(srcBillTypeId);
+            isAllowPush = !string.IsNullOrWhiteSpace(srcBillTypeId);
             var mine = BillTypeMaps.Where(m => m.SourceBillTypeId == srcBillTypeId).ToList();
             var targets = mine.Select(m => m.TargetBillTypeId).ToList();
             cannotSelectedTypes = BillTypeMaps.Where(m => m.SourceBillTypeId != srcBillTypeId && !targets.Contains(m.TargetBillTypeId))

@@ -7,6 +7,7 @@ using Kingdee.BOS.Workflow.ActionEvents;
 using Kingdee.BOS.Workflow.Assignment;
 using Kingdee.BOS.Workflow.Elements;
 using Kingdee.BOS.Workflow.Engine;
+using Kingdee.BOS.Workflow.Enums;
 using Kingdee.BOS.Workflow.Extends.Common;
 using Kingdee.BOS.Workflow.Extends.Elements;
 using Kingdee.BOS.Workflow.Models;
@@ -74,6 +75,23 @@ namespace Workflow.Tests
 
             Assert.Equal(new long[] { Setup.Manager, Setup.Buyer }, task.Receivers.Select(r => r.ReceiverId));
             Assert.All(task.Receivers, r => Assert.Equal(0, r.ConsignerId));
+        }
+
+        [Fact]
+        public void DelegateWhoIsNoLongerAUserStillGetsTheTask()
+        {
+            Platform.AddUser(Messages.Departed, "孙七", "sunqi@localhost", "13800000009").Forbidden = true;
+            var process = Scenario.NewProcess("委托给离职人员");
+            process.Id = "2901";
+            Host.Approvals.Delegations.Add(new Delegation { ConsignerId = Setup.Finance, ConsigneeId = Messages.Departed, TemplateId = 2901 });
+            Scenario.Step(process, 2, "审核", Scenario.Approval<ApprovalAction>("审核", Scenario.Scheme("李四", null, new UserMember { Id = Setup.Finance.ToString() })));
+
+            var instance = Run(process, "T-R1-D");
+
+            var task = Host.Approvals.Assigns.Last(a => a.ProcessInstanceId == instance.MapInstanceId);
+            Assert.Equal(new[] { Messages.Departed }, task.Receivers.Select(r => r.ReceiverId));
+            Assert.Equal("孙七", task.ReceiverNames);
+            Assert.True(instance.ActivityInstances.Last().IsSleeping);
         }
 
         [Fact]
@@ -153,6 +171,59 @@ namespace Workflow.Tests
             Assert.Equal(Setup.Deputy, item.ReceiverId);
             Assert.Equal("同意（自动审批）", item.Disposition);
             Assert.Equal("approved", instance.VariableInstances["Remark"].Value);
+        }
+
+        [Fact]
+        public void CountersignMetByTheFirstEarlierApproverIsApprovedAutomaticallyOnce()
+        {
+            var process = Scenario.NewProcess("会签自动审批");
+            process.MultiPeopleAutoExecute = true;
+            var first = Scenario.Approval<ApprovalAction>("一审", Scenario.Scheme("经理", null, new UserMember { Id = Setup.Manager.ToString() }, new UserMember { Id = Setup.Deputy.ToString() }));
+            Scenario.Countersign(first);
+            var second = Scenario.Approval<ApprovalAction>("二审", Scenario.Scheme("经理", null, new UserMember { Id = Setup.Manager.ToString() }, new UserMember { Id = Setup.Deputy.ToString() }));
+            second.VoteRule = new InArgument<IEnumerable<VoteRule>>(new ConstExpression(new[]
+            {
+                new VoteRule { IsCountersign = true, PassType = VoteType.Num, DeterminePass = 1, DesideType = VoteType.Num, DetermineDeside = 1, DesideResult = "Consent" },
+            }));
+            process.Connect(Scenario.Step(process, 2, "一审", first), Scenario.Step(process, 3, "二审", second));
+            var instance = Run(process, "T-R3-C");
+            var task = Host.Approvals.Assigns.Last(a => a.ProcessInstanceId == instance.MapInstanceId);
+
+            Host.Approvals.Approve(Setup.Context(), task.AssignId, Setup.Manager, "Consent", "同意");
+            Host.Approvals.Approve(Setup.Context(), task.AssignId, Setup.Deputy, "Consent", "同意");
+            MainWorker.WaitAll();
+
+            var secondTask = Host.Approvals.Assigns.Last(a => a.ProcessInstanceId == instance.MapInstanceId);
+            var item = Assert.Single(Host.Approvals.ItemsOf(Host.Approvals.PolicyOf(secondTask.AssignId).ApprovalAssignId), i => i.Status == ApprovalItemStatus.APPROVED);
+            Assert.True(item.Automatic);
+            Assert.Equal(MapResult.Finished, instance.Result);
+        }
+
+        [Fact]
+        public void ApproverOfAStepFurtherBackIsApprovedAutomaticallyWithMultiPeopleHandling()
+        {
+            var process = Scenario.NewProcess("跳级自动审批");
+            process.AutoExecute = false;
+            process.AutoExecuteNonneighbour = true;
+            process.MultiPeopleAutoExecute = true;
+            var steps = new[] { Setup.Finance, Setup.Manager, Setup.Finance }.Select((user, i) =>
+                Scenario.Step(process, i + 2, "审核" + i, Scenario.Approval<ApprovalAction>("审核" + i, Scenario.Scheme("审核人", null, new UserMember { Id = user.ToString() })))).ToList();
+            process.Connect(steps[0], steps[1]);
+            process.Connect(steps[1], steps[2]);
+            var instance = Run(process, "T-R3-N");
+
+            foreach (var user in new[] { Setup.Finance, Setup.Manager })
+            {
+                var task = Host.Approvals.Assigns.Last(a => a.ProcessInstanceId == instance.MapInstanceId);
+                Host.Approvals.Approve(Setup.Context(), task.AssignId, user, "Consent", "同意");
+                MainWorker.WaitAll();
+            }
+
+            var last = Host.Approvals.Assigns.Last(a => a.ProcessInstanceId == instance.MapInstanceId);
+            var item = Assert.Single(Host.Approvals.ItemsOf(Host.Approvals.PolicyOf(last.AssignId).ApprovalAssignId));
+            Assert.True(item.Automatic);
+            Assert.Equal(Setup.Finance, item.ReceiverId);
+            Assert.Equal(MapResult.Finished, instance.Result);
         }
 
         [Fact]

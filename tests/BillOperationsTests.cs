@@ -116,6 +116,14 @@ namespace Workflow.Tests
             Assert.Equal(MapResult.Finished, instance.Result);
             Assert.Equal("C", Setup.Load(id)["DocumentStatus"]);
             Assert.Contains(Logs(instance), l => l.Contains("审核成功") && l.Contains("单据编号：T-R11-1，执行操作前单据状态：已提交，执行操作后单据状态：已审核。"));
+
+            // A user whose language has no status caption reads the status values.
+            var english = Setup.Context();
+            english.UserLocaleId = 1033;
+            string other = Setup.Bill("T-R11-1E", 10m);
+            var instanceInEnglish = WorkflowEngine.Start(english, Process(BillOperations.AuditStep(false)), Setup.FormId, other, 0);
+            MainWorker.WaitAll();
+            Assert.Contains(Logs(instanceInEnglish), l => l.Contains("单据编号：T-R11-1E，执行操作前单据状态：B，执行操作后单据状态：C。"));
         }
 
         [Fact]
@@ -284,7 +292,6 @@ namespace Workflow.Tests
         [InlineData("R1002", "Z")]
         [InlineData(LiteRule, "Z")]
         [InlineData("", "Z")]
-        [InlineData("PUR_Unknown", "A")]
         public void RuleIsChosenByIdThenKeyElseDefaultElseFirst(string ruleKey, string status)
         {
             var instance = Run(Process(BillOperations.PushStep(ruleKey)), Setup.Bill("T-R13-2" + ruleKey, 5m));
@@ -315,8 +322,10 @@ namespace Workflow.Tests
 
             var first = Run(Process(noRule), Setup.Bill("T-R13-4", 5m));
             var second = Run(Process(foreign), Setup.Bill("T-R13-5", 5m));
+            var unknown = Run(Process(BillOperations.PushStep("PUR_Unknown")), Setup.Bill("T-R13-6", 5m));
 
             Assert.Equal("自动下推失败！\n\r自动下推服务，未找到可用的转换规则，无法下推！", first.Error);
+            Assert.Equal(first.Error, unknown.Error);
             Assert.Equal("自动下推失败！\n\r自动下推服务配置的源单与本单不一致，不允许自动下推！", second.Error);
         }
 

@@ -98,13 +98,13 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 {
                     var smsMsg = (Message)message.Clone();
                     smsMsg.Module = WorkflowModule.Workflow.ToString();
+                    // {WF.ApprovalUrl} and, by the regex below, the per-language placeholders are
+                    // stripped in all cases, because SMS text carries no links; the timeout prefix
+                    // is added only when the parameter enables it.
+                    smsMsg.ContentClob = smsMsg.ContentClob.Replace("{WF.ApprovalUrl}", "");
                     if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(noticePreFix))
                     {
-                        // The timeout prefix is added only when the parameter enables it, and
-                        // {WF.ApprovalUrl} is stripped only in that case; the regex below strips
-                        // the per-language placeholders in all cases, because SMS text carries no
-                        // links.
-                        smsMsg.ContentClob = noticePreFix + smsMsg.ContentClob.Replace("{WF.ApprovalUrl}", "");
+                        smsMsg.ContentClob = noticePreFix + smsMsg.ContentClob;
                     }
                     smsMsg.ContentClob = Regex.Replace(smsMsg.ContentClob, @"{WF.MulLangApprovalUrl\(\d+\)}", "");
                     smsMsg.Content = StringUtils.SubStr(smsMsg.ContentClob, ctx.BOSContext, 2000, "...");

@@ -57,13 +57,12 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // the null entries are skipped when building the names list below.
             IEnumerable<UserMember> receiveUsers = receiveUserIds.Select(c => tempUsers.FirstOrDefault(u => u.Id == c));
             IEnumerable<string> receiveUsersName = receiveUsers.Where(i => i != null).Select(i => i.Name);
-            // This calls Name on every element, including any null entries, with no null check.
-            // When any matched receiver has an empty name, all names are fetched from the user
-            // repository by id, and its trailing comma is trimmed.
-            if (receiveUsers.Any(r => string.IsNullOrEmpty(r.Name)))
+            // When a receiver has no user entry or an empty name, all names are fetched from the
+            // user repository by receiver id, and its trailing comma is trimmed.
+            if (receiveUsers.Any(r => string.IsNullOrEmpty(r?.Name)))
             {
                 var userRepo = RepositoryFactory.GetService<IUserRepository>(ctx.BOSContext);
-                assign.ReceiverNames = userRepo.GetUserNames(ctx.BOSContext, receiveUsers.Select(r => long.Parse(r.Id)).ToList()).TrimEnd(',');
+                assign.ReceiverNames = userRepo.GetUserNames(ctx.BOSContext, receiveUserIds.Select(r => long.Parse(r)).ToList()).TrimEnd(',');
             }
             else
             {

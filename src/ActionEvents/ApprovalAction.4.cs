@@ -366,7 +366,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             }
             else
             {
-                intersectPreResultReceivers = assign.Receivers.Select(receivers => receivers.ReceiverId).ToList();
+                intersectPreResultReceivers = assign.Receivers?.Select(receivers => receivers.ReceiverId).ToList() ?? new List<long>();
             }
 
             IAssignmentService assignmentService = Kingdee.BOS.Workflow.Contracts.ServiceFactory.GetService<IAssignmentService>(ctx.BOSContext);
@@ -713,9 +713,9 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         }
                     });
 
-                    // Only entries equal to LastRejectActInstId are kept, and the Skip below then
-                    // drops everything up to and including the first of them.
-                    backActInstIds = needRemoveActIdList.Select(r => r.actInstId).ToList();
+                    // Every back step is kept, and the Skip below then drops everything up to and
+                    // including the last rejection, so only the steps after it remain.
+                    backActInstIds = backActivityInstIdlist.Select(r => r.actInstId).ToList();
 
                     if (backActInstIds.Contains(LastRejectActInstId))
                     {

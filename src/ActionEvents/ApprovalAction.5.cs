@@ -316,11 +316,11 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         {
                             repository.SaveApprovalItem(ctx.BOSContext, mulitPeopleApprovalItem);
                         }
-                        // The loop does not stop after finishing, so later receivers are still
-                        // evaluated. Only the last iteration's expression decides whether the
-                        // instance sleeps.
+                        // Once the countersign condition is met the assign is finished and the loop
+                        // stops, so later receivers get no item.
                         repository.Finish(ctx.BOSContext, assign.AssignId);
                         repository.FinishApprovalAssign(ctx.BOSContext, policy.ApprovalAssignId, assignResult.Id, assignResult.Name, mulitPeopleApprovalItem.Disposition);
+                        break;
                     }
                     else
                     {

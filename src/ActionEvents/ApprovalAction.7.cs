@@ -90,6 +90,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 if (num == 0)
                 {
                     stream.Append(this, ResManager.LoadKDString("参与人", "002534030016738", SubSystemType.WF, new object[0]), string.Format(ResManager.LoadKDString("审批动作的“参与人”，方案“{0}”没有设置参与人纬度!", "002534030016789", SubSystemType.WF, new object[0]), actionParticipant.Name));
+                    return;
                 }
             }
         }

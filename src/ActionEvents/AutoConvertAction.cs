@@ -575,13 +575,6 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
                 {
                     rule = rules.FirstOrDefault(t => t.Key.Equals(ruleKey, StringComparison.OrdinalIgnoreCase));
                 }
-
-                // An unmatched key still falls back to the first rule instead of failing; only an
-                // empty rule list reaches the error below.
-                if (rule == null && rules.Count > 0)
-                {
-                    rule = rules[0];
-                }
             }
 
             // 转换关系必须明确，否则无法下推
@@ -739,7 +732,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             canPushBillTypeMap = billTypeMapPolicy.GetCanPushBillTypeMap(srcBillTypeId, out isNoMapAllowPush, out isAllowPush, out cannotSelectedTypes);
 
             //srcBillTypeId为空，无法获得可使用的单据类型
-            if (isAllowPush)
+            if (!isAllowPush)
             {
                 return resultBillTypeId;
             }

@@ -349,7 +349,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 var m = GetSendMailJson(emailInfo);
 
                 //原始日志 + 恢复用参数 + 预留10个字符
-                var k = StringUtils.SubStr(ex.StackTrace, 0, 2000 - errorMessage.Length - logSrc.Length - -r.Length - 10, "");
+                var k = StringUtils.SubStr(ex.StackTrace, 0, 2000 - errorMessage.Length - logSrc.Length - r.Length - 10, "");
                 resultsrc.AppendFormat(r, k).AppendLine();
                 resultsrc.AppendLine(m);
                 ParamterHelper.WriteEmailLog(ctx, msg, LogType.Error, resultsrc.ToString(), logSrc);

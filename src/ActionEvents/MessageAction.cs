@@ -1197,20 +1197,24 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     var fileTypes = ObjectUtils.IsNullOrEmptyOrWhiteSpace(printFileType) ? new[] { "pdf" }
                         : printFileType.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     var lstResult = new List<Tuple<string, string>>();
-                    // The view session is registered only around printing. An exception before
-                    // RemoveViewSession leaves it registered, although `using` still disposes the
-                    // view.
+                    // The view session is registered only around printing, and removed even when
+                    // printing throws.
                     importSession.AddViewSession();
-                    foreach (var type in fileTypes)
+                    try
                     {
-                        var exportFileType = this.GetExportFileType(type);
-                        //是否是用excel模板生成附件
-                        var result = this.GetAttach(viewSession, templateId, pkValue, exportFileType, templateType == "2");
+                        foreach (var type in fileTypes)
+                        {
+                            var exportFileType = this.GetExportFileType(type);
+                            //是否是用excel模板生成附件
+                            var result = this.GetAttach(viewSession, templateId, pkValue, exportFileType, templateType == "2");
 
-                        lstResult.Add(result);
+                            lstResult.Add(result);
+                        }
                     }
-
-                    importSession.RemoveViewSession();
+                    finally
+                    {
+                        importSession.RemoveViewSession();
+                    }
                     var attachMsg = this.GetAttachmentNameMsg(lstResult);
                     this.WriteAttachmentWFLog(ctx, attachMsg, true);
                     return new Tuple<string, string>(string.Join(";", lstResult.Select(m => m.Item1)),

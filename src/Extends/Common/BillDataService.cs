@@ -113,7 +113,7 @@ namespace Kingdee.BOS.Workflow.Extends.Common
                     return result;
                 BillStatusField billStatusField = businessInfo.GetBillStatusField();
                 if (billStatusField == null)
-                    return null;
+                    return result;
                 // The key field and the status field are the only columns loaded. Other fields are
                 // not present on the returned objects.
                 List<string> keys = new List<string> { pkFieldName, billStatusField.Key };
@@ -328,8 +328,11 @@ namespace Kingdee.BOS.Workflow.Extends.Common
                 if (statusItem != null && !TypeHelper.IsEmpty(statusItem.StatusName))
                 {
                     // The caption is chosen by the current user's LCID, so the same document shows
-                    // different text for users with different languages.
-                    statusItem.StatusName.TryGetValue(ctx.UserLocale.LCID, out statusDisplay);
+                    // different text for users with different languages; without one the raw
+                    // value stays.
+                    string caption;
+                    if (statusItem.StatusName.TryGetValue(ctx.UserLocale.LCID, out caption))
+                        statusDisplay = caption;
                 }
             }
             return statusDisplay;

@@ -178,6 +178,7 @@ namespace Kingdee.BOS.Workflow.Extends.Common
             IMetaDataService service = ServiceFactory.GetService<IMetaDataService>(_memberContext);
             // The metadata of the looked-up form is loaded to resolve keys[1].
             BusinessInfo info = ((FormMetadata)service.Load(_memberContext, field.LookUpObject.FormId, true)).BusinessInfo;
+            ServiceFactory.CloseService(service);
             BaseDataField field2 = info.GetField(keys[1]) as BaseDataField;
             if (field2 == null)
             {
@@ -195,7 +196,7 @@ namespace Kingdee.BOS.Workflow.Extends.Common
                 Object pkValue = mainEntryDyObj["Id"];
                 IViewService service2 = ServiceFactory.GetService<IViewService>(_memberContext);
                 DynamicObject data2 = service2.LoadSingle(_memberContext, pkValue, info.GetDynamicObjectType());
-                
+                ServiceFactory.CloseService(service2);
                 if (data2 == null)
                 {
                     // A reference pointing to a record that no longer exists raises an error

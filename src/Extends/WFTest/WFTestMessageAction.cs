@@ -469,10 +469,11 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
             }
             IEnumerable<ActionParticipant> participants = Participants.GetConstValue<IEnumerable<ActionParticipant>>();
             var members = new List<IMember>();
-            // A participant whose Receivers is null would make AddRange throw here.
+            // A participant whose Receivers is null adds no member.
             foreach (var i in participants)
             {
-                members.AddRange(i.Receivers);
+                if (i.Receivers != null)
+                    members.AddRange(i.Receivers);
             }
             return members;
         }
