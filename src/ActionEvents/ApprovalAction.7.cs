@@ -438,7 +438,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             List<IMember> list = new List<IMember>();
             foreach (ActionParticipant actionParticipant in constValue)
             {
-                list.AddRange(actionParticipant.Receivers);
+                if (actionParticipant.Receivers != null)
+                    list.AddRange(actionParticipant.Receivers);
             }
             return list;
         }

@@ -826,7 +826,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             List<IMember> memberList = new List<IMember>();
             foreach (var participant in participants)
             {
-                memberList.AddRange(participant.Receivers);
+                if (participant.Receivers != null)
+                    memberList.AddRange(participant.Receivers);
             }
             return memberList;
         }
