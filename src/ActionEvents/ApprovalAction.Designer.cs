@@ -86,8 +86,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 }
                 // A non-group scheme must hold at least one member that is not a
                 // CombinationMember. A list made only of combinations counts as empty here.
-                int num = actionParticipant.Receivers.Count((IMember t) => !(t is CombinationMember));
-                if (num == 0)
+                int plainMemberCount = actionParticipant.Receivers.Count((IMember t) => !(t is CombinationMember));
+                if (plainMemberCount == 0)
                 {
                     stream.Append(this, ResManager.LoadKDString("参与人", "002534030016738", SubSystemType.WF, new object[0]), string.Format(ResManager.LoadKDString("审批动作的“参与人”，方案“{0}”没有设置参与人纬度!", "002534030016789", SubSystemType.WF, new object[0]), actionParticipant.Name));
                     return;
@@ -104,25 +104,25 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         /// </summary>
         private static bool CheckBracket(CombinationMember member)
         {
-            CombinationMemberRow[] array = (from t in member.MemberRow
-                                            where t.LeftBracket == "("
-                                            select t).ToArray<CombinationMemberRow>();
-            CombinationMemberRow[] array2 = (from t in member.MemberRow
-                                             where t.RightBracket == ")"
-                                             select t).ToArray<CombinationMemberRow>();
-            if (array.Length != array2.Length)
+            CombinationMemberRow[] openingRows = (from t in member.MemberRow
+                                                  where t.LeftBracket == "("
+                                                  select t).ToArray<CombinationMemberRow>();
+            CombinationMemberRow[] closingRows = (from t in member.MemberRow
+                                                  where t.RightBracket == ")"
+                                                  select t).ToArray<CombinationMemberRow>();
+            if (openingRows.Length != closingRows.Length)
             {
                 return false;
             }
-            // array and array2 keep the row order of MemberRow, so the i-th element of each is the
-            // i-th bracket of that kind.
-            for (int i = 0; i < array.Length; i++)
+            // Both arrays keep the row order of MemberRow, so the i-th element of each is the i-th
+            // bracket of that kind.
+            for (int i = 0; i < openingRows.Length; i++)
             {
-                int num = member.MemberRow.IndexOf(array[i]);
-                int num2 = member.MemberRow.IndexOf(array2[i]);
+                int openingIndex = member.MemberRow.IndexOf(openingRows[i]);
+                int closingIndex = member.MemberRow.IndexOf(closingRows[i]);
                 // A closing bracket that comes before its paired opening bracket makes the
                 // combination invalid, even when the counts match.
-                if (num > num2)
+                if (openingIndex > closingIndex)
                 {
                     return false;
                 }

@@ -235,15 +235,13 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             IProcInstService service = ServiceFactory.GetService<IProcInstService>(ctxBos);
             // A document that already has an uncompleted process instance must not be submitted
             // again, or it would run two live processes.
-            bool flag = service.CheckUnCompletePrcInstExsit(ctxBos, formId, objectId);
-            string text;
-            if (flag)
+            if (service.CheckUnCompletePrcInstExsit(ctxBos, formId, objectId))
             {
-                text = ResManager.LoadKDString("该单据已经启用了流程，不允许重复提交！", "002534030016939", SubSystemType.WF);
-                this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text);
-                throw new WorkflowException(text);
+                string message = ResManager.LoadKDString("该单据已经启用了流程，不允许重复提交！", "002534030016939", SubSystemType.WF);
+                this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, message);
+                throw new WorkflowException(message);
             }
-            IWorkflowTemplateService service2 = ServiceFactory.GetService<IWorkflowTemplateService>(ctxBos);
+            IWorkflowTemplateService templateService = ServiceFactory.GetService<IWorkflowTemplateService>(ctxBos);
             OperateOption option = OperateOption.Create();
             // A missing CheckPermission is replaced with a null constant so GetValue below cannot
             // dereference null. This also changes the step's own state for later runs.
@@ -256,34 +254,34 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             }
             // Passes the permission flag to template lookup so matching can honour submit rights.
             option.SetVariableValue("AutoSubmitValidatePermission", CheckPermission.GetValue(ctx));
-            List<FindPrcResult> list = service2.GetPrcListByFormID(formId, new string[]
+            List<FindPrcResult> findPrcResults = templateService.GetPrcListByFormID(formId, new string[]
             {
                 objectId
             }, ctxBos, option);
-            if (ListUtils.IsEmpty(list))
+            if (ListUtils.IsEmpty(findPrcResults))
             {
                 throw new WorkflowException(ResManager.LoadKDString("找不到流程模板！", "002529000010618", SubSystemType.SMC));
             }
             // Only the first lookup result is used, since a single document id was passed.
-            FindPrcResult findPrcResult = list[0];
-            string text2 = string.Empty;
+            FindPrcResult findPrcResult = findPrcResults[0];
+            string statusMessage = string.Empty;
             if (findPrcResult.Result == Models.EnumStatus.TemplateResultType.NoProcess)
             {
-                string text3 = ResManager.LoadKDString("没有符合条件的流程。", "002012030003565", SubSystemType.SMC);
-                text3 = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text3);
-                throw new WorkflowException(text3);
+                string message = ResManager.LoadKDString("没有符合条件的流程。", "002012030003565", SubSystemType.SMC);
+                message = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, message);
+                throw new WorkflowException(message);
             }
             if (findPrcResult.Result == Models.EnumStatus.TemplateResultType.NoSubmitPermissions)
             {
-                string text4 = ResManager.LoadKDString("没有流程发起权限或者提交权限", "002529000009059", SubSystemType.SMC);
-                text4 = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text4);
-                throw new WorkflowException(text4);
+                string message = ResManager.LoadKDString("没有流程发起权限或者提交权限", "002529000009059", SubSystemType.SMC);
+                message = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, message);
+                throw new WorkflowException(message);
             }
             if (findPrcResult.Result == Models.EnumStatus.TemplateResultType.NoVersions)
             {
-                string text5 = ResManager.LoadKDString("找不到符合条件的流程版本", "002529000009061", SubSystemType.SMC);
-                text5 = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text5);
-                throw new WorkflowException(text5);
+                string message = ResManager.LoadKDString("找不到符合条件的流程版本", "002529000009061", SubSystemType.SMC);
+                message = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, message);
+                throw new WorkflowException(message);
             }
             // ExistsMultiInstance is started through the workflow service's ListSubmit. With more
             // than one candidate process the step cannot choose, so it stops and asks for a manual
@@ -292,27 +290,27 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             {
                 if (findPrcResult.ProcessIdList.Count > 1)
                 {
-                    string text6 = ResManager.LoadKDString("匹配到多个流程，无法自动启动流程，请手动提交单据并选择需要启动的流程！", "002534030016942", SubSystemType.WF);
-                    string msg = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text6);
+                    string message = ResManager.LoadKDString("匹配到多个流程，无法自动启动流程，请手动提交单据并选择需要启动的流程！", "002534030016942", SubSystemType.WF);
+                    string msg = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, message);
                     throw new WorkflowException(msg);
                 }
-                IBOSWorkflowService service3 = ServiceFactory.GetService<IBOSWorkflowService>(ctxBos);
-                IOperationResult operationResult = service3.ListSubmit(ctxBos, bizInfo, postId, new object[]
+                IBOSWorkflowService workflowService = ServiceFactory.GetService<IBOSWorkflowService>(ctxBos);
+                IOperationResult operationResult = workflowService.ListSubmit(ctxBos, bizInfo, postId, new object[]
                 {
                     objectId
-                }, list, null);
+                }, findPrcResults, null);
                 // The bill number and status are read after the operation so the log shows the
                 // state the document actually reached, on success and failure alike.
-                text2 = this.GetOperationStatusMessage(ctxBos, bizInfo, objectId);
+                statusMessage = this.GetOperationStatusMessage(ctxBos, bizInfo, objectId);
                 if (operationResult == null || !operationResult.IsSuccess)
                 {
                     string operationResultLogInfo = ResManager.LoadKDString("工作流提交失败：", "002529000010354", SubSystemType.SMC) + base.GetOperationResultLogInfo(operationResult, ";", true, true, true);
-                    text2 = string.Format("{0}。{1}", operationResultLogInfo, text2);
-                    string msg2 = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text2);
-                    throw new WorkflowException(msg2);
+                    statusMessage = string.Format("{0}。{1}", operationResultLogInfo, statusMessage);
+                    string msg = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, statusMessage);
+                    throw new WorkflowException(msg);
                 }
-                text2 = ResManager.LoadKDString("工作流提交成功。", "002529000028648", SubSystemType.SMC) + text2;
-                this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Info, text2);
+                statusMessage = ResManager.LoadKDString("工作流提交成功。", "002529000028648", SubSystemType.SMC) + statusMessage;
+                this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Info, statusMessage);
                 return;
             }
             else
@@ -328,30 +326,30 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
                 // to true.
                 if (CheckPermission != null && CheckPermission.GetValue(ctx) && !this.ValidateTemplatePermission(ctx, ctxBos, formId, objectId))
                 {
-                    string text7 = string.Format(ResManager.LoadKDString("您没有“{0}[{1}]”的提交权限！", "002529030037557", SubSystemType.WF), form.Name, form.Id);
-                    string msg3 = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text7);
-                    throw new WorkflowException(msg3);
+                    string message = string.Format(ResManager.LoadKDString("您没有“{0}[{1}]”的提交权限！", "002529030037557", SubSystemType.WF), form.Name, form.Id);
+                    string msg = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, message);
+                    throw new WorkflowException(msg);
                 }
-                ISubmitService service4 = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISubmitService>(ctxBos);
-                IOperationResult operationResult2 = service4.Submit(ctxBos, bizInfo, new object[]
+                ISubmitService submitService = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISubmitService>(ctxBos);
+                IOperationResult submitResult = submitService.Submit(ctxBos, bizInfo, new object[]
                 {
                     objectId
                 }, "", null);
-                text2 = this.GetOperationStatusMessage(ctxBos, bizInfo, objectId);
-                if (operationResult2 == null || !operationResult2.IsSuccess)
+                statusMessage = this.GetOperationStatusMessage(ctxBos, bizInfo, objectId);
+                if (submitResult == null || !submitResult.IsSuccess)
                 {
-                    string operationResultLogInfo2 = base.GetOperationResultLogInfo(operationResult2, ";", true, true, true);
-                    text2 = string.Format("{0}。{1}", operationResultLogInfo2, text2);
-                    string msg4 = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, text2);
-                    throw new WorkflowException(msg4);
+                    string submitResultLogInfo = base.GetOperationResultLogInfo(submitResult, ";", true, true, true);
+                    statusMessage = string.Format("{0}。{1}", submitResultLogInfo, statusMessage);
+                    string msg = this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Error, statusMessage);
+                    throw new WorkflowException(msg);
                 }
-                this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Info, text2);
+                this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Info, statusMessage);
                 // Audit runs only after a successful submit and only if the caller has the audit
                 // function permission. Without that permission the message is kept in _lstMessage,
                 // so it shows up in the execution record as well as the log.
                 if (submitAndAudit)
                 {
-                    IPermissionService service5 = ServiceHelper.GetService<IPermissionService>();
+                    IPermissionService permissionService = ServiceHelper.GetService<IPermissionService>();
                     BusinessObject business = new BusinessObject
                     {
                         Id = form.Id,
@@ -359,14 +357,14 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
                         SubSystemId = form.SubsysId,
                         PermissionControl = form.SupportPermissionControl
                     };
-                    PermissionAuthResult permissionAuthResult = service5.FuncPermissionAuth(ctxBos, business, "47afe3d45bc84016b416a1206e121d45");
+                    PermissionAuthResult permissionAuthResult = permissionService.FuncPermissionAuth(ctxBos, business, "47afe3d45bc84016b416a1206e121d45");
                     if (permissionAuthResult != null && permissionAuthResult.Passed)
                     {
                         List<KeyValuePair<object, object>> items = new List<KeyValuePair<object, object>>
                         {
                             new KeyValuePair<object, object>(objectId, "")
                         };
-                        // Status list passed to SetBillStatus together with items, each of which
+                        // Status findPrcResults passed to SetBillStatus together with items, each of which
                         // pairs the id with an empty value.
                         List<object> statusList = new List<object>
                         {
@@ -379,27 +377,27 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
                         OperateOptionUtils.SetIgnoreWarning(operateOption, true);
                         OperateOptionUtils.SetNotShowConfirmInfo(operateOption, true);
                         OperateOptionExt.SetIgnoreInteractionFlag(operateOption, true);
-                        IOperationResult operationResult3 = ServiceHelper.GetService<ISetStatusService>().SetBillStatus(ctxBos, bizInfo, items, statusList, auditOperation, operateOption);
-                        text2 = this.GetOperationStatusMessage(ctxBos, bizInfo, objectId);
-                        if (operationResult3 == null || !operationResult3.IsSuccess)
+                        IOperationResult auditResult = ServiceHelper.GetService<ISetStatusService>().SetBillStatus(ctxBos, bizInfo, items, statusList, auditOperation, operateOption);
+                        statusMessage = this.GetOperationStatusMessage(ctxBos, bizInfo, objectId);
+                        if (auditResult == null || !auditResult.IsSuccess)
                         {
-                            string operationResultLogInfo3 = ResManager.LoadKDString("提交后自动审核失败：", "002529000010355", SubSystemType.SMC) + base.GetOperationResultLogInfo(operationResult3, ";", true, true, true);
-                            text2 = string.Format("{0}。{1}", operationResultLogInfo3, text2);
-                            this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Info, text2);
+                            string auditResultLogInfo = ResManager.LoadKDString("提交后自动审核失败：", "002529000010355", SubSystemType.SMC) + base.GetOperationResultLogInfo(auditResult, ";", true, true, true);
+                            statusMessage = string.Format("{0}。{1}", auditResultLogInfo, statusMessage);
+                            this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Info, statusMessage);
                             return;
                         }
-                        string operationResultLogInfo4 = ResManager.LoadKDString("提交后自动审核成功。", "002529000008651", SubSystemType.SMC);
-                        operationResultLogInfo4 = string.Format("{0}{1}", operationResultLogInfo4, text2);
-                        this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Info, operationResultLogInfo4);
+                        string auditSuccessInfo = ResManager.LoadKDString("提交后自动审核成功。", "002529000008651", SubSystemType.SMC);
+                        auditSuccessInfo = string.Format("{0}{1}", auditSuccessInfo, statusMessage);
+                        this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Info, auditSuccessInfo);
                         return;
                     }
                     else
                     {
-                        string text8 = string.Format(ResManager.LoadKDString("您没有“{0}[{1}]”的审核权限，无法自动审核！", "002529030032380", SubSystemType.SMC), form.Name, form.Id);
-                        this._lstMessage.Add(text8);
-                        text2 = this.GetOperationStatusMessage(ctxBos, bizInfo, objectId);
-                        text8 = string.Format("{0}{1}", text8, text2);
-                        this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Info, text8);
+                        string message = string.Format(ResManager.LoadKDString("您没有“{0}[{1}]”的审核权限，无法自动审核！", "002529030032380", SubSystemType.SMC), form.Name, form.Id);
+                        this._lstMessage.Add(message);
+                        statusMessage = this.GetOperationStatusMessage(ctxBos, bizInfo, objectId);
+                        message = string.Format("{0}{1}", message, statusMessage);
+                        this.WriteWfLog(ctx, ctxBos, bizInfo, LogType.Info, message);
                     }
                 }
                 return;
@@ -414,14 +412,14 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
         private string WriteWfLog(ActionEventContext ctx, Context ctxBos, BusinessInfo bizInfo, LogType logType, string msg)
         {
             Form form = bizInfo.GetForm();
-            string arg = (logType == LogType.Error) ? ResManager.LoadKDString("失败", "002529030049180", SubSystemType.SMC) : ResManager.LoadKDString("成功", "002529030049181", SubSystemType.SMC);
-            string arg2 = string.Format("{0}({1})", form.Name, form.Id);
-            string arg3 = ObjectUtils.IsNullOrEmptyOrWhiteSpace(msg) ? "。" : "，";
+            string resultText = (logType == LogType.Error) ? ResManager.LoadKDString("失败", "002529030049180", SubSystemType.SMC) : ResManager.LoadKDString("成功", "002529030049181", SubSystemType.SMC);
+            string document = string.Format("{0}({1})", form.Name, form.Id);
+            string separator = ObjectUtils.IsNullOrEmptyOrWhiteSpace(msg) ? "。" : "，";
             msg = string.Format(ResManager.LoadKDString("自动单据提交执行{0}，单据为{1}{2}{3}", "002529030049183", SubSystemType.SMC), new object[]
             {
-                arg,
-                arg2,
-                arg3,
+                resultText,
+                document,
+                separator,
                 msg
             });
             Tuple<string, string, string> tupleParam = Tuple.Create<string, string, string>(ctx.ProcessInstanceId, ctx.ActivityInstanceId, "");
@@ -436,11 +434,11 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
         private bool ValidateTemplatePermission(ActionEventContext ctx, Context ctxBos, string formId, object objectId)
         {
             IWorkflowSubmitService service = ServiceFactory.GetService<IWorkflowSubmitService>(ctxBos);
-            PermissionResult[] array = service.ValidatePermission(ctxBos, formId, new object[]
+            PermissionResult[] permissionResults = service.ValidatePermission(ctxBos, formId, new object[]
             {
                 objectId
             }, "dd4d4cb1f143409da5777ec417cff26b");
-            return !ListUtils.IsEmpty(array) && (array[0].ResultType == PermissionResultType.Submit || array[0].ResultType == PermissionResultType.SubmitWithAudit);
+            return !ListUtils.IsEmpty(permissionResults) && (permissionResults[0].ResultType == PermissionResultType.Submit || permissionResults[0].ResultType == PermissionResultType.SubmitWithAudit);
         }
 
         /// <summary>
@@ -468,24 +466,24 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
         protected override JSONObject GetExecuteLog(ActionEventContext ctx)
         {
             //单据编码值
-            string value = this.FormID.GetValue(ctx);
+            string formId = this.FormID.GetValue(ctx);
 
             //单据内码
-            string value2 = this.KeyValue.GetValue(ctx);
+            string keyValue = this.KeyValue.GetValue(ctx);
 
             ITimeService service = Kingdee.BOS.Contracts.ServiceFactory.GetService<ITimeService>(ctx.BOSContext);
             DateTime now = service.GetSystemDateTime(ctx.BOSContext);
 
             JSONObject json = new JSONObject();
-            json.Add(ResManager.LoadKDString("提交单据", "002534030016945", SubSystemType.WF), value);
-            json.Add(ResManager.LoadKDString("提交单据内码", "002534030016948", SubSystemType.WF), value2);
+            json.Add(ResManager.LoadKDString("提交单据", "002534030016945", SubSystemType.WF), formId);
+            json.Add(ResManager.LoadKDString("提交单据内码", "002534030016948", SubSystemType.WF), keyValue);
             json.Add(ResManager.LoadKDString("完成时间", "002534030016852", SubSystemType.WF), now);
             // Only messages gathered during the run are added, for example a missing audit right.
             // Errors that were thrown are not added here.
             if (!ListUtils.IsEmpty(_lstMessage))
             {
-                string key3 = ResManager.LoadKDString("错误提示", "002529030032381", SubSystemType.SMC);
-                json.Add(key3, string.Join(";", _lstMessage));
+                string errorKey = ResManager.LoadKDString("错误提示", "002529030032381", SubSystemType.SMC);
+                json.Add(errorKey, string.Join(";", _lstMessage));
             }
 
             return json;
@@ -547,7 +545,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
         {
             IBaseDataService service = Kingdee.BOS.Contracts.ServiceFactory.GetService<IBaseDataService>(ctxBos);
             string baseDataPolicyType = service.GetBaseDataPolicyType(ctxBos, "HR_ORG_HRPOST");
-            long num = 0L;
+            long orgId = 0L;
             if (baseDataPolicyType != BOSEnums.Enu_BaseDataPolicyType.Global.ToString("D"))
             {
                 Form form = bInfo.GetForm();
@@ -567,23 +565,23 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
                         orgField.Key
                     });
                     queryBuilderParemeter.FormId = form.Id;
-                    IQueryService service2 = Kingdee.BOS.Contracts.ServiceFactory.GetService<IQueryService>(ctxBos);
-                    DynamicObjectCollection dynamicObjectCollection = service2.GetDynamicObjectCollection(ctxBos, queryBuilderParemeter, null);
+                    IQueryService queryService = Kingdee.BOS.Contracts.ServiceFactory.GetService<IQueryService>(ctxBos);
+                    DynamicObjectCollection dynamicObjectCollection = queryService.GetDynamicObjectCollection(ctxBos, queryBuilderParemeter, null);
                     IEnumerable<IGrouping<object,DynamicObject>> source = from x in dynamicObjectCollection 
                                                                           group x by x[orgField.Key];
-                    // With several orgs (or none), num stays 0 and positions are taken across all
+                    // With several orgs (or none), orgId stays 0 and positions are taken across all
                     // orgs.
                     if (source.Count<IGrouping<object, DynamicObject>>() == 1)
                     {
-                        num = ObjectUtils.Object2Int64(source.First<IGrouping<object, DynamicObject>>().Key, 0L);
+                        orgId = ObjectUtils.Object2Int64(source.First<IGrouping<object, DynamicObject>>().Key, 0L);
                     }
                 }
             }
             int? result = null;
             IEnumerable<int> postIds = null;
-            if (num != 0L)
+            if (orgId != 0L)
             {
-                postIds = from x in ServiceProvider.Participant.GetUserPostListByOrg(ctxBos, ctxBos.UserId, num)
+                postIds = from x in ServiceProvider.Participant.GetUserPostListByOrg(ctxBos, ctxBos.UserId, orgId)
                           select x.Key;
             }
             // Falls back to all of the user's positions when the org-scoped list is empty.
@@ -595,32 +593,32 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             {
                 // -1 marks "no configured station", so it never matches a real position and falls
                 // through to the first-post lookup.
-                int num2 = -1;
+                int stationId = -1;
                 if (this.StationID != null)
                 {
-                    num2 = this.StationID.GetValue(actionCtx);
+                    stationId = this.StationID.GetValue(actionCtx);
                 }
-                if (postIds.Contains(num2))
+                if (postIds.Contains(stationId))
                 {
-                    result = new int?(num2);
+                    result = new int?(stationId);
                 }
                 else
                 {
                     IWorkflowParticipantService workflowParticipantService = ServiceFactory.GetWorkflowParticipantService(ctxBos);
-                    List<KeyValuePair<int, string>> list;
-                    if (num != 0L)
+                    List<KeyValuePair<int, string>> firstPosts;
+                    if (orgId != 0L)
                     {
-                        list = workflowParticipantService.GetFirstPost(ctxBos, ctxBos.UserId, num).ToList<KeyValuePair<int, string>>();
+                        firstPosts = workflowParticipantService.GetFirstPost(ctxBos, ctxBos.UserId, orgId).ToList<KeyValuePair<int, string>>();
                     }
                     else
                     {
-                        list = workflowParticipantService.GetFirstPost(ctxBos, ctxBos.UserId).ToList<KeyValuePair<int, string>>();
+                        firstPosts = workflowParticipantService.GetFirstPost(ctxBos, ctxBos.UserId).ToList<KeyValuePair<int, string>>();
                     }
                     // Prefers the service's first post, and otherwise takes the first position
                     // found. The result stays null only when the user has no positions at all.
-                    if (list.Count > 0)
+                    if (firstPosts.Count > 0)
                     {
-                        result = new int?(list[0].Key);
+                        result = new int?(firstPosts[0].Key);
                     }
                     else
                     {

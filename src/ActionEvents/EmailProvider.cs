@@ -479,14 +479,14 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // Unlike SendEmailWithParam, this load passes true and may return null; null means
             // both prefix and suffix are added.
             DynamicObject systemParameter = ServiceHelper.GetService<ISystemParameterService>().Load(ctx, 0L, 0L, "WF_SystemParameter", 0L, true);
-            bool flag = systemParameter != null && systemParameter.DynamicObjectType.Properties.ContainsKey("FFlowMsgTitlePre") && ObjectUtils.Object2Bool(systemParameter["FFlowMsgTitlePre"], false);
-            bool flag2 = systemParameter != null && systemParameter.DynamicObjectType.Properties.ContainsKey("FSenderTitlePre") && ObjectUtils.Object2Bool(systemParameter["FSenderTitlePre"], false);
-            string text = flag ? title : (ResManager.LoadKDString("[工作流消息]", "002529030024450", SubSystemType.WF) + title);
-            if (!flag2)
+            bool noTitlePrefix = systemParameter != null && systemParameter.DynamicObjectType.Properties.ContainsKey("FFlowMsgTitlePre") && ObjectUtils.Object2Bool(systemParameter["FFlowMsgTitlePre"], false);
+            bool noSenderSuffix = systemParameter != null && systemParameter.DynamicObjectType.Properties.ContainsKey("FSenderTitlePre") && ObjectUtils.Object2Bool(systemParameter["FSenderTitlePre"], false);
+            string titleWithPrefix = noTitlePrefix ? title : (ResManager.LoadKDString("[工作流消息]", "002529030024450", SubSystemType.WF) + title);
+            if (!noSenderSuffix)
             {
-                return text + string.Format(ResManager.LoadKDString("(发送人：{0})", "002529030027109", SubSystemType.WF), sender);
+                return titleWithPrefix + string.Format(ResManager.LoadKDString("(发送人：{0})", "002529030027109", SubSystemType.WF), sender);
             }
-            return text;
+            return titleWithPrefix;
         }
 
         

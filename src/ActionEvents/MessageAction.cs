@@ -571,16 +571,16 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             variablePhoneList = new List<string>();
 
             List<UserMember> userList = null;
-            bool isMulti = false;
+            bool isRecover = false;
             if (ctx.ProcessInstance != null)
             {
-                // "Multi" is true only when the engine is recovering and the recovery started at
-                // this very activity instance. Only then may handlers specified in advance
+                // True only when the engine is recovering and the recovery started at this very
+                // activity instance. Only then may handlers specified in advance
                 // override the configured participants.
-                isMulti = ObjectUtils.Object2String(ctx.ProcessInstance.GetCustomerVariable("EngineAction")) == "Recover"
+                isRecover = ObjectUtils.Object2String(ctx.ProcessInstance.GetCustomerVariable("EngineAction")) == "Recover"
                 && ObjectUtils.Object2String(ctx.ProcessInstance.GetCustomerVariable("EngineActionStartActInstId")) == ctx.ActivityInstanceId;
             }
-            if (isMulti && IsSpecifyActivityHandler(ctx, out userList))
+            if (isRecover && IsSpecifyActivityHandler(ctx, out userList))
             {
                 // The specified handlers are cleared after one use, so a later pass through this
                 // node falls back to the participant schemes.
@@ -1413,20 +1413,20 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         /// <returns></returns>
         private bool TemplateExist(Context ctx, string templateType, string templateId)
         {
-            var flag = false;
+            var templateExists = false;
             switch (templateType)
             {
                 case "1":
-                    flag = this.NoteTemplateExist(ctx, templateId);
+                    templateExists = this.NoteTemplateExist(ctx, templateId);
                     break;
                 case "2":
-                    flag = this.ExcelTemplateExist(ctx, templateId);
+                    templateExists = this.ExcelTemplateExist(ctx, templateId);
                     break;
                 default:
-                    flag = this.ExcelTemplateExist(ctx, templateId);
+                    templateExists = this.ExcelTemplateExist(ctx, templateId);
                     break;
             }
-            return flag;
+            return templateExists;
         }
 
         private bool NoteTemplateExist(Context ctx, string templateId)

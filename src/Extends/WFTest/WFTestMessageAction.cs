@@ -195,14 +195,14 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
             variableEmailList = new List<string>();
             variablePhoneList = new List<string>();
             List<UserMember> userMemberList = null;
-            bool flag = false;
+            bool isRecover = false;
             if (ctx.ProcessInstance != null)
             {
                 // This is true only when the engine is recovering and restarting at this very
                 // activity instance. Only then do preset handlers replace normal resolution.
-                flag = ObjectUtils.Object2String(ctx.ProcessInstance.GetCustomerVariable("EngineAction")) == "Recover" && ObjectUtils.Object2String(ctx.ProcessInstance.GetCustomerVariable("EngineActionStartActInstId")) == ctx.ActivityInstanceId;
+                isRecover = ObjectUtils.Object2String(ctx.ProcessInstance.GetCustomerVariable("EngineAction")) == "Recover" && ObjectUtils.Object2String(ctx.ProcessInstance.GetCustomerVariable("EngineActionStartActInstId")) == ctx.ActivityInstanceId;
             }
-            if (flag && IsSpecifyActivityHandler(ctx, out userMemberList))
+            if (isRecover && IsSpecifyActivityHandler(ctx, out userMemberList))
             {
                 // The preset handlers are cleared once consumed, so they apply to one run only.
                 ctx.ProcessInstance.SpecifyActivityHandler = null;

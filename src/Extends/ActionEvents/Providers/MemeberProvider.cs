@@ -180,14 +180,14 @@ namespace Kingdee.BOS.Workflow.Extends.ActionEvents.Providers
             {
                 var id = obj["Id"];
                 var viewService = ServiceFactory.GetService<IViewService>(ctx.BOSContext);
-                var result2 = viewService.LoadSingle(ctx.BOSContext, id, businessInfo.GetDynamicObjectType());
-                if (result2 == null)
+                var baseDataObject = viewService.LoadSingle(ctx.BOSContext, id, businessInfo.GetDynamicObjectType());
+                if (baseDataObject == null)
                 {
                     throw new KDException("wf", string.Format(ResManager.LoadKDString("内码为{0}的{1}不存在", "002529030017068", SubSystemType.BOS), id, ((Field)fieldMeta).Name));
                 }
                 if (baseData.Entity is SubHeadEntity)
                 {
-                    var dynamicObjectCollection = baseData.Entity.DynamicProperty.GetValue(result2) as DynamicObjectCollection;
+                    var dynamicObjectCollection = baseData.Entity.DynamicProperty.GetValue(baseDataObject) as DynamicObjectCollection;
                     if (dynamicObjectCollection == null || dynamicObjectCollection.Count == 0)
                     {
                         return null;
@@ -196,7 +196,7 @@ namespace Kingdee.BOS.Workflow.Extends.ActionEvents.Providers
                 }
                 else
                 {
-                    result = baseData.DynamicProperty.GetValue(result2);
+                    result = baseData.DynamicProperty.GetValue(baseDataObject);
                 }
             }
             if (result == null)
