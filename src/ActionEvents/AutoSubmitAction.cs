@@ -364,7 +364,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
                         {
                             new KeyValuePair<object, object>(objectId, "")
                         };
-                        // Status findPrcResults passed to SetBillStatus together with items, each of which
+                        // Status list passed to SetBillStatus together with items, each of which
                         // pairs the id with an empty value.
                         List<object> statusList = new List<object>
                         {

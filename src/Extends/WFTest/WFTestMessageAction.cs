@@ -329,7 +329,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
                 // them.
                 if (member is ISetMemberWrapper)
                 {
-                    ((ISetMemberWrapper)(object)member).SetMemberWrapper(pec);
+                    ((ISetMemberWrapper)member).SetMemberWrapper(pec);
                 }
             }
 
