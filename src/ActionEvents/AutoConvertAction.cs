@@ -96,17 +96,17 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         /// <param name="consultElement"></param>
         public override void Assign(WorkflowElement consultElement)
         {
-            AutoConvertAction temp = consultElement as AutoConvertAction;
-            this.DisplayName = temp.DisplayName;
-            this.Description = temp.Description;
-            this.SourceFormID = temp.SourceFormID;
-            this.RealSourceFormID = temp.RealSourceFormID;
-            this.SourceKeyValue = temp.SourceKeyValue;
-            this.TargetFormID = temp.TargetFormID;
-            this.TargetKeyValue = temp.TargetKeyValue;
-            this.OutTargetFormID = temp.OutTargetFormID;
-            this.ConvertRoleKey = temp.ConvertRoleKey;
-            this.IsDraftWhenSaveFailed = temp.IsDraftWhenSaveFailed;
+            AutoConvertAction consultAction = consultElement as AutoConvertAction;
+            this.DisplayName = consultAction.DisplayName;
+            this.Description = consultAction.Description;
+            this.SourceFormID = consultAction.SourceFormID;
+            this.RealSourceFormID = consultAction.RealSourceFormID;
+            this.SourceKeyValue = consultAction.SourceKeyValue;
+            this.TargetFormID = consultAction.TargetFormID;
+            this.TargetKeyValue = consultAction.TargetKeyValue;
+            this.OutTargetFormID = consultAction.OutTargetFormID;
+            this.ConvertRoleKey = consultAction.ConvertRoleKey;
+            this.IsDraftWhenSaveFailed = consultAction.IsDraftWhenSaveFailed;
             base.Assign(consultElement);
         }
 
@@ -296,9 +296,9 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             }
 
             // 保存目标数据
-            List<ConvertAttachmentResultInfo> atmTargetIds = null;
+            List<ConvertAttachmentResultInfo> attachmentResults = null;
             //获取附件ID和新建的附件ID的关系
-            pushOption.TryGetVariableValue<List<ConvertAttachmentResultInfo>>("ConvertAttachmentResults", out atmTargetIds);
+            pushOption.TryGetVariableValue<List<ConvertAttachmentResultInfo>>("ConvertAttachmentResults", out attachmentResults);
             // 批量保存（忽略警告性错误）
             OperateOption saveOption = OperateOption.Create();
             // Warnings are ignored and interaction is suppressed because no user is present to
@@ -308,9 +308,9 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
 
             //标记为自动转换
             saveOption.SetVariableValue("ConvertType", "AutoPush");
-            if (!ListUtils.IsEmpty(atmTargetIds))
+            if (!ListUtils.IsEmpty(attachmentResults))
             {
-                saveOption.SetVariableValue("ConvertAttachmentResults", atmTargetIds);
+                saveOption.SetVariableValue("ConvertAttachmentResults", attachmentResults);
             }
 
             var saveService = ServiceFactory.GetService<ISaveService>(ctxBos);
@@ -395,8 +395,8 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
                         ResManager.LoadKDString("成功", "002529030049181", SubSystemType.BOS)
                         ;
             // With no detail the log reads "...success。"; with detail the text follows after "，".
-            var sContent = string.IsNullOrWhiteSpace(msg) ? "。" : "，";
-            msg = string.Format(ResManager.LoadKDString("自动单据转换执行{0}{1}{2}", "002529030049182", SubSystemType.BOS), title, sContent, msg);
+            var separator = string.IsNullOrWhiteSpace(msg) ? "。" : "，";
+            msg = string.Format(ResManager.LoadKDString("自动单据转换执行{0}{1}{2}", "002529030049182", SubSystemType.BOS), title, separator, msg);
             var tags = Tuple.Create(ctx.ProcessInstanceId, ctx.ActivityInstanceId, "");
 
             ParamterHelper.WriteWfLog(ctxBos, msg, tags, WorkflowModule.Workflow, logType);
@@ -523,11 +523,11 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
         {
             rule = null;
             // 配置的源单须与本单一致
-            var realRouteFormId = RealSourceFormID.GetValue(ctx);
-            var targetRouteFormId = SourceFormID.GetValue(ctx);
+            var realSourceFormId = RealSourceFormID.GetValue(ctx);
+            var configuredSourceFormId = SourceFormID.GetValue(ctx);
             // The source form configured on the step must equal the form the process runs on,
             // ignoring case. A null RealSourceFormID value fails this check.
-            if (!realRouteFormId.EqualsIgnoreCase(targetRouteFormId))
+            if (!realSourceFormId.EqualsIgnoreCase(configuredSourceFormId))
             {
                 errorMessage = ResManager.LoadKDString("自动下推服务配置的源单与本单不一致，不允许自动下推！", "002002030024477", SubSystemType.BOS);
                 return false;
@@ -538,7 +538,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             var ruleKey = this.ConvertRoleKey.GetValue(ctx);
             var keyValue = this.SourceKeyValue.GetValue(ctx);
 
-            if (string.IsNullOrWhiteSpace(targetRouteFormId))
+            if (string.IsNullOrWhiteSpace(configuredSourceFormId))
             {
                 errorMessage = ResManager.LoadKDString("自动下推服务配置不完整，上游单据未配置！", "002002030024475", SubSystemType.BOS);
                 return false;
@@ -556,7 +556,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
 
             convertService = ServiceFactory.GetService<IConvertService>(ctxBos);
             // Rules are looked up by the configured source form and the configured target form.
-            rules = convertService.GetConvertRules(ctxBos, targetRouteFormId, targetformId);
+            rules = convertService.GetConvertRules(ctxBos, configuredSourceFormId, targetformId);
 
             // 未指定转换规则时，优先取默认规则，否则取第一个
             if (string.IsNullOrWhiteSpace(ruleKey))
@@ -897,9 +897,9 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             var orgService = ServiceHelper.GetService<IOrganizationService>();
             // With restrictions, every organisation having those functions is valid, whether or
             // not the source organisation is among them.
-            var getOrgIdArrs = orgService.GetOrgIdsByFuncId(ctxBos, orgFuncExp);
+            var orgIds = orgService.GetOrgIdsByFuncId(ctxBos, orgFuncExp);
 
-            return getOrgIdArrs.ToList();
+            return orgIds.ToList();
         }
 
         /// <summary>
@@ -1006,8 +1006,8 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
             var draftResult = draftService.Draft(ctx, targetBusinessInfo, lstNeedDraftDataEntity.ToArray(), option, "");
             // Failed save results are removed so that only the draft's messages describe the
             // failures. Validation errors and IsSuccess are replaced by the draft's values.
-            List<OperateResult> oldResult = saveResult.OperateResult.Where(x => (!x.SuccessStatus)).ToList();
-            foreach (var item in oldResult)
+            List<OperateResult> failedSaveResults = saveResult.OperateResult.Where(x => (!x.SuccessStatus)).ToList();
+            foreach (var item in failedSaveResults)
             {
                 saveResult.OperateResult.Remove(item);
             }

@@ -190,15 +190,15 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     {
                         // Empty means the parameter was never set; "1" selects a single shared
                         // account, any other value multiple accounts.
-                        var mType = Convert.ToString(systemParamter["FVirtualAccountSet"]);
+                        var virtualAccountSet = Convert.ToString(systemParamter["FVirtualAccountSet"]);
                         //为空代表是升级上来的数据
-                        if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(mType))
+                        if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(virtualAccountSet))
                         {
                             // Unlike the other paths, a missing old-style setup is logged only,
                             // with no administrator notice.
                             SendMail_Old(ctx, msg, info, senderName, logSrc.ToString());
                         }
-                        else if ("1" == mType)
+                        else if ("1" == virtualAccountSet)
                         {
                             SendMail_Single(ctx, msg, info, senderName, logSrc.ToString());
                         }
@@ -286,10 +286,10 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 SendMessageForFailed(ctx, msg, errorMsg);
                 return;
             }
-            var type = "";
+            var logTypePrefix = "";
             if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(msg.WriteWfLogType))
             {
-                type = string.Format("（{0}）", msg.WriteWfLogType);
+                logTypePrefix = string.Format("（{0}）", msg.WriteWfLogType);
             }
             try
             {
@@ -314,7 +314,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 MailUtils.Sendmail(emailInfo);
 
                 var resultsrc = new StringBuilder();
-                var successMessege = type + ResManager.LoadKDString("发送邮件成功!", "00215568030035694", SubSystemType.WF) + string.Format(ResManager.LoadKDString("用户{0}发送邮件到{1}。", "002529030036517", SubSystemType.WF), emailInfo.From, string.Join(",", emailInfo.To));
+                var successMessege = logTypePrefix + ResManager.LoadKDString("发送邮件成功!", "00215568030035694", SubSystemType.WF) + string.Format(ResManager.LoadKDString("用户{0}发送邮件到{1}。", "002529030036517", SubSystemType.WF), emailInfo.From, string.Join(",", emailInfo.To));
                 resultsrc.AppendLine(successMessege);
 
                 // GetSendMailJson clears subject, body, attachments and password on emailInfo
@@ -330,28 +330,28 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 Result = false;
 
                 var resultsrc = new StringBuilder();
-                var errorMessage = type + ResManager.LoadKDString("发送邮件失败！", "00215568030035695", SubSystemType.WF) +
+                var errorMessage = logTypePrefix + ResManager.LoadKDString("发送邮件失败！", "00215568030035695", SubSystemType.WF) +
                     string.Format(ResManager.LoadKDString("发送邮件到邮件服务器，邮件服务器返回异常结果如下：{0}。", "002529030039764", SubSystemType.WF), ex.Message) +
                     ResManager.LoadKDString("星空已将邮件内容和地址发送给第三方邮件服务，但邮件服务发送邮件时失败，请把异常结果发送给第三方邮件服务供应商咨询发送失败的原因。", "002529030039765", SubSystemType.WF) +
                     string.Format(ResManager.LoadKDString("用户{0}发送邮件到{1}。", "002529030036517", SubSystemType.WF), emailInfo.From, string.Join(",", emailInfo.To));
                 resultsrc.AppendLine(errorMessage);
 
-                var computeritem = GetComputeInfo();
+                var hostInfo = GetComputeInfo();
                 // Machine info is added only when at least one of host name or IP was resolved.
-                if (computeritem.Item1 != string.Empty || computeritem.Item2 != string.Empty)
+                if (hostInfo.Item1 != string.Empty || hostInfo.Item2 != string.Empty)
                 {
-                    var str = string.Format(ResManager.LoadKDString("电脑名：{0}, Ip地址：{1}", "002529030043929", SubSystemType.WF), computeritem.Item1, computeritem.Item2);
-                    resultsrc.AppendLine(str);
+                    var hostInfoLine = string.Format(ResManager.LoadKDString("电脑名：{0}, Ip地址：{1}", "002529030043929", SubSystemType.WF), hostInfo.Item1, hostInfo.Item2);
+                    resultsrc.AppendLine(hostInfoLine);
                 }
                 resultsrc.AppendLine(logSrc);
 
-                var r = ResManager.LoadKDString("详细信息：{0}。", "002529030035894", SubSystemType.WF);
-                var m = GetSendMailJson(emailInfo);
+                var detailFormat = ResManager.LoadKDString("详细信息：{0}。", "002529030035894", SubSystemType.WF);
+                var mailJson = GetSendMailJson(emailInfo);
 
                 //原始日志 + 恢复用参数 + 预留10个字符
-                var k = StringUtils.SubStr(ex.StackTrace, 0, 2000 - errorMessage.Length - logSrc.Length - r.Length - 10, "");
-                resultsrc.AppendFormat(r, k).AppendLine();
-                resultsrc.AppendLine(m);
+                var stackTraceExcerpt = StringUtils.SubStr(ex.StackTrace, 0, 2000 - errorMessage.Length - logSrc.Length - detailFormat.Length - 10, "");
+                resultsrc.AppendFormat(detailFormat, stackTraceExcerpt).AppendLine();
+                resultsrc.AppendLine(mailJson);
                 ParamterHelper.WriteEmailLog(ctx, msg, LogType.Error, resultsrc.ToString(), logSrc);
 
                 // The administrator notice carries the full log text, including the masked mail
@@ -368,8 +368,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             try
             {
                 string ip = string.Empty;
-                var nameStr = Dns.GetHostName();
-                var addressList = Dns.GetHostAddresses(nameStr);
+                var hostName = Dns.GetHostName();
+                var addressList = Dns.GetHostAddresses(hostName);
                 foreach (var address in addressList)
                 {
                     if (address.AddressFamily.Equals(AddressFamily.InterNetwork))
@@ -378,8 +378,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         break;
                     }
                 }
-                var data = Tuple.Create(nameStr, ip);
-                return data;
+                return Tuple.Create(hostName, ip);
             }
             catch (Exception ex)
             {
@@ -418,11 +417,11 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             {
                 try
                 {
-                    var j = JSONObject.Parse(emailInfo.Parameters);
-                    if (j.ContainsKey("PasswordCipherText"))
+                    var parametersJson = JSONObject.Parse(emailInfo.Parameters);
+                    if (parametersJson.ContainsKey("PasswordCipherText"))
                     {
-                        j["PasswordCipherText"] = "";
-                        emailInfo.Parameters = j.ToString();
+                        parametersJson["PasswordCipherText"] = "";
+                        emailInfo.Parameters = parametersJson.ToString();
                     }
                 }
                 catch (Exception ex)

@@ -210,10 +210,10 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
         private bool Invoke(ActionEventContext ctx)
         {
-            var param = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISystemParameterService>(ctx.BOSContext);
+            var systemParameterService = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISystemParameterService>(ctx.BOSContext);
             // The system parameter must read "True", ignoring case. A missing parameter or any
             // other value skips all image handling and returns false.
-            var paramValue = param.GetParamter(ctx.BOSContext, 0L, 0L, "ASC_SysParameter", "FUseImageSystem", 0L);
+            var paramValue = systemParameterService.GetParamter(ctx.BOSContext, 0L, 0L, "ASC_SysParameter", "FUseImageSystem", 0L);
             if (paramValue == null || !(paramValue.ToString()).EqualsIgnoreCase("True"))
             {
                 // 未启用影像系统，不处理
@@ -224,8 +224,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // InvokeInterface holds the enum's integer as text, for example "0"-style values
             // produced by the cast above. Non-numeric text makes int.Parse throw.
             int invokeInterfaceTypeInt = int.Parse(invokeInterfaceType);
-            bool invokeSuccess = true;
-            bool isRetry = true;
+            bool waitForCallback = true;
+            bool shouldInvokeService = true;
             bool reScan = false;
 
             DynamicObject ascProc = null;
@@ -255,8 +255,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                             && this.IsRescan != null && this.IsRescan.GetValue(ctx)
                             && (currState == (int)ASCProcInstState.ReadyToArch || currState == (int)ASCProcInstState.ReArg))
                         {
-                            isRetry = true;
-                            invokeSuccess = true;
+                            shouldInvokeService = true;
+                            waitForCallback = true;
                             reScan = true;
                             invokeInterfaceTypeInt = (int)ASCInvokeInterface.ReScan;
                         }
@@ -264,18 +264,18 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         else if (invokeInterfaceTypeInt == (int)ASCInvokeInterface.StartScan)
                         {
                             // A Locked record means a rescan is already pending, so StartScan
-                            // becomes ReScan without calling the service again; isRetry is false.
+                            // becomes ReScan without calling the service again; shouldInvokeService is false.
                             // The step still sleeps for the result.
                             if (currState == (int)ASCProcInstState.Locked)
                             {
-                                isRetry = false;
-                                invokeSuccess = true;
+                                shouldInvokeService = false;
+                                waitForCallback = true;
                                 invokeInterfaceTypeInt = (int)ASCInvokeInterface.ReScan;
                             }
                             else if (currState != (int)ASCProcInstState.Canceled && currState != (int)ASCProcInstState.Started)
                             {
-                                isRetry = false;
-                                invokeSuccess = false;
+                                shouldInvokeService = false;
+                                waitForCallback = false;
                             }
                         }
                         else if (invokeInterfaceTypeInt == (int)ASCInvokeInterface.ReScan)
@@ -286,8 +286,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                             if (currState == (int)ASCProcInstState.Started
                                 || currState == (int)ASCProcInstState.Locked)
                             {
-                                isRetry = false;
-                                invokeSuccess = true;
+                                shouldInvokeService = false;
+                                waitForCallback = true;
                                 if (currState == (int)ASCProcInstState.Started)
                                 {
                                     invokeInterfaceTypeInt = (int)ASCInvokeInterface.StartScan;
@@ -298,8 +298,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                                 && currState != (int)ASCProcInstState.Finish)
                             {
                                 // 其它状态都不允许
-                                isRetry = false;
-                                invokeSuccess = false;
+                                shouldInvokeService = false;
+                                waitForCallback = false;
                             }
                         }
                     }
@@ -320,8 +320,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                                 // FPY 不能自动获取OCR
                                 if (IsFPY(ctx))
                                 {
-                                    isRetry = false;
-                                    invokeSuccess = false;
+                                    shouldInvokeService = false;
+                                    waitForCallback = false;
                                 }
                             }
                         }
@@ -343,13 +343,13 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 {
                     // With no record, ReScan and CancelScan still call the service, but with an
                     // empty barcode, and the step does not sleep.
-                    isRetry = true;
-                    invokeSuccess = false;
+                    shouldInvokeService = true;
+                    waitForCallback = false;
                 }
                 else if (invokeInterfaceTypeInt == (int)ASCInvokeInterface.CancelScan)
                 {
-                    isRetry = true;
-                    invokeSuccess = false;
+                    shouldInvokeService = true;
+                    waitForCallback = false;
                 }
                 else
                 {
@@ -360,7 +360,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 }
             }
 
-            if (isRetry)
+            if (shouldInvokeService)
             {
                 // An empty barcode is allowed only for ReScan and CancelScan, which reach here
                 // from the no-record branches above.
@@ -394,7 +394,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                             // 归档影像
                             this.InvokeLockImage(ctx, barcode);
                             // Archive completes without a callback, so the step must not sleep.
-                            invokeSuccess = false; // NOTE： 框架要求非原子操作均为false
+                            waitForCallback = false; // NOTE： 框架要求非原子操作均为false
                             break;
                         }
                     case (int)ASCInvokeInterface.CancelScan:
@@ -403,7 +403,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                             this.InvokeCancelScan(ctx, barcode);
                             // Cancel likewise completes without a callback, so the step must not
                             // sleep.
-                            invokeSuccess = false;
+                            waitForCallback = false;
                             break;
                         }
                     default:
@@ -413,7 +413,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             }
 
             #endregion
-            return invokeSuccess;
+            return waitForCallback;
         }
 
         private bool IsFPY(ActionEventContext ctx)
@@ -432,8 +432,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 }
             }
             // 老版本的发票影像通过参数区分
-            var param = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISystemParameterService>(ctx.BOSContext);
-            var paramValue = param.GetParamter(ctx.BOSContext, 0L, 0L, "ASC_SysParameter", "FImageClass", 0L);
+            var systemParameterService = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISystemParameterService>(ctx.BOSContext);
+            var paramValue = systemParameterService.GetParamter(ctx.BOSContext, 0L, 0L, "ASC_SysParameter", "FImageClass", 0L);
             var scanModule = ObjectUtils.Object2String(paramValue);
             // FImageClass may be null. Object2String is relied on here to give text that Trim can
             // be called on.
@@ -480,8 +480,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // throws.
             if (string.IsNullOrWhiteSpace(scanDotValue))
             {
-                var param = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISystemParameterService>(ctx.BOSContext);
-                var paramValue = param.GetParamter(ctx.BOSContext, 0L, 0L, "ASC_SysParameter", "FImageClass", 0L);
+                var systemParameterService = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISystemParameterService>(ctx.BOSContext);
+                var paramValue = systemParameterService.GetParamter(ctx.BOSContext, 0L, 0L, "ASC_SysParameter", "FImageClass", 0L);
                 var scanModule = Convert.ToString(paramValue);
                 if (scanModule.Trim().Contains("Kingdee.BOS.Workflow.ImageCenter.FPY"))
                 {
@@ -490,8 +490,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 }
                 else
                 {
-                    var billNoMsg = string.Format(ResManager.LoadKDString("传入参数错误，扫描点不能为空。配置的扫描点字段是[{0}]", "002529000004417", SubSystemType.WF), scanDot);
-                    throw new Exception(billNoMsg);
+                    var emptyScanDotMessage = string.Format(ResManager.LoadKDString("传入参数错误，扫描点不能为空。配置的扫描点字段是[{0}]", "002529000004417", SubSystemType.WF), scanDot);
+                    throw new Exception(emptyScanDotMessage);
                 }
             }
             imageStartScanInArgs.Barcode = barcode;
@@ -667,12 +667,12 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             }
             catch (Exception exc)
             {
-                var abc = exc as KDException;
-                if (abc == null)
+                var kdException = exc as KDException;
+                if (kdException == null)
                 {
-                    abc = new KDException("ImageInteractAction", exc.Message, exc, true);
+                    kdException = new KDException("ImageInteractAction", exc.Message, exc, true);
                 }
-                error = abc.GetErrorInfo();
+                error = kdException.GetErrorInfo();
                 SqlParam[] sqlParamCheckLock = new SqlParam[]{
                     new SqlParam("@FOBJECTTYPEID", KDDbType.AnsiString, objectTypeId),
                     new SqlParam("@FOBJECTKEYVALUE", KDDbType.AnsiString, objectKeyValue)
@@ -799,7 +799,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             {
                 foreach (In item in arg.InList)
                 {
-                    ASCImageBaseInArgs imageMethodInArg = (ASCImageBaseInArgs)item;
+                    ASCImageBaseInArgs imageMethodInArg = item;
                     imageMethodInArg.InContext.ObjectTypeId = ctx.BusinessInfo.GetForm().Id;
                     imageMethodInArg.InContext.ObjectKeyValue = this.FormKey.GetValue(ctx);
 

@@ -291,10 +291,10 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
                 var logIds = Tuple.Create<string, string, string>(ctx.ProcessInstanceId, ctx.ActivityInstanceId, "");
 
-                var operationResult = logType == LogType.Color2Normal ? ResManager.LoadKDString("失败", "002529030049180", SubSystemType.FORM) : ResManager.LoadKDString("成功", "002529030049181", SubSystemType.FORM);
+                var resultText = logType == LogType.Color2Normal ? ResManager.LoadKDString("失败", "002529030049180", SubSystemType.FORM) : ResManager.LoadKDString("成功", "002529030049181", SubSystemType.FORM);
                 var resultMessage = logType == LogType.Color2Normal ? _failMessage : _successMessage; //获取“自动执行操作失败，自动生成人工处理任务”或者是操作完成消息
                 var operationName = this._operation == null ? "" : (string)this._operation.OperationName;
-                var logMesage = string.Format(ResManager.LoadKDString("操作服务执行{0}，{1}({2})操作：{3}", "002529030049184", SubSystemType.FORM), operationResult, operationName, operationNumber, resultMessage);
+                var logMesage = string.Format(ResManager.LoadKDString("操作服务执行{0}，{1}({2})操作：{3}", "002529030049184", SubSystemType.FORM), resultText, operationName, operationNumber, resultMessage);
                 var StatusMessage = GetOperationStatusMessage(ctx.BOSContext, dictBeforeBilNoStatus, dictAfterBilNoStatus);
                 if (!StringUtils.IsEmpty(StatusMessage))
                 {
@@ -495,8 +495,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             {
                 // Empty entries are dropped, so "1,,2" yields users 1 and 2; duplicates are not
                 // removed here.
-                var array = exAssignUser.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).ToArray();
-                Array.ForEach(array, userId =>
+                var userIds = exAssignUser.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+                Array.ForEach(userIds, userId =>
                 {
                     receivers.Add(new UserMember() { Id = userId });
                 });
@@ -505,10 +505,10 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // 扩展的代办处理角色
             if (!string.IsNullOrWhiteSpace(exAssignRole))
             {
-                var array = exAssignRole.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+                var roleIdTexts = exAssignRole.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
                 // Every role id must be numeric, otherwise Convert.ToInt64 throws and no task is
                 // created.
-                var roleIds = array.Select(o => Convert.ToInt64(o)).ToArray();
+                var roleIds = roleIdTexts.Select(o => Convert.ToInt64(o)).ToArray();
                 foreach (var roleId in roleIds)
                 {
                     var role = new Role { Id = roleId };
@@ -623,28 +623,27 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             var assignRepos = RepositoryFactory.GetService<IAssignmentRepository>(ctx.BOSContext);
             // Finds the approval task before this activity, following the back activity instances,
             // so the failure task links to it.
-            var preAssignId = assignRepos.GetPreApprovalAssignId(ctx.BOSContext, ctx.ProcessInstanceId, ctx.ActivityInstance.BackActivityInstanceIds);
-            return preAssignId;
+            return assignRepos.GetPreApprovalAssignId(ctx.BOSContext, ctx.ProcessInstanceId, ctx.ActivityInstance.BackActivityInstanceIds);
         }
 
         private string GetTitle(ActionEventContext ctx)
         {
-            var pkField = ctx.BusinessInfo.GetBillNoField();
-            var formName = ((object)ctx.BusinessInfo.GetForm().Name).ToString();
-            var operationName = this._operation == null ? ((object)DisplayName).ToString() : ((object)this._operation.OperationName).ToString();
+            var billNoField = ctx.BusinessInfo.GetBillNoField();
+            var formName = ctx.BusinessInfo.GetForm().Name.ToString();
+            var operationName = this._operation == null ? DisplayName.ToString() : this._operation.OperationName.ToString();
 
             //单据的编码字段取值(此处取到的只是key)
-            var billno = pkField == null ? "" : "{" + pkField.Key + "}";
+            var billNoPlaceholder = billNoField == null ? "" : "{" + billNoField.Key + "}";
             //XXX单据（“XXX{字段Key}”）自动执行操作“XXXXX”失败，请处理
-            var template = string.Format(ResManager.LoadKDString("{0}{1}自动执行{2}失败，请处理", "002534030016990", SubSystemType.WF), formName, billno, operationName);
+            var template = string.Format(ResManager.LoadKDString("{0}{1}自动执行{2}失败，请处理", "002534030016990", SubSystemType.WF), formName, billNoPlaceholder, operationName);
 
             //转换单据编码字段Key
             var dynamicContext = new WorkflowDynamicContext(ctx);
             var dynamicText = new DynamicText(template);
-            var dict = dynamicText.Parse(dynamicContext);
+            var parsedTitle = dynamicText.Parse(dynamicContext);
 
             //广播标题消息(50编码中文字符)
-            return StringUtils.SubStr(dict, ctx.BOSContext, 50 * 3, "...");
+            return StringUtils.SubStr(parsedTitle, ctx.BOSContext, 50 * 3, "...");
 
         }
 
@@ -679,7 +678,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                             if (dictBeforeBilNoStatus[kvBeforeBilNoStatus.Key] != null && dictBeforeBilNoStatus[kvBeforeBilNoStatus.Key].Length == 2)
                             {
                                 //【0】是单据编码，【1】是单据执行操作前的状态
-                                billNo = string.IsNullOrWhiteSpace(dictBeforeBilNoStatus[kvBeforeBilNoStatus.Key][0]) ? (string)kvBeforeBilNoStatus.Key : dictBeforeBilNoStatus[kvBeforeBilNoStatus.Key][0];
+                                billNo = string.IsNullOrWhiteSpace(dictBeforeBilNoStatus[kvBeforeBilNoStatus.Key][0]) ? kvBeforeBilNoStatus.Key : dictBeforeBilNoStatus[kvBeforeBilNoStatus.Key][0];
                                 if (!StringUtils.IsEmpty(dictBeforeBilNoStatus[kvBeforeBilNoStatus.Key][1]))
                                 {
                                     beforeStatus = dictBeforeBilNoStatus[kvBeforeBilNoStatus.Key][1];

@@ -49,7 +49,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             }
             // Only the message content goes into the SMS; its title and other fields are dropped.
             SMSSendInfo.SMSMessage = msg.Content;
-            ISMSService svr = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISMSService>(context.BOSContext);
+            ISMSService smsService = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISMSService>(context.BOSContext);
             // Suppress runs the send and the failure log outside any ambient transaction, so a
             // rollback by the caller cannot undo them.
             using (KDTransactionScope scope = new KDTransactionScope(System.Transactions.TransactionScopeOption.Suppress))
@@ -61,7 +61,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     {
                         // Result is assigned only when SendSMS returns; a thrown exception leaves
                         // it untouched.
-                        Result = svr.SendSMS(context.BOSContext, SMSSendInfo);
+                        Result = smsService.SendSMS(context.BOSContext, SMSSendInfo);
                     }
                     catch (Exception ex)
                     {
@@ -70,12 +70,12 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         // are folded into one log text instead.
                         logMsg = string.Format(ResManager.LoadKDString("错误消息: {0}; 错误类型：{1}; 错误堆栈：{2};", "002529000003069", SubSystemType.BOS), ex.Message, ex.GetType().ToString(), ex.StackTrace);
 
-                        ILogService svr2 = Kingdee.BOS.Contracts.ServiceFactory.GetLogService(context.BOSContext);
+                        ILogService logService = Kingdee.BOS.Contracts.ServiceFactory.GetLogService(context.BOSContext);
                         try
                         {
                             // The log entry names every target number joined by commas, and the
                             // message's object type.
-                            svr2.WriteLog(context.BOSContext, new LogObject
+                            logService.WriteLog(context.BOSContext, new LogObject
                             {
                                 Environment = OperatingEnvironment.Bill,
                                 Description = string.Format(
@@ -87,14 +87,14 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         finally
                         {
                             // The log service is closed even if WriteLog throws.
-                            Kingdee.BOS.Contracts.ServiceFactory.CloseService(svr2);
+                            Kingdee.BOS.Contracts.ServiceFactory.CloseService(logService);
                         }
                     }
                 }
                 finally
                 {
                     // The SMS service is closed on every path, including after a logged failure.
-                    Kingdee.BOS.Contracts.ServiceFactory.CloseService(svr);
+                    Kingdee.BOS.Contracts.ServiceFactory.CloseService(smsService);
                 }
             }
         }

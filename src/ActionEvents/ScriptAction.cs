@@ -74,14 +74,14 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             base.Assign(consultElement);
 
             // Assign accepts only another ScriptAction; any other element type throws.
-            ScriptAction script = consultElement as ScriptAction;
+            ScriptAction consultAction = consultElement as ScriptAction;
 
-            if (script == null)
+            if (consultAction == null)
             {
                 throw new System.NullReferenceException("consult ScriptAction cann't be null");
             }
             // The argument reference is shared with the source, not cloned.
-            this.Script = script.Script;
+            this.Script = consultAction.Script;
 
         }
         protected override void InitDisplayName()

@@ -120,8 +120,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             var viewService = Kingdee.BOS.Contracts.ServiceFactory.GetService<IViewService>(ctx.BOSContext);
             // The ServiceList entries are used directly as primary keys for the load.
             var serviceCodes = model.ServiceList.Select(p => (object)p).ToArray();
-            var serviceObjs = viewService.Load(ctx.BOSContext, serviceCodes, formMetaData.BusinessInfo.GetDynamicObjectType());
-            return serviceObjs;
+            return viewService.Load(ctx.BOSContext, serviceCodes, formMetaData.BusinessInfo.GetDynamicObjectType());
         }
 
         public override void Validate(ValidationStream stream)

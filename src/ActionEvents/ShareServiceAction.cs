@@ -135,7 +135,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             var content = GetContent(ctx, wfDataContext);
             // The content is cut to the configured workflow message length, with "..." appended
             // when it is truncated.
-            var sContent = StringUtils.SubStr(content, 0, KDConfiguration.Current.WorkflowMesContentLength, "...");
+            var truncatedContent = StringUtils.SubStr(content, 0, KDConfiguration.Current.WorkflowMesContentLength, "...");
             ret.ASCAssignId = ascAssignPkId;
             ret.ProcInstId = assign.ProcessInstanceId;
             ret.AssignId = assign.AssignId;
@@ -143,7 +143,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             ret.Priority = ASCAssignPriority.General;
             ret.Status = ASCAssignStatus.Waiting;
             ret.Title = title;
-            ret.Content = sContent;
+            ret.Content = truncatedContent;
             // DateTime.MinValue marks a task that has not been distributed yet, matching the
             // Waiting status.
             ret.FirstDistTime = System.DateTime.MinValue;
@@ -219,8 +219,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 // mode checks the organisation name.
                 if (!string.IsNullOrEmpty(errInfo))
                 {
-                    var param = ResManager.LoadKDString("共享中心","002529030032065", (SubSystemType)2,new object[0]);
-                    stream.Append(this, param, errInfo);
+                    var src = ResManager.LoadKDString("共享中心","002529030032065", (SubSystemType)2,new object[0]);
+                    stream.Append(this, src, errInfo);
                 }
             }
         }

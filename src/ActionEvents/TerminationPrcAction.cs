@@ -98,8 +98,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         internal static DateTime GetSystemDateTime(Context ctx)
         {
             ITimeService timeService = Kingdee.BOS.Contracts.ServiceFactory.GetService<Kingdee.BOS.Contracts.ITimeService>(ctx);
-            DateTime result = timeService.GetSystemDateTime(ctx);
-            return result;
+            return timeService.GetSystemDateTime(ctx);
         }
     }
 }
