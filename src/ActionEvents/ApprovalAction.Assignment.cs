@@ -468,12 +468,12 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         {
                             if (item == null)
                                 continue;
-                            string typeName = GetSuspendMsgByMember(item);
+                            string memberText = GetSuspendMsgByMember(item);
                             if (item.Name != null)
                             {
-                                typeName = $"{typeName}:{item.Name}";
+                                memberText = $"{memberText}:{item.Name}";
                             }
-                            suspendedMsg.Append(typeName);
+                            suspendedMsg.Append(memberText);
                             suspendedMsg.Append(";");
                         }
                     }

@@ -63,14 +63,14 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         private bool IsAutoExcuteByBackActinstIdAndSupportReject(ActionEventContext ctx, List<long> receiverIds, out List<long> assignHandlers)
         {
             Kingdee.BOS.Workflow.Contracts.IAssignmentService service = ServiceFactory.GetService<Kingdee.BOS.Workflow.Contracts.IAssignmentService>(ctx.BOSContext);
-            List<long> deleteAssignrIds = new List<long>();
+            List<long> matchedHandlerIds = new List<long>();
             // BackActivityInstanceIds is a comma list of "actInstId:actId" pairs; entries that do
             // not split into exactly two parts are dropped below.
             var canBackActinst = ctx.ActivityInstance.BackActivityInstanceIds.Split(',');
             var rejectActInstList = service.GetRejectActInstList(ctx.BOSContext, ctx.ProcessInstanceId); // 6/16新增  例如：{"3222334":true, "22455":false} 如果是true就激活， 如果是false就驳回到2
             // The first tuple is taken as the most recent reject or activate record.
             var lastRejectActInstId = rejectActInstList.Count == 0 ? "" : rejectActInstList.First().Item1; // 6/16新增  最后一次操作的BackActionId
-            var rejectLast = false;
+            var canAutoExecute = false;
             var allBackInstanceActs = canBackActinst.Select(p => p.Split(':')).Where(p => p.Length == 2).Select(p => new ActInstInfo()
             {
                 ActId = p[1],
@@ -81,7 +81,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // auto-approved.
             if (allBackInstanceActs.Any() && allBackInstanceActs.Last().ActInstId == lastRejectActInstId) //如果最后一次操作的BackActionId等于上一次的审批环节ID，则不自动执行；因为显示的上一层级能看到数据的
             {
-                assignHandlers = deleteAssignrIds;
+                assignHandlers = matchedHandlerIds;
                 return false;
             }
             // Prune the chain so that approvals undone by a reject or an activation no longer
@@ -96,27 +96,27 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 //只有节点发起人和节点审批人包含流程发起人时才自动执行
                 if (firstNode != null && lineActInstIds.Contains(firstNode.ActInstId) && receiverIds.Contains(ctx.ProcessInstance.OriginatorId))
                 {
-                    rejectLast = true;
+                    canAutoExecute = true;
                     assignHandlers = new List<long>() { ctx.ProcessInstance.OriginatorId };
 
                     //判断所有之前发送节点有相同审批人的节点（自动审批后如果和全部关联，存在会追加审核校验，如果这里面审批人和流程发起人也相同，就会重复追加发起人）
-                    if (service.IsAutoExcuteByBackActinstId(ctx.BOSContext, lineActInstIds, receiverIds, out deleteAssignrIds))
+                    if (service.IsAutoExcuteByBackActinstId(ctx.BOSContext, lineActInstIds, receiverIds, out matchedHandlerIds))
                     {
-                        assignHandlers.AddRange(deleteAssignrIds);
+                        assignHandlers.AddRange(matchedHandlerIds);
                         // Distinct stops the originator from being listed twice when the service
                         // also returns them as a matching approver.
-                        assignHandlers = (from m in assignHandlers select m).Distinct().ToList();
+                        assignHandlers = assignHandlers.Distinct().ToList();
                     }
-                    return rejectLast;
+                    return canAutoExecute;
                 }
             }
             // The Any() check short-circuits, so the service is never asked about an empty chain.
-            if (lineActInstIds.Any() && service.IsAutoExcuteByBackActinstId(ctx.BOSContext, lineActInstIds, receiverIds, out deleteAssignrIds))
+            if (lineActInstIds.Any() && service.IsAutoExcuteByBackActinstId(ctx.BOSContext, lineActInstIds, receiverIds, out matchedHandlerIds))
             {
-                rejectLast = true;
+                canAutoExecute = true;
             }
-            assignHandlers = deleteAssignrIds;
-            return rejectLast;
+            assignHandlers = matchedHandlerIds;
+            return canAutoExecute;
 
 
         }
@@ -145,21 +145,21 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     {
                         if (backActs.Count > i + 1)
                         {
-                            var prev = backActs[i + 1];
-                            var line2indexes = -1;
-                            // The loop does not break, so line2indexes ends at the earliest result
+                            var nextAct = backActs[i + 1];
+                            var firstSameActIndex = -1;
+                            // The loop does not break, so firstSameActIndex ends at the earliest result
                             // entry with the same ActId; everything from there on is removed.
                             for (int j = result.Count - 1; j >= 0; j--)
                             {
-                                if (result[j].ActId == prev.ActId)
+                                if (result[j].ActId == nextAct.ActId)
                                 {
-                                    line2indexes = j;
+                                    firstSameActIndex = j;
                                 }
 
                             }
-                            if (line2indexes != -1)//如果在之前能找到相同节点，则先删除之前相同节点的数据，再删除本身重复的数据，否则仅删除本身内容
+                            if (firstSameActIndex != -1)//如果在之前能找到相同节点，则先删除之前相同节点的数据，再删除本身重复的数据，否则仅删除本身内容
                             {
-                                result.RemoveRange(line2indexes, result.Count - line2indexes);
+                                result.RemoveRange(firstSameActIndex, result.Count - firstSameActIndex);
                             }
                             else
                             {
@@ -187,8 +187,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
                 }
             }
-            var lineActInstIds = result.Select(o => o.ActInstId).ToList();
-            return lineActInstIds;
+            return result.Select(o => o.ActInstId).ToList();
         }
 
         /// <summary>
@@ -253,7 +252,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // decides when the assign is complete.
             if (policy.Rule != null && policy.Rule.Count > 0)
             {
-                var expression = false;
+                var countersignMet = false;
                 for (var j = 0; j < intersectReceivers.Count; j++)
                 {
                     var receiverId = intersectReceivers[j];
@@ -283,8 +282,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     var tempResultDisposition = mulitPeopleApprovalItem.Disposition;
                     // Evaluates the policy rule as if this item were approved; true means the
                     // countersign condition is now met.
-                    expression = repository.CheckApprovalPolicy(ctx.BOSContext, mulitPeopleApprovalItem, policy, ref tempResultid, ref tempResultDisposition, true);
-                    if (expression)
+                    countersignMet = repository.CheckApprovalPolicy(ctx.BOSContext, mulitPeopleApprovalItem, policy, ref tempResultid, ref tempResultDisposition, true);
+                    if (countersignMet)
                     {
                         //存在操作，则需要先执行操作再入库
                         if (!string.IsNullOrEmpty(assignResult.OperationKey))
@@ -298,10 +297,10 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                             }
                             else
                             {
-                                expression = false;
+                                countersignMet = false;
                                 if (assign.AutoExecutedReceivers.Contains(receiverId))
                                 {
-                                    // A failed operation stops the loop with expression false,
+                                    // A failed operation stops the loop with countersignMet false,
                                     // which leads to the sleep branch below.
                                     break;
                                 }
@@ -334,7 +333,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     }
                 }
 
-                if (!expression)//会签条件未满足
+                if (!countersignMet)//会签条件未满足
                 {
                     AutoExecuteLog.Add(ResManager.LoadKDString("自动审批失败：会签未完成", "002529030032986", SubSystemType.WORKFLOW));
 

@@ -290,8 +290,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         private string GetPrePreApprovalAssignId(ActionEventContext ctx)
         {
             IAssignmentRepository assignmentRepository = RepositoryFactory.GetService<IAssignmentRepository>(ctx.BOSContext);
-            string prePreAssignId = assignmentRepository.GetPreApprovalAssignId(ctx.BOSContext, ctx.ProcessInstanceId, ctx.ActivityInstance.BackActivityInstanceIds);
-            return prePreAssignId;
+            return assignmentRepository.GetPreApprovalAssignId(ctx.BOSContext, ctx.ProcessInstanceId, ctx.ActivityInstance.BackActivityInstanceIds);
         }
 
         /// <summary>
@@ -317,8 +316,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             }
 
             // 1. 必须设置了自动处理规则
-            var baseData = ctx.Process.Process;
-            if (!baseData.AutoExecute && !baseData.AutoExecuteNonneighbour)
+            var processDef = ctx.Process.Process;
+            if (!processDef.AutoExecute && !processDef.AutoExecuteNonneighbour)
             {
                 return false;
             }
@@ -327,7 +326,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             string preActivityId;
 
             // 发起人配置单选
-            if (!baseData.AutoExecuteSponsor)
+            if (!processDef.AutoExecuteSponsor)
             {
                 preActivityId = GetPreActivityId(ctx);
 
@@ -343,7 +342,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             if (receierCount == 0 || receierCount > 1)
             {
                 //当审批方式为串签&&多人处理规则没有选中任何一个则不满足自动执行通过条件
-                if (!baseData.MultiPeopleAutoExecute)
+                if (!processDef.MultiPeopleAutoExecute)
                 {
                     return false;
                 }
@@ -358,21 +357,21 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             }
 
             // 4. 自动处理的,不再判断原结果集合中参与人是否全包含，有参与人就自动处理 T31-29484
-            List<long> intersectPreResultReceivers;
+            List<long> currentReceiverIds;
             //解决用户首选项通知执行人 在自动处理后会重复执行 修改为查询时最新的一个审批人
             if (autoApprovalItem != null)
             {
-                intersectPreResultReceivers = new List<long> { autoApprovalItem.ReceiverId };
+                currentReceiverIds = new List<long> { autoApprovalItem.ReceiverId };
             }
             else
             {
-                intersectPreResultReceivers = assign.Receivers?.Select(receivers => receivers.ReceiverId).ToList() ?? new List<long>();
+                currentReceiverIds = assign.Receivers?.Select(receivers => receivers.ReceiverId).ToList() ?? new List<long>();
             }
 
             IAssignmentService assignmentService = Kingdee.BOS.Workflow.Contracts.ServiceFactory.GetService<IAssignmentService>(ctx.BOSContext);
             List<long> completedReceivers = assignmentService.GetCompletedReceiversByApprovalItemId(ctx.BOSContext, prePolicyResult.ApprovalAssignId);
             // 发起人自动处理且多人自动处理时，发起人视为已处理
-            if (baseData.AutoExecuteSponsor && baseData.MultiPeopleAutoExecute && !completedReceivers.Contains(ctx.ProcessInstance.OriginatorId))
+            if (processDef.AutoExecuteSponsor && processDef.MultiPeopleAutoExecute && !completedReceivers.Contains(ctx.ProcessInstance.OriginatorId))
             {
                 completedReceivers.Add(ctx.ProcessInstance.OriginatorId);
             }
@@ -380,43 +379,43 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // haveReceiversReceving and intersectReceivers use the same intersection; the flag
             // selects the branch and the list becomes the handlers when only neighbour auto
             // handling applies.
-            bool haveReceiversReceving = intersectPreResultReceivers.Intersect(completedReceivers).Any();
-            intersectReceivers = intersectPreResultReceivers.Intersect(completedReceivers).ToList();
+            bool haveReceiversReceving = currentReceiverIds.Intersect(completedReceivers).Any();
+            intersectReceivers = currentReceiverIds.Intersect(completedReceivers).ToList();
             // Neighbour-only mode needs at least one current receiver who completed the previous
             // record.
-            if (baseData.AutoExecute && !baseData.AutoExecuteNonneighbour && !haveReceiversReceving)
+            if (processDef.AutoExecute && !processDef.AutoExecuteNonneighbour && !haveReceiversReceving)
             {
                 return false;
             }
             // Non-neighbour-only mode rejects a match on the previous step and instead looks for
             // one of the receivers further back along the back-activity path.
-            if (baseData.AutoExecuteNonneighbour && !baseData.AutoExecute)
+            if (processDef.AutoExecuteNonneighbour && !processDef.AutoExecute)
             {
                 if (haveReceiversReceving)
                 {
                     return false;
                 }
-                List<long> backInstIds;
-                if (!IsAutoExcuteByBackActinstId(ctx, intersectPreResultReceivers, out backInstIds))
+                List<long> backPathHandlers;
+                if (!IsAutoExcuteByBackActinstId(ctx, currentReceiverIds, out backPathHandlers))
                 {
                     return false;
                 }
-                intersectReceivers = backInstIds;
+                intersectReceivers = backPathHandlers;
             }
             // With both modes on, the back-path check decides on its own and its handler list
             // replaces the neighbour intersection.
-            if (baseData.AutoExecuteNonneighbour && baseData.AutoExecute)
+            if (processDef.AutoExecuteNonneighbour && processDef.AutoExecute)
             {
-                List<long> backInstIds;
-                if (!IsAutoExcuteByBackActinstId(ctx, intersectPreResultReceivers, out backInstIds))
+                List<long> backPathHandlers;
+                if (!IsAutoExcuteByBackActinstId(ctx, currentReceiverIds, out backPathHandlers))
                 {
                     return false;
                 }
-                intersectReceivers = backInstIds;
+                intersectReceivers = backPathHandlers;
             }
             // This runs after the branches above so their reassignment of intersectReceivers
             // cannot drop the originator.
-            if (baseData.AutoExecuteSponsor && intersectPreResultReceivers.Contains(ctx.ProcessInstance.OriginatorId) && !intersectReceivers.Contains(ctx.ProcessInstance.OriginatorId))
+            if (processDef.AutoExecuteSponsor && currentReceiverIds.Contains(ctx.ProcessInstance.OriginatorId) && !intersectReceivers.Contains(ctx.ProcessInstance.OriginatorId))
             {
                 intersectReceivers.Add(ctx.ProcessInstance.OriginatorId);
             }
@@ -459,7 +458,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             }
 
             // 当审批结果中有operationkey且未允许自动执行操作
-            if (!baseData.AutoExecuteOperation && !string.IsNullOrWhiteSpace(assignResult.OperationKey))
+            if (!processDef.AutoExecuteOperation && !string.IsNullOrWhiteSpace(assignResult.OperationKey))
             {
                 return false;
             }
@@ -659,13 +658,13 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             {
                 return IsAutoExcuteByBackActinstIdAndSupportReject(ctx, receiverIds, out assignHandlers);
             }
-            IAssignmentService assignmentRepository = Kingdee.BOS.Workflow.Contracts.ServiceFactory.GetService<IAssignmentService>(ctx.BOSContext);
-            List<long> assignHandlers1 = new List<long>();
+            IAssignmentService assignmentService = Kingdee.BOS.Workflow.Contracts.ServiceFactory.GetService<IAssignmentService>(ctx.BOSContext);
+            List<long> matchedHandlers = new List<long>();
             List<string> backActInstIds = new List<string>();
             //   1.--------分割线--------根据回退前历史去获取小于等于加签返回的那个步骤ActinstId
             string[] activityInstIds = ctx.ActivityInstance.BackActivityInstanceIds.Split(',');
             //回退后
-            string LastRejectActInstId = assignmentRepository.GetLastRejectActInstId(ctx.BOSContext, ctx.ProcessInstanceId);
+            string LastRejectActInstId = assignmentService.GetLastRejectActInstId(ctx.BOSContext, ctx.ProcessInstanceId);
             bool canautoexcute = false;
             // Each pair adds its actInstId in order; without multi-person auto handling, reaching
             // the last rejection clears the list so only steps after the rejection remain.
@@ -701,18 +700,6 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 }
                 else
                 {
-                    // Take(0) gives an empty list of the same anonymous type so matches can be
-                    // added to it.
-                    var needRemoveActIdList = backActivityInstIdlist.Take(0).ToList();
-
-                    backActivityInstIdlist.ForEach(subItem =>
-                    {
-                        if (subItem.actInstId == LastRejectActInstId)
-                        {
-                            needRemoveActIdList.Add(subItem);
-                        }
-                    });
-
                     // Every back step is kept, and the Skip below then drops everything up to and
                     // including the last rejection, so only the steps after it remain.
                     backActInstIds = backActivityInstIdlist.Select(r => r.actInstId).ToList();
@@ -739,9 +726,9 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                                     {
                                         canautoexcute = true;
                                         assignHandlers = new List<long> { ctx.ProcessInstance.OriginatorId };
-                                        if (assignmentRepository.IsAutoExcuteByBackActinstId(ctx.BOSContext, backActInstIds, receiverIds, out assignHandlers1))
+                                        if (assignmentService.IsAutoExcuteByBackActinstId(ctx.BOSContext, backActInstIds, receiverIds, out matchedHandlers))
                                         {
-                                            assignHandlers.AddRange(assignHandlers1);
+                                            assignHandlers.AddRange(matchedHandlers);
                                             assignHandlers = assignHandlers.Distinct().ToList();
                                         }
                                         return canautoexcute;
@@ -756,11 +743,11 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
             // An empty back list never calls the repository, so the result is false with an empty
             // handler list.
-            if (backActInstIds.Any() && assignmentRepository.IsAutoExcuteByBackActinstId(ctx.BOSContext, backActInstIds, receiverIds, out assignHandlers1))
+            if (backActInstIds.Any() && assignmentService.IsAutoExcuteByBackActinstId(ctx.BOSContext, backActInstIds, receiverIds, out matchedHandlers))
             {
                 canautoexcute = true;
             }
-            assignHandlers = assignHandlers1;
+            assignHandlers = matchedHandlers;
 
             return canautoexcute;
         }

@@ -149,8 +149,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 }
                 IEnumerable<IMember> constValue = this.Receivers.GetConstValue<IEnumerable<IMember>>();
                 List<IMember> list = constValue.ToList<IMember>();
-                IUserRepository service = RepositoryFactory.GetService<IUserRepository>(ctx);
-                list = service.GetValidMember(ctx, constValue);
+                IUserRepository userRepository = RepositoryFactory.GetService<IUserRepository>(ctx);
+                list = userRepository.GetValidMember(ctx, constValue);
                 // The cleaned list replaces the stored constant, so any members found invalid are
                 // dropped from the element.
                 this.Receivers.SetConstValue(list);
@@ -161,10 +161,10 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             {
                 IEnumerable<IMember> receivers = actionParticipant.Receivers;
                 receivers.ToList<IMember>();
-                IUserRepository service2 = RepositoryFactory.GetService<IUserRepository>(ctx);
+                IUserRepository userRepository = RepositoryFactory.GetService<IUserRepository>(ctx);
                 // Each scheme's receivers are replaced by the valid subset, which may be empty.
                 // The empty case is not reported here.
-                actionParticipant.Receivers = service2.GetValidMember(ctx, receivers);
+                actionParticipant.Receivers = userRepository.GetValidMember(ctx, receivers);
             }
             // The same scheme objects are stored back, so the cleaned receivers become part of the
             // element.
@@ -182,26 +182,26 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             list.AddRange(actVars);
             // An unset argument gives an empty name. The name must match a variable of type
             // string, not just any variable.
-            string assignResult = (this.VariableName != null && this.VariableName.GetVariable(null) != null) ? this.VariableName.GetVariable(null).VarName : "";
+            string resultVarName = (this.VariableName != null && this.VariableName.GetVariable(null) != null) ? this.VariableName.GetVariable(null).VarName : "";
             // The search covers actVars only, so a process-level variable with the same name does
             // not satisfy the approval item.
             if ((from v in actVars
-                 where v.Name == assignResult && v.VariableType == typeof(string)
+                 where v.Name == resultVarName && v.VariableType == typeof(string)
                  select v).Count<Variable>() == 0)
             {
                 stream.Append(this, ResManager.LoadKDString("审批项", "002534030016678", SubSystemType.WF, new object[0]), ResManager.LoadKDString("审批动作的“审批项”不能为空!", "002534030016681", SubSystemType.WF, new object[0]));
             }
-            string billType = (this.FormId != null && this.FormId.GetVariable(null) != null) ? this.FormId.GetVariable(null).VarName : "";
+            string formIdVarName = (this.FormId != null && this.FormId.GetVariable(null) != null) ? this.FormId.GetVariable(null).VarName : "";
             // The search covers process and activity variables together.
             if ((from v in list
-                 where v.Name == billType && v.VariableType == typeof(string)
+                 where v.Name == formIdVarName && v.VariableType == typeof(string)
                  select v).Count<Variable>() == 0)
             {
                 stream.Append(this, ResManager.LoadKDString("单据变量", "002534030016702", SubSystemType.WF, new object[0]), ResManager.LoadKDString("审批动作的“单据变量”不能为空!", "002534030016705", SubSystemType.WF, new object[0]));
             }
-            string billId = (this.FormKey != null && this.FormKey.GetVariable(null) != null) ? this.FormKey.GetVariable(null).VarName : "";
+            string formKeyVarName = (this.FormKey != null && this.FormKey.GetVariable(null) != null) ? this.FormKey.GetVariable(null).VarName : "";
             if ((from v in list
-                 where v.Name == billId && v.VariableType == typeof(string)
+                 where v.Name == formKeyVarName && v.VariableType == typeof(string)
                  select v).Count<Variable>() == 0)
             {
                 stream.Append(this, ResManager.LoadKDString("单据编码变量", "002534030016708", SubSystemType.WF, new object[0]), ResManager.LoadKDString("审批动作的“单据编码变量”不能为空!", "002534030016711", SubSystemType.WF, new object[0]));
@@ -288,15 +288,15 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         public override void InitDefault()
         {
             base.InitDefault();
-            InArgument<string> inArgument = new InArgument<string>();
-            inArgument.Expression = new VariableExpression(VariableScope.Process, "FormId");
-            this.FormId = inArgument;
-            InArgument<string> inArgument2 = new InArgument<string>();
-            inArgument2.Expression = new VariableExpression(VariableScope.Process, "KeyValue");
-            this.FormKey = inArgument2;
-            OutArgument<string> outArgument = new OutArgument<string>();
-            outArgument.Expression = new VariableExpression(VariableScope.Activity, "ActionResult");
-            this.VariableName = outArgument;
+            InArgument<string> formIdArg = new InArgument<string>();
+            formIdArg.Expression = new VariableExpression(VariableScope.Process, "FormId");
+            this.FormId = formIdArg;
+            InArgument<string> formKeyArg = new InArgument<string>();
+            formKeyArg.Expression = new VariableExpression(VariableScope.Process, "KeyValue");
+            this.FormKey = formKeyArg;
+            OutArgument<string> resultArg = new OutArgument<string>();
+            resultArg.Expression = new VariableExpression(VariableScope.Activity, "ActionResult");
+            this.VariableName = resultArg;
             if (this.IsAllowForward == null)
             {
                 this.IsAllowForward = new InArgument<bool>();
@@ -337,74 +337,62 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             if (this.CanSpecifyNext == null)
             {
                 this.CanSpecifyNext = new InArgument<bool>();
-                ConstExpression constExpression = new ConstExpression(true);
-                ((Argument)this.CanSpecifyNext).Expression = constExpression;
+                ((Argument)this.CanSpecifyNext).Expression = new ConstExpression(true);
             }
             if (this.CanReject == null)
             {
                 this.CanReject = new InArgument<bool>();
-                ConstExpression constExpression2 = new ConstExpression(true);
-                ((Argument)this.CanReject).Expression = constExpression2;
+                ((Argument)this.CanReject).Expression = new ConstExpression(true);
             }
             if (this.IsRejectStartNode == null)
             {
                 this.IsRejectStartNode = new InArgument<bool>();
-                ConstExpression constExpression3 = new ConstExpression(false);
-                ((Argument)this.IsRejectStartNode).Expression = constExpression3;
+                ((Argument)this.IsRejectStartNode).Expression = new ConstExpression(false);
             }
             if (this.Esignature == null)
             {
                 this.Esignature = new InArgument<bool>();
-                ConstExpression constExpression4 = new ConstExpression(false);
-                ((Argument)this.Esignature).Expression = constExpression4;
+                ((Argument)this.Esignature).Expression = new ConstExpression(false);
             }
             if (this.IsMobileEsignature == null)
             {
                 this.IsMobileEsignature = new InArgument<bool>();
-                ConstExpression constExpression5 = new ConstExpression(false);
-                ((Argument)this.IsMobileEsignature).Expression = constExpression5;
+                ((Argument)this.IsMobileEsignature).Expression = new ConstExpression(false);
             }
             if (this.CanJump == null)
             {
                 this.CanJump = new InArgument<bool>();
-                ConstExpression constExpression6 = new ConstExpression(false);
-                ((Argument)this.CanJump).Expression = constExpression6;
+                ((Argument)this.CanJump).Expression = new ConstExpression(false);
             }
             if (this.ApprovalWithGUI == null)
             {
                 this.ApprovalWithGUI = new InArgument<bool>();
-                ConstExpression constExpression7 = new ConstExpression(false);
-                ((Argument)this.ApprovalWithGUI).Expression = constExpression7;
+                ((Argument)this.ApprovalWithGUI).Expression = new ConstExpression(false);
             }
             if (this.IsMailNotice == null)
             {
                 this.IsMailNotice = new InArgument<bool>();
-                ConstExpression constExpression8 = new ConstExpression(false);
-                ((Argument)this.IsMailNotice).Expression = constExpression8;
+                ((Argument)this.IsMailNotice).Expression = new ConstExpression(false);
             }
             if (this.IsSMSNotice == null)
             {
                 this.IsSMSNotice = new InArgument<bool>();
-                ConstExpression constExpression9 = new ConstExpression(false);
-                ((Argument)this.IsSMSNotice).Expression = constExpression9;
+                ((Argument)this.IsSMSNotice).Expression = new ConstExpression(false);
             }
             if (this.IsXunTongNotice == null)
             {
                 this.IsXunTongNotice = new InArgument<bool>();
-                ConstExpression constExpression10 = new ConstExpression(false);
-                ((Argument)this.IsXunTongNotice).Expression = constExpression10;
+                ((Argument)this.IsXunTongNotice).Expression = new ConstExpression(false);
             }
             if (this.IsMustMobileApproval == null)
             {
                 this.IsMustMobileApproval = new InArgument<bool>();
-                ConstExpression constExpression11 = new ConstExpression(false);
-                ((Argument)this.IsMustMobileApproval).Expression = constExpression11;
+                ((Argument)this.IsMustMobileApproval).Expression = new ConstExpression(false);
             }
             if (this.IsNowSend == null)
             {
                 this.IsNowSend = new InArgument<bool>();
-                ConstExpression constExpression12 = new ConstExpression(false);
-                ((Argument)this.IsNowSend).Expression = constExpression12;
+                ((Argument)this.IsNowSend).Expression = new ConstExpression(false);
             }
         }
 

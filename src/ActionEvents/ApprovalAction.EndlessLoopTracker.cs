@@ -114,13 +114,13 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         // The shown path runs from the first matching visit through the second,
                         // inclusive. For example, A(u1)-->B(u2)-->A(u1), the smallest cycle that
                         // repeats.
-                        var index = userLinks.FindIndex(o => o.User.Id == currentUserId && o.ActivityInstance.MapStateId == ctx.ActivityInstance.MapStateId);
-                        if (index >= 0)
+                        var firstVisit = userLinks.FindIndex(o => o.User.Id == currentUserId && o.ActivityInstance.MapStateId == ctx.ActivityInstance.MapStateId);
+                        if (firstVisit >= 0)
                         {
-                            var index2 = userLinks.FindIndex(index + 1, o => o.User.Id == currentUserId && o.ActivityInstance.MapStateId == ctx.ActivityInstance.MapStateId);
-                            if (index2 > index)
+                            var secondVisit = userLinks.FindIndex(firstVisit + 1, o => o.User.Id == currentUserId && o.ActivityInstance.MapStateId == ctx.ActivityInstance.MapStateId);
+                            if (secondVisit > firstVisit)
                             {
-                                var linkObjects = userLinks.Skip(index).Take(index2 - index + 1).ToArray();
+                                var linkObjects = userLinks.Skip(firstVisit).Take(secondVisit - firstVisit + 1).ToArray();
                                 linksText = string.Join("-->", linkObjects.Select(o => string.Format("{0}({1})", o.ActivityInstance.ActivityName, o.User.Name)));
                             }
                         }

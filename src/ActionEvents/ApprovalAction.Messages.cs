@@ -66,19 +66,19 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             message.AssignId = assign.AssignId;
 
             //获取所有receiver集合
-            var userIdList = new List<UserMember>();
+            var receiverUsers = new List<UserMember>();
             foreach (var receiver in receivers)
             {
                 // Receivers may repeat a person; the list is kept unique by Id so each user gets
                 // one message and one e-mail.
-                if (!userIdList.Any(u => u.Id == receiver.ReceiverId.ToString()))
-                    userIdList.Add(new UserMember() { Id = receiver.ReceiverId.ToString() });  //个人 【此处目前就是指person ID】
+                if (!receiverUsers.Any(u => u.Id == receiver.ReceiverId.ToString()))
+                    receiverUsers.Add(new UserMember() { Id = receiver.ReceiverId.ToString() });  //个人 【此处目前就是指person ID】
             }
 
             //发送基础平台消息
             IMessageService messageService = ServiceFactory.GetMessageService(ctx.BOSContext);
             // Platform message goes to every distinct receiver regardless of the notice flags.
-            messageService.SendSimpleMessageByBasicPlatform(ctx.BOSContext, BPMsgSourceNumber.WF, new List<Message>() { message }, userIdList.Select(t => Convert.ToInt64(t.Id)).Distinct().ToArray());
+            messageService.SendSimpleMessageByBasicPlatform(ctx.BOSContext, BPMsgSourceNumber.WF, new List<Message>() { message }, receiverUsers.Select(t => Convert.ToInt64(t.Id)).Distinct().ToArray());
 
             //发送基础平台桌面、手机、微信以及其他消息
             var checkFlag = false;
@@ -91,7 +91,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             if (this.IsSMSNotice != null && this.IsSMSNotice.GetValue(ctx) && this.SendSMSTime != null && (int)this.SendSMSTime.GetConstValue<long>() == 0 && (this.SendSMSMinute == null || (int)this.SendSMSMinute.GetConstValue<long>() == 0))
             {
                 checkFlag = true;
-                var contactList = ServiceHelper.GetService<ISendMailService>().GetUserContacts(ctx.BOSContext, userIdList.Select(t => Convert.ToInt64(t.Id)).Distinct().ToList());
+                var contactList = ServiceHelper.GetService<ISendMailService>().GetUserContacts(ctx.BOSContext, receiverUsers.Select(t => Convert.ToInt64(t.Id)).Distinct().ToList());
                 // Contacts without a phone are left out.
                 var phoneList = contactList.Where(m => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(m.Phone)).Select(m => m.Phone).ToList();
                 if (phoneList.Count > 0)
@@ -108,23 +108,23 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     }
                     smsMsg.ContentClob = Regex.Replace(smsMsg.ContentClob, @"{WF.MulLangApprovalUrl\(\d+\)}", "");
                     smsMsg.Content = StringUtils.SubStr(smsMsg.ContentClob, ctx.BOSContext, 2000, "...");
-                    var sMSProvider = new SMSProvider();
-                    sMSProvider.PhoneList = phoneList;
-                    sMSProvider.SendMessage(ctx, smsMsg, userIdList, "", "", null, null);
+                    var smsProvider = new SMSProvider();
+                    smsProvider.PhoneList = phoneList;
+                    smsProvider.SendMessage(ctx, smsMsg, receiverUsers, "", "", null, null);
                     var builder = new StringBuilder();
                     // Success and failure are both logged with user and phone lists so third-party
                     // delivery can be traced.
-                    if (!sMSProvider.Result)
+                    if (!smsProvider.Result)
                     {
                         builder.AppendLine(ResManager.LoadKDString("审批时发送第三方消息失败！", "002529030050236", SubSystemType.WF));
-                        builder.AppendFormat(ResManager.LoadKDString("用户列表:{0};", "002529030038145", SubSystemType.WF), string.Join(",", userIdList.Select(m => m.Name))).AppendLine();
+                        builder.AppendFormat(ResManager.LoadKDString("用户列表:{0};", "002529030038145", SubSystemType.WF), string.Join(",", receiverUsers.Select(m => m.Name))).AppendLine();
                         builder.AppendFormat(ResManager.LoadKDString("手机号列表:{0};", "002529030038146", SubSystemType.WF), string.Join(",", phoneList));
                         ParamterHelper.WriteApprovalLog(ctx.BOSContext, LogType.Error, message, builder.ToString());
                     }
                     else
                     {
                         builder.AppendLine(ResManager.LoadKDString("审批时发送第三方消息成功！", "002529030050237", SubSystemType.WF));
-                        builder.AppendFormat(ResManager.LoadKDString("用户列表:{0};", "002529030038145", SubSystemType.WF), string.Join(",", userIdList.Select(m => m.Name))).AppendLine();
+                        builder.AppendFormat(ResManager.LoadKDString("用户列表:{0};", "002529030038145", SubSystemType.WF), string.Join(",", receiverUsers.Select(m => m.Name))).AppendLine();
                         builder.AppendFormat(ResManager.LoadKDString("手机号列表:{0};", "002529030038146", SubSystemType.WF), string.Join(",", phoneList));
                         ParamterHelper.WriteApprovalLog(ctx.BOSContext, LogType.Info, message, builder.ToString());
                     }
@@ -163,7 +163,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
                 var provider = new EmailProvider();
                 var assignmentService = ServiceFactory.GetService<IAssignmentService>(ctx.BOSContext);
-                userIdList.ToList().ForEach(user =>
+                receiverUsers.ToList().ForEach(user =>
                 {
                     // Each user gets a separate clone because approval URLs are built per user id
                     // and the placeholders must be replaced in that user's copy only.
@@ -179,16 +179,16 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                             // {WF.MulLangApprovalUrl(2052)} and {WF.MulLangApprovalUrl(1033)} each
                             // become a link with the caption in that language.
                             var url = assignmentService.CreateApprovalUrl(ctx.BOSContext, user.Id, assign.AssignId, type, lang.LocaleId);
-                            var url2 = string.Format("<a href='{0}'>{1}</a>", url, ResManager.LoadResFormat("任务处理", "002525000007545", new System.Globalization.CultureInfo(lang.LocaleId).Name, SubSystemType.WF));
+                            var approvalLink = string.Format("<a href='{0}'>{1}</a>", url, ResManager.LoadResFormat("任务处理", "002525000007545", new System.Globalization.CultureInfo(lang.LocaleId).Name, SubSystemType.WF));
                             // 1.带有对应语言链接
-                            userMsg.ContentClob = userMsg.ContentClob.Replace("{WF.MulLangApprovalUrl(" + lang.LocaleId + ")}", url2);
+                            userMsg.ContentClob = userMsg.ContentClob.Replace("{WF.MulLangApprovalUrl(" + lang.LocaleId + ")}", approvalLink);
                             // 2.带有当前语言任务处理Url
                             if (lang.LocaleId == ctx.BOSContext.UserLocale.LCID)
                             {
                                 // {WF.ApprovalUrl} takes the link of the current user's locale; if
                                 // that locale is not in UseLanguages the placeholder stays in the
                                 // text.
-                                userMsg.ContentClob = userMsg.ContentClob.Replace("{WF.ApprovalUrl}", url2);
+                                userMsg.ContentClob = userMsg.ContentClob.Replace("{WF.ApprovalUrl}", approvalLink);
                             }
                         });
                         // 替换掉剩余的{WF.MulLangApprovalUrl(\d+)}
@@ -203,7 +203,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
             // The workflow-only timeout message is sent only if an SMS or mail went out
             // immediately and there is at least one receiver.
-            if (checkFlag && userIdList.Any())
+            if (checkFlag && receiverUsers.Any())
             {
                 //发送超时处理消息 2017.12.29 根据参数配置来发送
                 ISystemParameterService systemParameterService = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISystemParameterService>(ctx.BOSContext);
@@ -216,7 +216,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     // CreateTime is stamped at send time because defMsg was cloned before sending
                     // began.
                     defMsg.CreateTime = GetSystemDateTime(ctx.BOSContext);
-                    msgProvider.SendMessage(ctx.BOSContext, defMsg, userIdList, sendArgs);
+                    msgProvider.SendMessage(ctx.BOSContext, defMsg, receiverUsers, sendArgs);
                 }
             }
         }
@@ -350,12 +350,12 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             long templeteId = 0;
             // An unparsable template id leaves 0, which is passed on to the calendar lookup.
             long.TryParse(ctx.ProcessInstance.TempleteId, out templeteId);
-            var serv = ServiceFactory.GetService<ICalendarService>(ctx.BOSContext);
-            assign.CalendarId = serv.GetCalendarByTemplate(ctx.BOSContext, templeteId);
+            var calendarService = ServiceFactory.GetService<ICalendarService>(ctx.BOSContext);
+            assign.CalendarId = calendarService.GetCalendarByTemplate(ctx.BOSContext, templeteId);
             assign.DealTime = GetSystemDateTime(ctx.BOSContext);
             // Predicted working hours are taken from the template's calendar at the deal time, so
             // DealTime must be set first.
-            assign.DealDateHours = (decimal)serv.GetPredictWorkHours(ctx.BOSContext, assign.CalendarId, assign.DealTime);
+            assign.DealDateHours = (decimal)calendarService.GetPredictWorkHours(ctx.BOSContext, assign.CalendarId, assign.DealTime);
 
             assign.IsRejectStartNode = IsRejectStartNode == null ? false : IsRejectStartNode.GetValue(ctx);
 

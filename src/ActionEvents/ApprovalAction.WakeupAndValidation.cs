@@ -58,8 +58,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             {
                 return null;
             }
-            Context result = null;
-            result = ObjectUtils.CreateCopy(sourceContext) as Context;
+            Context result = ObjectUtils.CreateCopy(sourceContext) as Context;
             if (result == null)
             {
                 return null;
@@ -95,23 +94,23 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         /// </summary>
         private void SubmitWriteBack(ActionEventContext ctx, Assign assign, ApprovalAssign approvalAssign, ApprovalItem approvalItem)
         {
-            var UserString = this.ApprovalUsersWrite == null ? string.Empty : this.ApprovalUsersWriteKey.GetValue(ctx);
-            var IdeaString = this.ApprovalOpinionWrite == null ? string.Empty : this.ApprovalOpinionWriteKey.GetValue(ctx);
-            var IdeaType = this.ApprovalItemWrite == null ? string.Empty : this.ApprovalItemWriteKey.GetValue(ctx);
-            var IdeaTime = this.ApprovaltimeWrite == null ? string.Empty : this.ApprovaltimeWriteKey.GetValue(ctx);
-            var NodeName = this.NodeNameWrite == null ? string.Empty : this.NodeNameWriteKey.GetValue(ctx);
+            var userField = this.ApprovalUsersWrite == null ? string.Empty : this.ApprovalUsersWriteKey.GetValue(ctx);
+            var ideaField = this.ApprovalOpinionWrite == null ? string.Empty : this.ApprovalOpinionWriteKey.GetValue(ctx);
+            var ideaTypeField = this.ApprovalItemWrite == null ? string.Empty : this.ApprovalItemWriteKey.GetValue(ctx);
+            var ideaTimeField = this.ApprovaltimeWrite == null ? string.Empty : this.ApprovaltimeWriteKey.GetValue(ctx);
+            var nodeNameField = this.NodeNameWrite == null ? string.Empty : this.NodeNameWriteKey.GetValue(ctx);
             // 无任何设置，则跳过，并不告知后面服务接口调用
             if (
-                ObjectUtils.IsNullOrEmptyOrWhiteSpace(UserString) &&
-                ObjectUtils.IsNullOrEmptyOrWhiteSpace(IdeaString) &&
-                ObjectUtils.IsNullOrEmptyOrWhiteSpace(IdeaType) &&
-                ObjectUtils.IsNullOrEmptyOrWhiteSpace(IdeaTime) &&
-                ObjectUtils.IsNullOrEmptyOrWhiteSpace(NodeName))
+                ObjectUtils.IsNullOrEmptyOrWhiteSpace(userField) &&
+                ObjectUtils.IsNullOrEmptyOrWhiteSpace(ideaField) &&
+                ObjectUtils.IsNullOrEmptyOrWhiteSpace(ideaTypeField) &&
+                ObjectUtils.IsNullOrEmptyOrWhiteSpace(ideaTimeField) &&
+                ObjectUtils.IsNullOrEmptyOrWhiteSpace(nodeNameField))
             {
                 return;
             }
             var repo = RepositoryFactory.GetService<IAssignmentRepository>(ctx.BOSContext);
-            var definition = new WfWriteBackDefine(UserString, IdeaString, IdeaType, IdeaTime, NodeName);
+            var definition = new WfWriteBackDefine(userField, ideaField, ideaTypeField, ideaTimeField, nodeNameField);
             repo.SubmitWriteBack(ctx.BOSContext, definition, assign, approvalAssign, approvalItem);
         }
 
@@ -174,8 +173,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         
         protected override ActionEvent CreateBlankTestElement()
         {
-            var element = new WFTestApprovalAction(this);
-            return element;
+            return new WFTestApprovalAction(this);
         }
         
         /// <summary>
@@ -252,7 +250,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         {
             int validateLevel = (int)stream.ValidateLevel;
             base.Validate(stream);
-            var assignResult = new List<AssignResult>();
+            var acceptedResults = new List<AssignResult>();
             if (Actions != null)
             {
                 var actionConstValue = Actions.GetConstValue();
@@ -262,12 +260,12 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 }
                 else
                 {
-                    Dictionary<string, string> uniqueTempDict = new Dictionary<string, string>();
+                    Dictionary<string, string> namesById = new Dictionary<string, string>();
                     foreach (var r in actionConstValue)
                     {
                         // Each failing check appends one error and breaks out of the loop, so only
                         // the first bad item is reported and the remaining items never reach
-                        // assignResult.
+                        // acceptedResults.
                         if (r == null || string.IsNullOrWhiteSpace(r.Id) || string.IsNullOrWhiteSpace(r.Name))
                         {
                             stream.Append(this, ResManager.LoadKDString("审批项", "002534030016678", SubSystemType.WF, new object[0]), ResManager.LoadKDString("审批动作的“审批项”编码和名称不能为空!", "002534030016687", SubSystemType.WF, new object[0]));
@@ -292,9 +290,9 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         // Both the code and the display name must be unique across items.
                         // ContainsValue compares LocaleValue instances, so a duplicate name is
                         // caught only as far as that type's equality reaches. Only items that pass
-                        // every check reach the dictionary and the assignResult list used later
+                        // every check reach the dictionary and the acceptedResults list used later
                         // for the default item and vote rules.
-                        if (uniqueTempDict.ContainsKey(r.Id)|| uniqueTempDict.ContainsValue(r.Name))
+                        if (namesById.ContainsKey(r.Id)|| namesById.ContainsValue(r.Name))
                         {
                             stream.Append(this, ResManager.LoadKDString("审批项", "002534030016678", SubSystemType.WF, new object[0]), ResManager.LoadKDString("审批动作的“审批项”编码或名称重复!", "002534030016693", SubSystemType.WF, new object[0]));
                             break;
@@ -312,8 +310,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                             }
                         }
 
-                        assignResult.Add(r);
-                        uniqueTempDict.Add(r.Id, r.Name);
+                        acceptedResults.Add(r);
+                        namesById.Add(r.Id, r.Name);
                     }
                 }
             }
@@ -359,12 +357,12 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // was accepted and no earlier error is already in the stream, so a broken item list
             // reports one error rather than two.
             if (this.DefaultResult == null || string.IsNullOrWhiteSpace(this.DefaultResult.GetConstValue())
-                || assignResult.Where(r => r.Id.Equals(this.DefaultResult.GetConstValue(), StringComparison.OrdinalIgnoreCase)).Count() == 0)
+                || acceptedResults.Where(r => r.Id.Equals(this.DefaultResult.GetConstValue(), StringComparison.OrdinalIgnoreCase)).Count() == 0)
             {
-                if (assignResult.Count > 0)
+                if (acceptedResults.Count > 0)
                 {
                     this.DefaultResult = new InArgument<string>();
-                    this.DefaultResult.SetConstValue(assignResult[0].Id);
+                    this.DefaultResult.SetConstValue(acceptedResults[0].Id);
                 }
                 else if (!stream.Errors.Any())
                 {
@@ -386,7 +384,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                 }
             }
 
-            ValiDateVoteRule(stream, assignResult);
+            ValiDateVoteRule(stream, acceptedResults);
             // This step assumes the parent is an Activity whose parent is a Process. Any other
             // nesting leaves activity or proc null, and the following lines throw.
             if (stream.IncludeSubElements)

@@ -155,8 +155,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             {
                 return null;
             }
-            Context context = null;
-            context = ObjectUtils.CreateCopy(sourceContext) as Context;
+            Context context = ObjectUtils.CreateCopy(sourceContext) as Context;
             if (context == null)
             {
                 return null;
@@ -566,14 +565,14 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
                     });
                     queryBuilderParemeter.FormId = form.Id;
                     IQueryService queryService = Kingdee.BOS.Contracts.ServiceFactory.GetService<IQueryService>(ctxBos);
-                    DynamicObjectCollection dynamicObjectCollection = queryService.GetDynamicObjectCollection(ctxBos, queryBuilderParemeter, null);
-                    IEnumerable<IGrouping<object,DynamicObject>> source = from x in dynamicObjectCollection 
-                                                                          group x by x[orgField.Key];
+                    DynamicObjectCollection orgRows = queryService.GetDynamicObjectCollection(ctxBos, queryBuilderParemeter, null);
+                    IEnumerable<IGrouping<object,DynamicObject>> rowsByOrg = from x in orgRows 
+                                                                             group x by x[orgField.Key];
                     // With several orgs (or none), orgId stays 0 and positions are taken across all
                     // orgs.
-                    if (source.Count<IGrouping<object, DynamicObject>>() == 1)
+                    if (rowsByOrg.Count<IGrouping<object, DynamicObject>>() == 1)
                     {
-                        orgId = ObjectUtils.Object2Int64(source.First<IGrouping<object, DynamicObject>>().Key, 0L);
+                        orgId = ObjectUtils.Object2Int64(rowsByOrg.First<IGrouping<object, DynamicObject>>().Key, 0L);
                     }
                 }
             }
@@ -600,7 +599,7 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
                 }
                 if (postIds.Contains(stationId))
                 {
-                    result = new int?(stationId);
+                    result = stationId;
                 }
                 else
                 {
@@ -618,11 +617,11 @@ WHERE ASSIGN.FPROCINSTID = @FPROCINSTID AND RECEIVERITEM.FSTATUS = @FITEMSTATUS 
                     // found. The result stays null only when the user has no positions at all.
                     if (firstPosts.Count > 0)
                     {
-                        result = new int?(firstPosts[0].Key);
+                        result = firstPosts[0].Key;
                     }
                     else
                     {
-                        result = new int?(postIds.First<int>());
+                        result = postIds.First<int>();
                     }
                 }
             }

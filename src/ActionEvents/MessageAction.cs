@@ -442,12 +442,12 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             WorkflowDynamicContext context = new WorkflowDynamicContext(ctx);
             string msgTitle = new DynamicText(Title.GetValue(ctx)).Parse(context);
 
-            var jsonStr = new JSONObject();
+            var logJson = new JSONObject();
 
-            jsonStr.Add(ResManager.LoadKDString("标题", "002534030016993", SubSystemType.WF), msgTitle);
+            logJson.Add(ResManager.LoadKDString("标题", "002534030016993", SubSystemType.WF), msgTitle);
             // This calls GetSenderId again, so it can repeat the last-executor SQL query run
             // earlier in Execute.
-            jsonStr.Add(ResManager.LoadKDString("发送人", "002534030016996", SubSystemType.WF), iRepository.GetUserNames(ctx.BOSContext, new List<long> { this.GetSenderId(ctx) }));
+            logJson.Add(ResManager.LoadKDString("发送人", "002534030016996", SubSystemType.WF), iRepository.GetUserNames(ctx.BOSContext, new List<long> { this.GetSenderId(ctx) }));
 
             var repo = RepositoryFactory.GetService<IAssignmentRepository>(ctx.BOSContext);
             var consignCurrent = repo.GetConsignInfo(ctx.BOSContext, Convert.ToInt64(ctx.ProcessInstance.TempleteId), ctx.ActivityId);
@@ -458,15 +458,15 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             // For log display, a delegated receiver is shown as its delegates, and a receiver
             // without delegates is shown as itself. Example: A delegated to B and C, with D not
             // delegated, gives [B, C, D].
-            var orgIdForDifferentiation = recvs.SelectMany(r => !r.EntrustReceivers.Any()
+            var shownReceiverIds = recvs.SelectMany(r => !r.EntrustReceivers.Any()
                 ? new[] { r.ReceiverId }
                 : r.EntrustReceivers.Select(p => p.ReceiverId).ToArray());
 
-            jsonStr.Add(ResManager.LoadKDString("接收人", "002534030016999", SubSystemType.WF), iRepository.GetUserNames(ctx.BOSContext, orgIdForDifferentiation));
+            logJson.Add(ResManager.LoadKDString("接收人", "002534030016999", SubSystemType.WF), iRepository.GetUserNames(ctx.BOSContext, shownReceiverIds));
 
-            jsonStr.Add(ResManager.LoadKDString("接收时间", "002534030017002", SubSystemType.WF), datetime);
+            logJson.Add(ResManager.LoadKDString("接收时间", "002534030017002", SubSystemType.WF), datetime);
 
-            LogService.WriteActionEventExecuteLog(ctx.BOSContext, ctx.ActivityInstance.StateInstanceId, this.ActionEventId, jsonStr.ToJSONString());
+            LogService.WriteActionEventExecuteLog(ctx.BOSContext, ctx.ActivityInstance.StateInstanceId, this.ActionEventId, logJson.ToJSONString());
         }
 
         private List<string> GetApprovalItemName(Context ctx, string actinstId, IList<UserMember> users)
@@ -654,12 +654,11 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                             string vars = new DynamicText(key).Parse(contextp);
                             //对字段值进行拆分
                             var varsArray = this.ExpandEntityFieldJSON(vars).Replace(";", ",").Split('\n');
-                            var values = varsArray.Select(r => r.Trim()).Where(r => !ObjectUtils.IsNullOrEmpty(r)).SelectMany(r =>
+                            return varsArray.Select(r => r.Trim()).Where(r => !ObjectUtils.IsNullOrEmpty(r)).SelectMany(r =>
                             {
                                 var subVarsArray = r.Split(',');
                                 return subVarsArray.Select(p => p.Trim());
                             }).Where(r => !ObjectUtils.IsNullOrEmpty(r)).ToList();
-                            return values;
                         }
                         catch (Exception e)
                         {
@@ -671,8 +670,7 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     };
 
                     //把字段值数组和获取到获取到的变量值进行展平
-                    var val = varNames.SelectMany(key => fnSplitVarNames(key)).Distinct().ToList();
-                    return val;
+                    return varNames.SelectMany(key => fnSplitVarNames(key)).Distinct().ToList();
                 };
 
                 //展开变量，校验邮箱、手机号格式是否合法
@@ -696,8 +694,8 @@ namespace Kingdee.BOS.Workflow.ActionEvents
         /// <param name="ctx"></param>
         private void ThrowException(ActionEventContext ctx)
         {
-            var ex = ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS);
-            throw new WFNoMemberException(ex);
+            var message = ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS);
+            throw new WFNoMemberException(message);
         }
 
         private static void SetMemberWarpper(ApprovalActionParticipantContext pec, IEnumerable<IMember> members)
@@ -1020,13 +1018,13 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             vars.AddRange(actVars);
             // The variables referenced by FormId and FormKey must exist as string-typed process or
             // activity variables.
-            var billType = this.FormId != null && FormId.GetVariable() != null ? this.FormId.GetVariable().VarName : "";
-            if (vars.Where(v => v.Name == billType && v.VariableType == typeof(string)).Count() == 0)
+            var formIdVarName = this.FormId != null && FormId.GetVariable() != null ? this.FormId.GetVariable().VarName : "";
+            if (vars.Where(v => v.Name == formIdVarName && v.VariableType == typeof(string)).Count() == 0)
             {
                 stream.Append(this, ResManager.LoadKDString("单据变量", "002534030016702", SubSystemType.WF), ResManager.LoadKDString("消息动作的“单据变量”不能为空!", "002534030017047", SubSystemType.WF));
             }
-            var billId = this.FormKey != null && FormKey.GetVariable() != null ? this.FormKey.GetVariable().VarName : "";
-            if (vars.Where(v => v.Name == billId && v.VariableType == typeof(string)).Count() == 0)
+            var formKeyVarName = this.FormKey != null && FormKey.GetVariable() != null ? this.FormKey.GetVariable().VarName : "";
+            if (vars.Where(v => v.Name == formKeyVarName && v.VariableType == typeof(string)).Count() == 0)
             {
                 stream.Append(this, ResManager.LoadKDString("单据编码变量", "002534030016708", SubSystemType.WF), ResManager.LoadKDString("消息动作的“单据编码变量”不能为空!", "002534030017053", SubSystemType.WF));
             }
@@ -1126,10 +1124,10 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
                 if ((ctx != null) && !StringUtils.IsEmpty(ctx.ActivityInstanceId))
                 {
-                    IBOSWorkflowService boswfsvr = Kingdee.BOS.Workflow.Contracts.ServiceFactory.GetService<IBOSWorkflowService>(ctx.BOSContext);
+                    IBOSWorkflowService workflowService = Kingdee.BOS.Workflow.Contracts.ServiceFactory.GetService<IBOSWorkflowService>(ctx.BOSContext);
                     int waitInterval = 1000;
                     string actInstStatus = string.Empty;
-                    var ms = 0;
+                    var elapsedMs = 0;
                     // Waits for the activity instance to leave status "0" or "2" before printing.
                     // The first pass sleeps 1 s, and each later pass sleeps 5 s and then re-reads
                     // the status. The loop stops after 30 passes or once more than 120000 ms have
@@ -1148,14 +1146,14 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                         // The sleep comes before the first status read, so even an already
                         // finished instance costs at least one second.
                         Thread.Sleep(waitInterval);
-                        ms += waitInterval;
-                        if (ms > 120000)
+                        elapsedMs += waitInterval;
+                        if (elapsedMs > 120000)
                         {
                             break;
                         }
                         // A blank status never satisfies the break test above, so the loop keeps
                         // polling until it runs out of time.
-                        actInstStatus = boswfsvr.GetActInstStatus(ctx.BOSContext, ctx.ActivityInstanceId);
+                        actInstStatus = workflowService.GetActInstStatus(ctx.BOSContext, ctx.ActivityInstanceId);
                         // Only the first wait is short; every later retry waits five seconds.
                         waitInterval = 5000;
                     }
@@ -1185,9 +1183,9 @@ namespace Kingdee.BOS.Workflow.ActionEvents
 
                 using (var view = this.CreateView(localCtx, formId, pkValue) as IDynamicFormViewService)
                 {
-                    var viewSession = view as IDynamicFormView;
-                    var importSession = viewSession as IImportView;
-                    if (importSession == null)
+                    var formView = view as IDynamicFormView;
+                    var importView = formView as IImportView;
+                    if (importView == null)
                     {
                         return new Tuple<string, string>(string.Empty, null);
                     }
@@ -1200,21 +1198,21 @@ namespace Kingdee.BOS.Workflow.ActionEvents
                     var lstResult = new List<Tuple<string, string>>();
                     // The view session is registered only around printing, and removed even when
                     // printing throws.
-                    importSession.AddViewSession();
+                    importView.AddViewSession();
                     try
                     {
                         foreach (var type in fileTypes)
                         {
                             var exportFileType = this.GetExportFileType(type);
                             //是否是用excel模板生成附件
-                            var result = this.GetAttach(viewSession, templateId, pkValue, exportFileType, templateType == "2");
+                            var result = this.GetAttach(formView, templateId, pkValue, exportFileType, templateType == "2");
 
                             lstResult.Add(result);
                         }
                     }
                     finally
                     {
-                        importSession.RemoveViewSession();
+                        importView.RemoveViewSession();
                     }
                     var attachMsg = this.GetAttachmentNameMsg(lstResult);
                     this.WriteAttachmentWFLog(ctx, attachMsg, true);
@@ -1359,12 +1357,12 @@ namespace Kingdee.BOS.Workflow.ActionEvents
             var param = this.CreateOpenParameter(ctx, metadata, pkValue);
 
             var provider = metadata.BusinessInfo.GetForm().GetFormServiceProvider(false);
-            var assemblyString = "Kingdee.BOS.Web.Import.ImportBillView,Kingdee.BOS.Web";
+            var viewTypeName = "Kingdee.BOS.Web.Import.ImportBillView,Kingdee.BOS.Web";
             // The view type is loaded by name at run time. Type.GetType returns null if that
             // assembly cannot be loaded, and CreateInstance then throws, which GetAttach's catch
             // turns into "no attachment".
-            var assemblyType = Type.GetType(assemblyString);
-            var service = (IDynamicFormViewService)Activator.CreateInstance(assemblyType);
+            var viewType = Type.GetType(viewTypeName);
+            var service = (IDynamicFormViewService)Activator.CreateInstance(viewType);
             service.Initialize(param, provider);
             service.LoadData();
             return service as IDynamicFormView;
