@@ -55,13 +55,13 @@ namespace Kingdee.BOS.Workflow.Elements
         /// </summary>
         public void LoadVarList(VariableCollection actVars, VariableCollection procVars)
         {
-            foreach (var var in actVars)
+            foreach (var actVar in actVars)
             {
-                VarList.Add(new VariableView(var, false));
+                VarList.Add(new VariableView(actVar, false));
             }
-            foreach (var var in procVars)
+            foreach (var procVar in procVars)
             {
-                VarList.Add(new VariableView(var, true));
+                VarList.Add(new VariableView(procVar, true));
             }
         }
 

@@ -55,8 +55,8 @@ namespace Kingdee.BOS.Workflow.Elements
            // The comparison is case-insensitive, because both sides are upper-cased after ToString
            // with a null culture. For example "Approve" and "APPROVE" count as a duplicate. Null
            // entries and null values are skipped.
-           var checkActivityName = this.ActivityNameList.Where(n => n != null && n.LocaleValue != null && n.LocaleValue.ToString((CultureInfo)null).ToUpper() == this.Activity.DisplayName.ToString((CultureInfo)null).ToUpper());
-            if(checkActivityName!=null && checkActivityName.Count() > 0)
+           var duplicateNames = this.ActivityNameList.Where(n => n != null && n.LocaleValue != null && n.LocaleValue.ToString((CultureInfo)null).ToUpper() == this.Activity.DisplayName.ToString((CultureInfo)null).ToUpper());
+            if(duplicateNames!=null && duplicateNames.Count() > 0)
             {
                 stream.Append(this.Activity, ResManager.LoadKDString("节点名称", "002534030017104", SubSystemType.WF), ResManager.LoadKDString("节点名称已经存在不能重复!", "002534030017107", SubSystemType.WF));
             }

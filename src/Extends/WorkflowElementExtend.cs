@@ -237,11 +237,11 @@ namespace Kingdee.BOS.Workflow.Extends
                 }
 
                 //消息内容
-                Bookmark backjob = new Bookmark();
-                backjob.ActivityInstanceId = ctx.ActivityInstanceId;
+                Bookmark bookmark = new Bookmark();
+                bookmark.ActivityInstanceId = ctx.ActivityInstanceId;
                 // This flag travels inside the serialized bookmark that is stored with the queued
                 // message.
-                backjob.SetCustomerVariables(new Dictionary<string, string>() { { "KEYValidateMq", "true" } });
+                bookmark.SetCustomerVariables(new Dictionary<string, string>() { { "KEYValidateMq", "true" } });
                 // A failure to store the message is logged and swallowed. WakeUpProcInst below
                 // still runs with the same bookmark.
                 try
@@ -252,13 +252,13 @@ namespace Kingdee.BOS.Workflow.Extends
                     {
                         Context = ctx.BOSContext,
                         ServiceType = Type.GetType("Kingdee.BOS.Workflow.App.Core.BackJob.WakeUpBackJobService, Kingdee.BOS.Workflow.App.Core").AssemblyQualifiedName,
-                        NewDataInfo = KDJsonConverterHelper.Serialize(backjob),
+                        NewDataInfo = KDJsonConverterHelper.Serialize(bookmark),
                     };
-                    ITimeService tService = Kingdee.BOS.Contracts.ServiceFactory.GetService<ITimeService>(ctx.BOSContext);
-                    DateTime executedTime = tService.GetSystemDateTime(ctx.BOSContext);
+                    ITimeService timeService = Kingdee.BOS.Contracts.ServiceFactory.GetService<ITimeService>(ctx.BOSContext);
+                    DateTime executedTime = timeService.GetSystemDateTime(ctx.BOSContext);
                     AddMqStoreList(ctx.BOSContext, executedTime, storeList, ctx.ActivityInstanceId, msg);
-                    ISaveService iss = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISaveService>(ctx.BOSContext);
-                    iss.Save(ctx.BOSContext, storeList.ToArray());
+                    ISaveService saveService = Kingdee.BOS.Contracts.ServiceFactory.GetService<ISaveService>(ctx.BOSContext);
+                    saveService.Save(ctx.BOSContext, storeList.ToArray());
 
                 }
                 catch (Exception ex)
@@ -267,7 +267,7 @@ namespace Kingdee.BOS.Workflow.Extends
                 }
 
                 //执行
-                iBOSWorkflowService.WakeUpProcInst(ctx.BOSContext, backjob);
+                iBOSWorkflowService.WakeUpProcInst(ctx.BOSContext, bookmark);
             }, (Action<AsynResult>)delegate (AsynResult asynResult)
             {
 

@@ -27,18 +27,16 @@ namespace Kingdee.BOS.Workflow.Extends.Common
         /// </summary>
         protected override bool TryGetBillValue(string key, out object value)
         {
-            string[] strArray = key.Split(new char[]
+            string[] keyParts = key.Split(new char[]
             {
                 '.'
             });
-            bool result;
-            bool entryResult;
             // 主体单据
-            if (strArray.Length == 2)
+            if (keyParts.Length == 2)
             {
                 try
                 {
-                    Kingdee.BOS.Core.Metadata.FieldElement.Field field = _actionEventContext.BusinessInfo.GetField(strArray[0]);
+                    Kingdee.BOS.Core.Metadata.FieldElement.Field field = _actionEventContext.BusinessInfo.GetField(keyParts[0]);
                     Kingdee.BOS.Core.Metadata.FieldElement.BasePropertyField basePropertyField = field as Kingdee.BOS.Core.Metadata.FieldElement.BasePropertyField;
                     // The value is resolved through the control field only when a referenced
                     // base-data field hangs off a header or sub-header field.
@@ -46,13 +44,12 @@ namespace Kingdee.BOS.Workflow.Extends.Common
                     {
                         if (basePropertyField.ControlField.Entity is Kingdee.BOS.Core.Metadata.EntityElement.HeadEntity || basePropertyField.ControlField.Entity is Kingdee.BOS.Core.Metadata.EntityElement.SubHeadEntity)
                         {
-                            string[] tempArray = { basePropertyField.ControlField.Key, basePropertyField.SourceField.Key, "Id" };
-                            string propertyValue = MemeberProvider.GetBasePropertyObject(_actionEventContext, tempArray);
+                            string[] propertyKeys = { basePropertyField.ControlField.Key, basePropertyField.SourceField.Key, "Id" };
+                            string propertyValue = MemeberProvider.GetBasePropertyObject(_actionEventContext, propertyKeys);
                             // A blank value becomes "0" so the participant lookup gets a numeric
                             // id, not an empty string.
                             value = (string.IsNullOrWhiteSpace(propertyValue) ? "0" : propertyValue);
-                            result = true;
-                            return result;
+                            return true;
                         }
                     }
                 }
@@ -71,12 +68,11 @@ namespace Kingdee.BOS.Workflow.Extends.Common
                 // This step is reached for one-part keys, keys of more than three parts, and
                 // two-part keys, which always return above. An unknown field goes to the catch and
                 // then falls through to the three-part check.
-                entryField = base.ActionEventContext.BusinessInfo.GetField(strArray[0]);
+                entryField = base.ActionEventContext.BusinessInfo.GetField(keyParts[0]);
 
                 if (entryField is Kingdee.BOS.Core.Metadata.FieldElement.BasePropertyField && entryField.Entity is Kingdee.BOS.Core.Metadata.EntityElement.EntryEntity)
                 {
-                    entryResult = base.TryGetBillValue(key, out value);
-                    return entryResult;
+                    return base.TryGetBillValue(key, out value);
                 }
             }
             catch (Exception e)
@@ -85,11 +81,11 @@ namespace Kingdee.BOS.Workflow.Extends.Common
             }
 
             // 自由表单 
-            if (strArray.Length == 3)
+            if (keyParts.Length == 3)
             {
                 // A three-part key is passed unchanged to the base-property lookup; a blank result
                 // becomes "0", as for header fields.
-                string propertyValue = MemeberProvider.GetBasePropertyObject(_actionEventContext, strArray);
+                string propertyValue = MemeberProvider.GetBasePropertyObject(_actionEventContext, keyParts);
                 if (string.IsNullOrWhiteSpace(propertyValue))
                 {
                     value = ("0");
@@ -98,14 +94,12 @@ namespace Kingdee.BOS.Workflow.Extends.Common
                 {
                     value = propertyValue;
                 }
-                result = true;
-                return result;
+                return true;
             }
 
             // Any other key shape is reported as not found.
             value = null;
-            result = false;
-            return result;
+            return false;
         }
     }
 }

@@ -41,8 +41,7 @@ namespace Kingdee.BOS.Workflow.Extends.Common
                 // The raw status value is compared as a string with the StatusValue of each status
                 // item, so it is converted here once.
                 string statusValue = ObjectUtils.Object2String(billStatusField.DynamicProperty.GetValue(billObj));
-                string statusDisplay = GetStatusDisplayByStatusValue(ctx, billStatusField, statusValue);
-                return statusDisplay;
+                return GetStatusDisplayByStatusValue(ctx, billStatusField, statusValue);
             }
             catch (Exception ex)
             {
@@ -80,8 +79,7 @@ namespace Kingdee.BOS.Workflow.Extends.Common
                 if (billObj == null)
                     return null;
                 string statusValue = ObjectUtils.Object2String(billStatusField.DynamicProperty.GetValue(billObj));
-                string statusDisplay = GetStatusDisplayByStatusValue(ctx, billStatusField, statusValue);
-                return statusDisplay;
+                return GetStatusDisplayByStatusValue(ctx, billStatusField, statusValue);
             }
             catch (Exception ex)
             {

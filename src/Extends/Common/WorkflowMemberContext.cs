@@ -179,61 +179,61 @@ namespace Kingdee.BOS.Workflow.Extends.Common
             // The metadata of the looked-up form is loaded to resolve keys[1].
             BusinessInfo info = ((FormMetadata)service.Load(_memberContext, field.LookUpObject.FormId, true)).BusinessInfo;
             ServiceFactory.CloseService(service);
-            BaseDataField field2 = info.GetField(keys[1]) as BaseDataField;
-            if (field2 == null)
+            BaseDataField propertyField = info.GetField(keys[1]) as BaseDataField;
+            if (propertyField == null)
             {
                 return null;
             }
-            Object tempValue;
+            Object propertyValue;
             // The property is read from the loaded reference when it is already there. Otherwise
             // the whole master-data record is loaded by its "Id".
-            if (mainEntryDyObj.DynamicObjectType.Properties.Contains(field2.PropertyName))
+            if (mainEntryDyObj.DynamicObjectType.Properties.Contains(propertyField.PropertyName))
             {
-                tempValue = mainEntryDyObj[field2.PropertyName];
+                propertyValue = mainEntryDyObj[propertyField.PropertyName];
             }
             else
             {
                 Object pkValue = mainEntryDyObj["Id"];
-                IViewService service2 = ServiceFactory.GetService<IViewService>(_memberContext);
-                DynamicObject data2 = service2.LoadSingle(_memberContext, pkValue, info.GetDynamicObjectType());
-                ServiceFactory.CloseService(service2);
-                if (data2 == null)
+                IViewService viewService = ServiceFactory.GetService<IViewService>(_memberContext);
+                DynamicObject baseDataObj = viewService.LoadSingle(_memberContext, pkValue, info.GetDynamicObjectType());
+                ServiceFactory.CloseService(viewService);
+                if (baseDataObj == null)
                 {
                     // A reference pointing to a record that no longer exists raises an error
                     // instead of returning an empty value.
                     throw new KDException("wf",string.Format(ResManager.LoadKDString("内码为{0}的{1}不存在", "002529030017068", SubSystemType.BOS), pkValue, field.Name));
                 }
-                if (field2.Entity is SubHeadEntity)
+                if (propertyField.Entity is SubHeadEntity)
                 {
-                    DynamicObjectCollection collection3 = (DynamicObjectCollection)field2.Entity.DynamicProperty.GetValue(data2);
-                    if (collection3 == null || collection3.Count == 0)
+                    DynamicObjectCollection subHeadRows = (DynamicObjectCollection)propertyField.Entity.DynamicProperty.GetValue(baseDataObj);
+                    if (subHeadRows == null || subHeadRows.Count == 0)
                     {
                         return null;
                     }
-                    tempValue = field2.DynamicProperty.GetValue(collection3[0]);
+                    propertyValue = propertyField.DynamicProperty.GetValue(subHeadRows[0]);
                 }
                 else
                 {
-                    tempValue = field2.DynamicProperty.GetValue(data2);
+                    propertyValue = propertyField.DynamicProperty.GetValue(baseDataObj);
                 }
             }
-            if (tempValue == null)
+            if (propertyValue == null)
             {
                 return null;
             }
 
             // Multi-value master data is joined with commas. For example, ids 3 and 7 give "3,7".
-            if (field2 is MulBaseDataField)
+            if (propertyField is MulBaseDataField)
             {
-                DynamicObjectCollection data = (DynamicObjectCollection)tempValue;
-                List<string> values = data.Select(t => t[field2.PropertyName + "_Id"].ToString()).ToList();
+                DynamicObjectCollection data = (DynamicObjectCollection)propertyValue;
+                List<string> values = data.Select(t => t[propertyField.PropertyName + "_Id"].ToString()).ToList();
                 if (values.Count == 0) { return null; }
 
                 return string.Join(",", values);
             }
            
             // A single reference returns the id of the referenced object as a string.
-            return ((DynamicObject)tempValue)["Id"].ToString();
+            return ((DynamicObject)propertyValue)["Id"].ToString();
         } // method
 
 
@@ -246,17 +246,17 @@ namespace Kingdee.BOS.Workflow.Extends.Common
             try
             {
                 //这地方在满足BOSBill所需格式的情况下，尽量获取仅满足运算前提所需的最短属性（顶层属性）
-                String[] strkeysKey = key.Split('.');
-                Field field1 = _info.GetField(strkeysKey[0]);
+                String[] keyParts = key.Split('.');
+                Field field = _info.GetField(keyParts[0]);
                 string strKey = key;
                 // Multi-value fields and fields outside the main entity are read using only their
                 // field key, cutting off the ".Id" suffix.
-                if (field1 != null && (field1 is MulBaseDataField || field1.Entity.EntityType != EntityType.EntityType_MainEntity))
+                if (field != null && (field is MulBaseDataField || field.Entity.EntityType != EntityType.EntityType_MainEntity))
                 {
                     //子单据体的属性，截取到实体段，实体段相关的属性在缓存中都能获取到（BillCacheService.GetEntityData回的数据如果含子单据体，已经处理为DynamicObject）
-                    strKey = strkeysKey[0];
+                    strKey = keyParts[0];
                 }
-                Object objValue = CalcExprParser.GetExpressionValue(_bosBill, _info, field1 != null ? field1.EntityKey : string.Empty, _memberContext, strKey);//通过FieldName 获取字段数据
+                Object objValue = CalcExprParser.GetExpressionValue(_bosBill, _info, field != null ? field.EntityKey : string.Empty, _memberContext, strKey);//通过FieldName 获取字段数据
 
                 if (objValue == null)
                 {
@@ -270,7 +270,7 @@ namespace Kingdee.BOS.Workflow.Extends.Common
                     List<string> values = new List<string>();
 
                     //子单据体类型的有属性段
-                    if ((field1 is MulBaseDataField) && field1.Entity.EntityType != EntityType.EntityType_MainEntity)
+                    if ((field is MulBaseDataField) && field.Entity.EntityType != EntityType.EntityType_MainEntity)
                     {
                         foreach (LazyCollection<Object, Object> lasyData in lasyDetailData)
                         {

@@ -42,8 +42,8 @@ namespace Kingdee.BOS.Workflow.Extends.Elements
         {
             Id= Guid.NewGuid().ToString();
 
-            IDBService svr = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
-          Id=svr.GetSequenceString(1)[0];
+            IDBService dbService = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
+          Id=dbService.GetSequenceString(1)[0];
           Name = name;
             _receivers = new List<IMember>();
         }

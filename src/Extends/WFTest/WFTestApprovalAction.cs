@@ -173,7 +173,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
             Exception genException = null;
             foreach (var item in approvalItem.ApprovalItems)
             {
-                var approvalItemBase = new WFTestPreApprovalItem
+                var preApprovalItem = new WFTestPreApprovalItem
                 {
                     ActivityId = ctx.ActivityId,
                     ApprovalItem = item.Key,
@@ -181,7 +181,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
                 };
 
                 // 设置审批结果
-                this.SetAssignResult(ctx, approvalItemBase);
+                this.SetAssignResult(ctx, preApprovalItem);
                 // 设置审批人
                 genException = SetReceivers(ctx);
                 #region GetReceivers 设置接收者
@@ -201,7 +201,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
                     is not WFTestRuleAction { RuleCondition.CompiledExpression: not null } ruleAction ||
                     string.IsNullOrWhiteSpace(ruleAction.RuleCondition.CompiledExpression))
                 {
-                    ctx.TrySetValue("ApprovalResult", $"{ctx.ActivityId}={approvalItemBase.ApprovalItem}");
+                    ctx.TrySetValue("ApprovalResult", $"{ctx.ActivityId}={preApprovalItem.ApprovalItem}");
 
                     return;
                 }
@@ -219,10 +219,10 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
                 ctx.TrySetValue("ExecuteLog", logJson);
                 // The first outcome whose rule evaluates to true is recorded as
                 // "activityId=outcomeId" and ends the search.
-                bool isRuleExecuted = EvaluateRuleCondition(ctx, ruleAction.RuleCondition);
-                if (isRuleExecuted)
+                bool isRuleMet = EvaluateRuleCondition(ctx, ruleAction.RuleCondition);
+                if (isRuleMet)
                 {
-                    ctx.TrySetValue("ApprovalResult", $"{ctx.ActivityId}={approvalItemBase.ApprovalItem}");
+                    ctx.TrySetValue("ApprovalResult", $"{ctx.ActivityId}={preApprovalItem.ApprovalItem}");
                     return;
                 }
 
@@ -486,8 +486,8 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
                     var assign = _approvalAction.CreateApprovalAssign(ctx);
                     // An approval that auto-jumps, for example one reporting to the submitter,
                     // counts as executed instead of failing for lack of receivers.
-                    bool isReportToYourself = _approvalAction.IsAutoJump(ctx, assign);
-                    if (isReportToYourself)
+                    bool isAutoJump = _approvalAction.IsAutoJump(ctx, assign);
+                    if (isAutoJump)
                     {
                         ctx.ActivityInstance.Result = MapStateResult.Execute;
                         return null;
@@ -627,7 +627,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
                 return repository.GetUserList(ctx.BOSContext, members, out receiverNames);
             }
 
-            var receivers = _approvalAction.Participants.GetConstValue<IEnumerable<ActionParticipant>>();
+            var participants = _approvalAction.Participants.GetConstValue<IEnumerable<ActionParticipant>>();
             ActionParticipant[] participantList = null;
 
             // 增加一个异常处理，添加了异常信息提示
@@ -635,7 +635,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
             {
                 // Any failure in evaluating a participant condition is reported as a no-member
                 // error, which SetReceivers stores for deferral.
-                participantList = receivers.Where(t => EvaluateToBool(ctx, t.Condition)).ToArray();
+                participantList = participants.Where(t => EvaluateToBool(ctx, t.Condition)).ToArray();
             }
             catch (Exception ex)
             {
@@ -680,8 +680,8 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
         /// <param name="ctx"></param>
         private void ThrowException(ActionEventContext ctx)
         {
-            var ex = ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS);
-            throw new WFNoMemberException(ex);
+            var message = ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS);
+            throw new WFNoMemberException(message);
         }
 
         /// <summary>
@@ -692,7 +692,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
         private void SetRecieverIdWarpper(ActionEventContext ctx, IEnumerable<IMember> members)
         {
             var ec = new WFTestApprovalActionParticipantContext(ctx);
-            var temp = new Dictionary<string, List<IMember>>();
+            var membersByType = new Dictionary<string, List<IMember>>();
 
             // Members are grouped by type name for the readable config string, for example
             // "Role:(A,B);Post:(C);".
@@ -700,10 +700,10 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
             {
                 var name = item.MemberTypeName(ctx.BOSContext);
                 List<IMember> list;
-                if (!temp.TryGetValue(name, out list))
+                if (!membersByType.TryGetValue(name, out list))
                 {
                     list = new List<IMember>();
-                    temp[name] = list;
+                    membersByType[name] = list;
                 }
                 list.Add(item);
 
@@ -714,7 +714,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
             }
 
             var sb = new StringBuilder();
-            foreach (var item in temp)
+            foreach (var item in membersByType)
             {
                 var type = item.Key;
                 var list = item.Value;
@@ -744,10 +744,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
                 return true;
             var enParticipant = participants.GetConstValue<IEnumerable<ActionParticipant>>();
             // enParticipant is dereferenced here with no null check, unlike participants.
-            var receiver = enParticipant.Any(t => t.Receivers == null);
-            if (receiver)
-                return true;
-            return false;
+            return enParticipant.Any(t => t.Receivers == null);
         }
 
         /// <summary>

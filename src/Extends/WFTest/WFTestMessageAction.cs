@@ -129,16 +129,16 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
 
             // Only ReceiverId is carried over from each receiver, so delegates stand in for the
             // original users. The names are filled in by SetUserName below.
-            List<UserMember> gz_users = new List<UserMember>();
+            List<UserMember> receiverUsers = new List<UserMember>();
             receivers.ForEach(x =>
             {
-                var gz_user = new UserMember() { Id = x.ReceiverId.ToString() };
-                gz_users.Add(gz_user);
+                var receiverUser = new UserMember() { Id = x.ReceiverId.ToString() };
+                receiverUsers.Add(receiverUser);
             });
 
             //模拟环境下使用master数据中心
             IUserRepository iRepository = ServiceHelper.GetService<IUserRepository>();
-            userMemberList = iRepository.SetUserName(ctx.BOSContext, gz_users);
+            userMemberList = iRepository.SetUserName(ctx.BOSContext, receiverUsers);
 
             this._users = userMemberList;
             // If there are no users, no e-mails and no phones, the step stops unless
@@ -261,15 +261,14 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
                         // the other values are still used.
                         try
                         {
-                            var dContext = new WFTestDynamicContext(ctx);
-                            string v = new DynamicText(key).Parse(dContext);
-                            var txts = ExpandEntityFieldJSON(v).Replace(";", ",").Split('\n');
-                            var list = txts.Select(r => r.Trim()).Where(r => !ObjectUtils.IsNullOrEmpty(r)).SelectMany(r =>
+                            var dynamicContext = new WFTestDynamicContext(ctx);
+                            string parsedText = new DynamicText(key).Parse(dynamicContext);
+                            var lines = ExpandEntityFieldJSON(parsedText).Replace(";", ",").Split('\n');
+                            return lines.Select(r => r.Trim()).Where(r => !ObjectUtils.IsNullOrEmpty(r)).SelectMany(r =>
                             {
-                                var qryParams = r.Split(',');
-                                return qryParams.Select(p => p.Trim());
+                                var parts = r.Split(',');
+                                return parts.Select(p => p.Trim());
                             }).Where(r => !ObjectUtils.IsNullOrEmpty(r)).ToList();
-                            return list;
                         }
                         catch (Exception ex)
                         {
@@ -278,8 +277,7 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
                             return new List<string>();
                         }
                     }
-                    var formatList = variableList.SelectMany(FormatVariableValues).Distinct().ToList();
-                    return formatList;
+                    return variableList.SelectMany(FormatVariableValues).Distinct().ToList();
                 };
 
                 Regex emailRegex = new Regex(@"^[a-zA-Z0-9_.-]+@[a-zA-Z0-9_-]+(\.[a-zA-Z0-9_-]+)+$");
@@ -302,8 +300,8 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
         /// <param name="ctx"></param>
         private void ThrowException(ActionEventContext ctx)
         {
-            var ex = ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS);
-            throw new WFNoMemberException(ex);
+            var message = ResManager.LoadKDString("没有符合条件的参与人方案。", "002534030016666", SubSystemType.BOS);
+            throw new WFNoMemberException(message);
         }
 
         private void SetMemberWarpper(WFTestApprovalActionParticipantContext pec, IEnumerable<IMember> members)
@@ -470,10 +468,10 @@ namespace Kingdee.BOS.Workflow.Extends.WFTest
             IEnumerable<ActionParticipant> participants = Participants.GetConstValue<IEnumerable<ActionParticipant>>();
             var members = new List<IMember>();
             // A participant whose Receivers is null adds no member.
-            foreach (var i in participants)
+            foreach (var participant in participants)
             {
-                if (i.Receivers != null)
-                    members.AddRange(i.Receivers);
+                if (participant.Receivers != null)
+                    members.AddRange(participant.Receivers);
             }
             return members;
         }

@@ -41,15 +41,15 @@ namespace Kingdee.BOS.Workflow.Extends.ActionEvents.Providers
                 var id = departmentMemeber.Id;
                 // Ids with more than two segments still go to GetBasePropertyObject, which reads
                 // only keys[0] and keys[1].
-                var ids = id.Split('.');
-                var result = "";
-                if (ids.Length == 1)
+                var keys = id.Split('.');
+                string result;
+                if (keys.Length == 1)
                 {
-                    result = GetBaseDataObject(ctx, ids[0]);
+                    result = GetBaseDataObject(ctx, keys[0]);
                 }
                 else
                 {
-                    result = GetBasePropertyObject(ctx, ids);
+                    result = GetBasePropertyObject(ctx, keys);
                 }
 
                 if (string.IsNullOrWhiteSpace(result))
@@ -139,7 +139,7 @@ namespace Kingdee.BOS.Workflow.Extends.ActionEvents.Providers
             {
                 return null;
             }
-            DynamicObject obj = null;
+            DynamicObject referencedRecord = null;
             if (fieldMeta.Entity is SubHeadEntity)
             {
                 var dynamicObjectCollection = fieldMeta.Entity.DynamicProperty.GetValue(ctx.BOSBill.ActiveObject) as DynamicObjectCollection;
@@ -147,13 +147,13 @@ namespace Kingdee.BOS.Workflow.Extends.ActionEvents.Providers
                 {
                     return null;
                 }
-                obj = fieldMeta.DynamicProperty.GetValue(dynamicObjectCollection[0]) as DynamicObject;
+                referencedRecord = fieldMeta.DynamicProperty.GetValue(dynamicObjectCollection[0]) as DynamicObject;
             }
             else
             {
-                obj = fieldMeta.DynamicProperty.GetValue(ctx.BOSBill.ActiveObject) as DynamicObject;
+                referencedRecord = fieldMeta.DynamicProperty.GetValue(ctx.BOSBill.ActiveObject) as DynamicObject;
             }
-            if (obj == null)
+            if (referencedRecord == null)
             {
                 return null;
             }
@@ -163,8 +163,8 @@ namespace Kingdee.BOS.Workflow.Extends.ActionEvents.Providers
             // and not on the bill.
             var meta = service.Load(ctx.BOSContext, ((BaseDataField)fieldMeta).LookUpObject.FormId, true);
             BusinessInfo businessInfo = ((FormMetadata)meta).BusinessInfo;
-            var baseData = businessInfo.GetField(keys[1]);
-            if (!(baseData is BaseDataField))
+            var propertyField = businessInfo.GetField(keys[1]);
+            if (!(propertyField is BaseDataField))
             {
                 return null;
             }
@@ -172,31 +172,31 @@ namespace Kingdee.BOS.Workflow.Extends.ActionEvents.Providers
             object result;
             // When the referenced object already carries the property, that copy is used.
             // Otherwise the full base-data record is loaded by id.
-            if (obj.DynamicObjectType.Properties.Contains(((BaseDataField)baseData).PropertyName))
+            if (referencedRecord.DynamicObjectType.Properties.Contains(propertyField.PropertyName))
             {
-                result = obj[((BaseDataField)baseData).PropertyName];
+                result = referencedRecord[propertyField.PropertyName];
             }
             else
             {
-                var id = obj["Id"];
+                var id = referencedRecord["Id"];
                 var viewService = ServiceFactory.GetService<IViewService>(ctx.BOSContext);
                 var baseDataObject = viewService.LoadSingle(ctx.BOSContext, id, businessInfo.GetDynamicObjectType());
                 if (baseDataObject == null)
                 {
-                    throw new KDException("wf", string.Format(ResManager.LoadKDString("内码为{0}的{1}不存在", "002529030017068", SubSystemType.BOS), id, ((Field)fieldMeta).Name));
+                    throw new KDException("wf", string.Format(ResManager.LoadKDString("内码为{0}的{1}不存在", "002529030017068", SubSystemType.BOS), id, fieldMeta.Name));
                 }
-                if (baseData.Entity is SubHeadEntity)
+                if (propertyField.Entity is SubHeadEntity)
                 {
-                    var dynamicObjectCollection = baseData.Entity.DynamicProperty.GetValue(baseDataObject) as DynamicObjectCollection;
+                    var dynamicObjectCollection = propertyField.Entity.DynamicProperty.GetValue(baseDataObject) as DynamicObjectCollection;
                     if (dynamicObjectCollection == null || dynamicObjectCollection.Count == 0)
                     {
                         return null;
                     }
-                    result = baseData.DynamicProperty.GetValue(dynamicObjectCollection[0]);
+                    result = propertyField.DynamicProperty.GetValue(dynamicObjectCollection[0]);
                 }
                 else
                 {
-                    result = baseData.DynamicProperty.GetValue(baseDataObject);
+                    result = propertyField.DynamicProperty.GetValue(baseDataObject);
                 }
             }
             if (result == null)
@@ -205,17 +205,17 @@ namespace Kingdee.BOS.Workflow.Extends.ActionEvents.Providers
             }
             // A multi-select property yields comma-joined ids. A single property yields that
             // object's "Id".
-            if (baseData is MulBaseDataField)
+            if (propertyField is MulBaseDataField)
             {
                 var dynamicObjectCollection = result as DynamicObjectCollection;
-                var objects = dynamicObjectCollection.Select(o => o[$"{baseData.PropertyName}_Id"].ToString()).ToList();
-                if (objects.Count == 0)
+                var ids = dynamicObjectCollection.Select(o => o[$"{propertyField.PropertyName}_Id"].ToString()).ToList();
+                if (ids.Count == 0)
                 {
                     return null;
                 }
                 else
                 {
-                    return string.Join(",", objects);
+                    return string.Join(",", ids);
                 }
             }
             return ((DynamicObject)result)["Id"].ToString();
